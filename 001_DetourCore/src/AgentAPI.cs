@@ -138,7 +138,7 @@ namespace DetourCore
                             if (send != 0)
                             {
                                 int maxPts = Query.maxPts <= 0 ? 500 : Query.maxPts;
-                                int step = Math.Max(1, pc.Length / maxPts);
+                                int step = Math.Max(1, (pc.Length + maxPts - 1) / maxPts);
                                 int count = (pc.Length + step - 1) / step;
                                 bw.Write(count);
                                 for (int i = 0; i < pc.Length; i += step)

@@ -3,7 +3,7 @@ using DetourCore.LocatorTypes;
 using DetourCore.Misc;
 using DetourCore.Types;
 using FundamentalLib;
-using CalvanexWeaverUtilities.Utilities.I18N;
+using static CalvanexWeaverUtilities.Utilities.I18N;
 using MathNet.Numerics.LinearAlgebra;
 using Newtonsoft.Json;
 using System;

@@ -1,7 +1,7 @@
 namespace DetourCore
 {
     using System;
-    using CalvanexWeaverUtilities.Utilities.I18N;
+    using static CalvanexWeaverUtilities.Utilities.I18N;
 
     public class OdometrySettingType : DocumentAttribute
     {

@@ -1,7 +1,7 @@
 namespace DetourCore
 {
     using System;
-    using DetourCore.CartDefinition.Camera;
+    using static DetourCore.CartDefinition.Camera;
 
     public abstract class UIInteract
     {

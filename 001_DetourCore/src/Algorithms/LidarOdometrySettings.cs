@@ -1,4 +1,4 @@
-using CalvanexWeaverUtilities.Utilities.I18N;
+using static CalvanexWeaverUtilities.Utilities.I18N;
 
 namespace DetourCore.Algorithms;
 

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using DetourCore.Misc;
 using System.Runtime.CompilerServices;
 using DetourCore.CartDefinition;
-using LessokajiWeaverUtilities.Utilities.I18N;
+using static LessokajiWeaverUtilities.Utilities.I18N;
 
 namespace DetourCore.Algorithms
 {

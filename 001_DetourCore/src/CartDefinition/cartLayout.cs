@@ -6,7 +6,7 @@ using DetourCore.Algorithms;
 using DetourCore.CartDefinition;
 using DetourCore.Misc;
 using System.Numerics;
-using CalvanexWeaverUtilities.Utilities.I18N;
+using static CalvanexWeaverUtilities.Utilities.I18N;
 using Newtonsoft.Json;
 
 

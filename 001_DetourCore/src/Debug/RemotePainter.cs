@@ -1,4 +1,5 @@
 using CycleGUI;
+using FundamentalLib;
 using FundamentalLib.Utilities;
 using System.Drawing;
 using System.Numerics;

@@ -2,7 +2,7 @@ using DetourCore.Algorithms;
 using DetourCore.Types;
 using FundamentalLib;
 using DaltaRel;
-using LessokajiWeaverUtilities.Utilities.I18N;
+using static LessokajiWeaverUtilities.Utilities.I18N;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel.DataAnnotations;

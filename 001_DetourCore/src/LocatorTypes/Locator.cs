@@ -1,9 +1,8 @@
 using CycleGUI;
 using DetourCore.CartDefinition;
 using DetourCore.Debug;
-using DetourCore.Integration;
 using DetourCore.Misc;
-using LessokajiWeaverUtilities.Utilities.I18N;
+using static LessokajiWeaverUtilities.Utilities.I18N;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,14 +1,11 @@
 using DetourCore.CartDefinition;
 using DetourCore.Debug;
-using DetourCore.Ground;
-using DetourCore.L3D;
 using DetourCore.Misc;
 using DetourCore.UI;
 using ILGPU.Algorithms;
-using LessokajiWeaverUtilities.Utilities.I18N;
+using static LessokajiWeaverUtilities.Utilities.I18N;
 using MathNet.Numerics.LinearAlgebra;
 using Newtonsoft.Json;
-using OpenCvSharp;
 using static DetourCore.Debug.D;
 using static DaltaRel.Names;
 

@@ -1,7 +1,6 @@
 using DetourCore.Algorithms;
 using DetourCore.CartDefinition;
 using FundamentalLib;
-using FundamentalLib.Adapters;
 using System.Collections.Concurrent;
 using System.Drawing.Imaging;
 using System.Runtime.CompilerServices;

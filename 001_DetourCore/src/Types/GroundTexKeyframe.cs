@@ -1,6 +1,5 @@
 using DetourCore.Algorithms;
 using DetourCore.CartDefinition;
-using DetourCore.Extensions;
 using DetourCore.Misc;
 using FundamentalLib;
 using LessokajiProtect;

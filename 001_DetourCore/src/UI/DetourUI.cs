@@ -6,8 +6,6 @@ using DetourCore.Algorithms;
 using DetourCore.LocatorTypes;
 using DetourCore.Types;
 using FundamentalLib;
-using FundamentalLib.MiscHelpers;
-using FundamentalLib.SimpleMath;
 using LessokajiWeaverUtilities.Utilities;
 using Newtonsoft.Json;
 using System.Diagnostics;

@@ -1,5 +1,4 @@
 using DetourCore.LocatorTypes;
-using DetourCore.ScriptingKernelFunctions;
 using DetourCore.Types;
 
 namespace DetourCore.UI

@@ -1,0 +1,36 @@
+using Newtonsoft.Json;
+
+namespace DetourCore
+{
+    /// <summary>
+    /// A relative positioning method (lidar odometry, ground texture VO, ...): it tracks the cart's
+    /// motion from its sensor and moves <see cref="CartLocation.latest"/>.
+    /// </summary>
+    public abstract class Odometry
+    {
+        static readonly Dictionary<OdometrySettings, Odometry> oMap = new();
+
+        [JsonConverter(typeof(JSONLoader<OdometrySettings>))]
+        public abstract class OdometrySettings
+        {
+            public string name;
+
+            protected abstract Odometry CreateInstance();
+
+            /// <summary>The one live odometry of these settings, created on first use.</summary>
+            public Odometry GetInstance()
+            {
+                lock (Configuration.conf)
+                {
+                    if (!oMap.TryGetValue(this, out var ret))
+                        oMap[this] = ret = CreateInstance();
+                    return ret;
+                }
+            }
+        }
+
+        public bool started;
+
+        public abstract void Start();
+    }
+}
