@@ -41,8 +41,7 @@ public class AgentApiTests
     {
         var st = Host.Json("/api/agent/status");
         Assert.NotNull(st["pos"]["x"]);
-        Assert.Equal("Lidar2D", (string)st["sensors"].Single(s => (string)s["name"] == "lidar1")["type"]);
-        Assert.Equal("/api/agent/sensor.png?name=lidar1", (string)st["sensors"].Single(s => (string)s["name"] == "lidar1")["imageHint"]);
+        Assert.Equal("Lidar2D", (string)st["sensors"].Single(s => (string)s["name"] == Host.Lidar)["type"]);
         Assert.Equal(2, (int)st["locators"].Single(s => (string)s["name"] == "mainmap")["info"]["kfs"]);
         Assert.Equal("GroundTexVOSettings", (string)st["odometries"].Single()["type"]);
     }

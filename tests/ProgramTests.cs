@@ -25,7 +25,7 @@ public class ProgramTests
 
         DetourLib.Relocalize();
         var stat = DetourLib.DumpStat();
-        Assert.Contains("component lidar1 (Lidar2D)", stat);
+        Assert.Contains($"component {Host.Lidar} (Lidar2D)", stat);
         Assert.Contains("positioning mainmap (LidarMapSettings)", stat);
     }
 
@@ -52,7 +52,7 @@ public class ProgramTests
     {
         _ = Host.Client;
         var written = Configuration.FromFile(Path.Combine(Host.Dir, "detour.json"));
-        Assert.Equal(new[] { typeof(LidarMapSettings), typeof(GroundTexMapSettings) }, written.positioning.Select(p => p.GetType()));
+        Assert.Equal(new[] { typeof(LidarMapSettings), typeof(GroundTexMapSettings), typeof(RemapperSettings) }, written.positioning.Select(p => p.GetType()));
 
         var fn = Path.Combine(Host.Dir, "roundtrip.json");
         Assert.False(File.Exists(fn));

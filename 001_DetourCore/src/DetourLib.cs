@@ -19,9 +19,18 @@ namespace DetourCore
             LessokajiWeaverUtilities.Utilities.I18N.Locale = locale;
         }
 
-        /// <summary>Starts every configured map and odometry that is not running yet.</summary>
+        static readonly HashSet<LayoutDefinition.Component> capturing = new();
+
+        /// <summary>Starts each component's capture, and every configured map and odometry, that is not running yet.</summary>
         public static void StartAll()
         {
+            foreach (var c in Configuration.conf.layout.components.ToArray())
+            {
+                var capture = c.GetType().GetMethod("capture", Type.EmptyTypes);
+                lock (capturing)
+                    if (capture == null || !capturing.Add(c)) continue;
+                capture.Invoke(c, null);
+            }
             foreach (var p in Configuration.conf.positioning.ToArray())
             {
                 var l = p.GetInstance();
@@ -47,6 +56,8 @@ namespace DetourCore
         {
             G.IsSettingPosition = true;
             TightCoupler.Reset(() => CartLocation.latest = new CartLocation { x = loc.Item1, y = loc.Item2, th = loc.Item3, l_step = 0 });
+            foreach (var ep in Configuration.conf.layout.components.OfType<ExternPosition>())
+                ep.SetLocation(loc);
             Diagnosis.Post($"set location to {loc.Item1:0.0},{loc.Item2:0.0},{loc.Item3:0.00}");
         }
 

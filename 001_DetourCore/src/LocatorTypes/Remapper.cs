@@ -107,8 +107,8 @@ namespace DetourCore.LocatorTypes
         {
             // The id is whatever follows the prefix. If no site carries that id, the selection is
             // returned with a null frame.
-            if (name.StartsWith("H_" + settings.name + "_") &&
-                int.TryParse(name.Substring(("H_" + settings.name + "_").Length), out int kfId))
+            if (name.StartsWith("H_remap_") &&
+                int.TryParse(name.Substring("H_remap_".Length), out int kfId))
             {
                 var found = sites.FirstOrDefault(p => p.id == kfId);
                 return new()

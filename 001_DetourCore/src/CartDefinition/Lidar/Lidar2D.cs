@@ -1,17 +1,12 @@
 using System.Numerics;
+using DetourCore.Misc;
 using DetourCore.Types;
+using FundamentalLib;
+using static DaltaRel.Names;
 using static DetourCore.CartDefinition.LayoutDefinition;
 
 namespace DetourCore.CartDefinition.Lidar
 {
-    /// <summary>One range reading of a 2D lidar: distance d (mm) at bearing th (degrees) in the sensor frame.</summary>
-    public struct RawLidar
-    {
-        public float th;
-        public float d;
-        public float intensity;
-    }
-
     /// <summary>
     /// A 2D lidar scan: the raw readings, the points in mm in the sensor frame (original), and the
     /// motion-corrected points.
@@ -19,7 +14,7 @@ namespace DetourCore.CartDefinition.Lidar
     public class LidarFrame : Frame
     {
         public Lidar2D source;
-        public RawLidar[] raw;
+        public Lidar2D.RawLidar[] raw;
         public Vector2[] original;
         public Vector2[] corrected;
         public Vector2[] originalReflex = Array.Empty<Vector2>();
@@ -29,7 +24,7 @@ namespace DetourCore.CartDefinition.Lidar
     public class Lidar2DStat : ComponentStat
     {
         [StatusMember(Name = "状态")]
-        public string status = "未开始捕获";
+        public string status = T61();
         [StatusMember(Name = "雷达帧号")]
         public long lidar_tick;
         [StatusMember(Name = "帧间隔ms")]
@@ -37,6 +32,7 @@ namespace DetourCore.CartDefinition.Lidar
         [StatusMember(Name = "有效点数")]
         public int validPoints;
         public LidarFrame lastCapture;
+        /// <summary>Pulsed after every frame.</summary>
         public object notify = new();
         public Thread th;
     }
@@ -45,9 +41,92 @@ namespace DetourCore.CartDefinition.Lidar
     [LessokajiWeaverUtilities.Utilities.I18N.DocumentTranslation(locale = "en", Name = "2D Lidar")]
     public class Lidar2D : Component
     {
+        /// <summary>One range reading: distance d (mm, 0 = none) at bearing th (degrees) in the sensor frame.</summary>
+        public struct RawLidar
+        {
+            public float th;
+            public float d;
+        }
+
+        /// <summary>Most readings one scan of the device's shared memory holds.</summary>
+        public const int MaxReadings = 8192;
+
         public override ComponentStat status { get; set; } = new Lidar2DStat();
+        Lidar2DStat stat => (Lidar2DStat)status;
 
         public bool useBilateralFilter = true;
         public bool useNormalization = true;
+
+        DObject device;
+        DObject.ReadDelegate reader;
+
+        /// <summary>
+        /// Opens the device's shared memory, named after the component: a scan counter and a
+        /// reading count (int each), then (th, d) floats per reading.
+        /// </summary>
+        public virtual void InitReadLidar()
+        {
+            device = new DObject(name, 8 + 8 * MaxReadings);
+            reader = device.Reader(0, 8 + 8 * MaxReadings);
+        }
+
+        /// <summary>Waits for the device's next scan and returns it.</summary>
+        public virtual LidarFrame ReadLidar()
+        {
+            device.Wait();
+            var bytes = reader();
+            int n = Math.Min(BitConverter.ToInt32(bytes, 4), MaxReadings);
+            var raw = new RawLidar[n];
+            for (int i = 0; i < n; i++)
+                raw[i] = new RawLidar { th = BitConverter.ToSingle(bytes, 8 + i * 8), d = BitConverter.ToSingle(bytes, 12 + i * 8) };
+            return new LidarFrame { counter = BitConverter.ToInt32(bytes, 0), raw = raw };
+        }
+
+        [MethodMember(Name = "捕捉")]
+        [LessokajiWeaverUtilities.Utilities.I18N.DocumentTranslation(Name = "Capture", locale = "en")]
+        public void capture()
+        {
+            if (stat.th != null && stat.th.IsAlive)
+            {
+                Debug.D.Toast(T59());
+                return;
+            }
+            stat.status = T60();
+            stat.th = new Thread(() =>
+            {
+                Diagnosis.Post(name + T31(), "L2D-" + name);
+                InitReadLidar();
+                long last = G.watch.TimeStampMillis;
+                while (true)
+                {
+                    try
+                    {
+                        var frame = ReadLidar();
+                        frame.source = this;
+                        frame.original ??= frame.raw.Where(r => r.d > 0)
+                            .Select(r => new Vector2(r.d * MathF.Cos(r.th / 180 * MathF.PI), r.d * MathF.Sin(r.th / 180 * MathF.PI))).ToArray();
+                        var now = G.watch.TimeStampMillis;
+                        frame.st_time = now + time_bias_ms;
+                        lock (stat.notify)
+                        {
+                            stat.interval = now - last;
+                            stat.lidar_tick++;
+                            stat.validPoints = frame.original.Length;
+                            stat.lastCapture = frame;
+                            stat.status = T59();
+                            Monitor.PulseAll(stat.notify);
+                        }
+                        last = now;
+                    }
+                    catch (Exception ex)
+                    {
+                        stat.status = "error: " + ex.Message;
+                        Diagnosis.Critical("[" + name + "] lidar loop exception: " + ex.Message, "L2D-" + name);
+                        Thread.Sleep(100);
+                    }
+                }
+            }) { Name = "Lidar2D-" + name, IsBackground = true };
+            stat.th.Start();
+        }
     }
 }

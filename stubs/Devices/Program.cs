@@ -1,0 +1,160 @@
+// Stand-in for the cart's devices, which cannot be had here: it simulates a cart driving a circle
+// in a simple room and writes, into the named shared memory each component of DetourCore reads,
+// what that device would measure from the simulated motion.
+//   dotnet run --project stubs/Devices -- lidar2d=lidar1 camera=downcam extern=gnss[:remap]
+using FundamentalLib;
+
+namespace Devices;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        var sim = new Simulation();
+        var writers = new List<Action<double>>();
+        foreach (var arg in args)
+        {
+            var kv = arg.Split('=', 2);
+            var opts = kv.Length > 1 ? kv[1].Split(':') : new[] { "" };
+            writers.Add(kv[0] switch
+            {
+                "lidar2d" => Lidar2D(sim, opts[0]),
+                "camera" => Camera(sim, opts[0]),
+                "extern" => Extern(sim, opts[0], opts.Contains("remap")),
+                _ => throw new ArgumentException("unknown device " + arg),
+            });
+            Console.WriteLine($"writing {kv[0]} for {opts[0]}");
+        }
+        var start = DateTime.UtcNow;
+        for (long frame = 0; ; frame++)
+        {
+            var t = (DateTime.UtcNow - start).TotalSeconds;
+            foreach (var w in writers) w(t);
+            Thread.Sleep(Math.Max(0, (int)(start.AddMilliseconds((frame + 1) * 50) - DateTime.UtcNow).TotalMilliseconds));
+        }
+    }
+
+    /// <summary>Scans of the room: a scan counter, the reading count, then (bearing degrees, range mm) floats.</summary>
+    public static Action<double> Lidar2D(Simulation sim, string name)
+    {
+        const int maxReadings = 8192, beams = 720;
+        var dobj = new DObject(name, 8 + 8 * maxReadings);
+        int counter = 0;
+        return t =>
+        {
+            var (x, y, th) = sim.Pose(t);
+            using var ms = new MemoryStream();
+            using var bw = new BinaryWriter(ms);
+            bw.Write(++counter);
+            bw.Write(beams);
+            for (int i = 0; i < beams; i++)
+            {
+                float bearing = i * 360f / beams - 180;
+                bw.Write(bearing);
+                bw.Write((float)sim.Range(x, y, (th + bearing) / 180 * Math.PI));
+            }
+            dobj.Post(ms.ToArray());
+        };
+    }
+
+    /// <summary>320x320 grey images of the floor under the camera, after the 28-byte camera header.</summary>
+    public static Action<double> Camera(Simulation sim, string name, float viewfield = 150)
+    {
+        const int size = 320;
+        var dobj = new DObject(name, 16 * 1024 * 1024);
+        int counter = 0;
+        var img = new byte[28 + size * size];
+        return t =>
+        {
+            var (x, y, th) = sim.Pose(t);
+            double c = Math.Cos(th / 180 * Math.PI), s = Math.Sin(th / 180 * Math.PI), px = viewfield / size;
+            for (int i = 0; i < size; i++)
+                for (int j = 0; j < size; j++)
+                {
+                    double u = (j - size / 2 + 0.5) * px, v = (size / 2 - i - 0.5) * px;
+                    img[28 + i * size + j] = Simulation.Floor(x + c * u - s * v, y + s * u + c * v);
+                }
+            BitConverter.TryWriteBytes(img.AsSpan(0), size);
+            BitConverter.TryWriteBytes(img.AsSpan(4), size);
+            BitConverter.TryWriteBytes(img.AsSpan(8), 1);
+            BitConverter.TryWriteBytes(img.AsSpan(12), ++counter);
+            BitConverter.TryWriteBytes(img.AsSpan(16), DateTime.UtcNow.Ticks);
+            BitConverter.TryWriteBytes(img.AsSpan(24), size * size);
+            dobj.Post(img);
+        };
+    }
+
+    /// <summary>
+    /// External position records in the layout ExternPosition reads: the cart's 2D pose in mm and
+    /// degrees, or, with remap, its position in metres for a remapper to place.
+    /// </summary>
+    public static Action<double> Extern(Simulation sim, string name, bool remap)
+    {
+        var dobj = new DObject(name, 1024);
+        long counter = 0, startingTick = DateTime.UtcNow.Ticks;
+        return t =>
+        {
+            var (x, y, th) = sim.Pose(t);
+            using var ms = new MemoryStream();
+            using var bw = new BinaryWriter(ms);
+            bw.Write(name);
+            bw.Write(++counter);
+            bw.Write(true); bw.Write(true); bw.Write(false); bw.Write(true); bw.Write(false); bw.Write(remap);
+            bw.Write(startingTick);
+            bw.Write((float)(remap ? x / 1000 : x)); bw.Write((float)(remap ? y / 1000 : y)); bw.Write(0f);
+            bw.Write((float)th); bw.Write(0f); bw.Write(0f);
+            dobj.Post(ms.ToArray());
+        };
+    }
+}
+
+/// <summary>A cart driving a circle of radius 2 m at 0.4 m/s in a 10 m x 8 m room with a square pillar.</summary>
+public class Simulation
+{
+    public double Radius = 2000, Speed = 400;
+
+    /// <summary>The cart's pose (mm, mm, degrees) at time t (s).</summary>
+    public (double x, double y, double th) Pose(double t)
+    {
+        double a = Speed / Radius * t;
+        return (Radius * Math.Cos(a), Radius * Math.Sin(a), (a * 180 / Math.PI + 90) % 360);
+    }
+
+    static readonly (double x1, double y1, double x2, double y2)[] walls =
+    {
+        (-5000, -4000, 5000, -4000), (5000, -4000, 5000, 4000), (5000, 4000, -5000, 4000), (-5000, 4000, -5000, -4000),
+        (3200, 800, 3800, 800), (3800, 800, 3800, 1400), (3800, 1400, 3200, 1400), (3200, 1400, 3200, 800),
+    };
+
+    /// <summary>Distance (mm) from (x, y) along the world bearing a (radians) to the nearest wall.</summary>
+    public double Range(double x, double y, double a)
+    {
+        double dx = Math.Cos(a), dy = Math.Sin(a), best = 0;
+        foreach (var (x1, y1, x2, y2) in walls)
+        {
+            double ex = x2 - x1, ey = y2 - y1, den = dx * ey - dy * ex;
+            if (Math.Abs(den) < 1e-9) continue;
+            double t = ((x1 - x) * ey - (y1 - y) * ex) / den, u = ((x1 - x) * dy - (y1 - y) * dx) / den;
+            if (t > 0 && u >= 0 && u <= 1 && (best == 0 || t < best)) best = t;
+        }
+        return best;
+    }
+
+    /// <summary>The floor's grey level at world (x, y) mm: value noise at 2 and 6 mm.</summary>
+    public static byte Floor(double x, double y) => (byte)(Noise(x / 2, y / 2) * 150 + Noise(x / 6, y / 6) * 105);
+
+    static double Noise(double x, double y)
+    {
+        int ix = (int)Math.Floor(x), iy = (int)Math.Floor(y);
+        double fx = x - ix, fy = y - iy;
+        double a = Hash(ix, iy), b = Hash(ix + 1, iy), c = Hash(ix, iy + 1), d = Hash(ix + 1, iy + 1);
+        return (a * (1 - fx) + b * fx) * (1 - fy) + (c * (1 - fx) + d * fx) * fy;
+    }
+
+    static double Hash(int x, int y)
+    {
+        uint h = (uint)(x * 374761393 + y * 668265263);
+        h = (h ^ (h >> 13)) * 1274126177;
+        return (h ^ (h >> 16)) / (double)uint.MaxValue;
+    }
+}

@@ -1,0 +1,127 @@
+using DetourCore;
+using DetourCore.Algorithms;
+using DetourCore.CartDefinition;
+using DetourCore.LocatorTypes;
+using Devices;
+using Xunit;
+using static DetourCore.Algorithms.TightCoupler;
+
+namespace DetourTests;
+
+/// <summary>The sensors reading their devices through shared memory, as the device stand-in writes them.</summary>
+public class SensorTests
+{
+    static void Until(Func<bool> cond, Action step = null)
+    {
+        var until = DateTime.Now.AddSeconds(10);
+        while (!cond())
+        {
+            Assert.True(DateTime.Now < until, "timed out");
+            step?.Invoke();
+            Thread.Sleep(20);
+        }
+    }
+
+    [Fact]
+    public void LidarScansReachStatusAndSensorPng()
+    {
+        _ = Host.Client;
+        DetourLib.StartAll();
+        var write = Program.Lidar2D(new Simulation(), Host.Lidar);
+        double t = 0;
+        Until(() => (bool?)Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Lidar)["hasFrame"] == true, () => write(t += 0.05));
+        var st = Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Lidar);
+        Assert.Equal(720, (int)st["validPoints"]);
+        Assert.True((long)st["tick"] >= 1);
+
+        using var bmp = new System.Drawing.Bitmap(new MemoryStream(Host.GetBytes((string)st["imageHint"] + "&size=300")));
+        Assert.Equal(300, bmp.Width);
+        Assert.Contains(Enumerable.Range(0, 300), x => Enumerable.Range(0, 300).Any(y => bmp.GetPixel(x, y).G == 205 && bmp.GetPixel(x, y).R == 50));
+
+        Assert.Equal("no sensor named 'nothing'", Host.Get("/api/agent/sensor.png?name=nothing"));
+        Assert.Equal($"sensor '{Host.Cam}' is DownCamera, image rendering not supported via this endpoint", Host.Get("/api/agent/sensor.png?name=" + Host.Cam));
+    }
+
+    [Fact]
+    public void CameraImagesComeOutOfObtainFrameBW()
+    {
+        _ = Host.Client;
+        DetourLib.StartAll();
+        var cam = (Camera.DownCamera)Configuration.conf.layout.FindByName(Host.Cam);
+        var stat = cam.GetStatus<Camera.CameraStat>();
+        var sim = new Simulation();
+        var write = Program.Camera(sim, Host.Cam);
+        double t = 0;
+        Camera.CameraFrame frame = null;
+        Until(() => (frame = stat.ObtainFrameBW()) != null, () => write(t += 0.05));
+        Assert.Equal((320, 320, 1), (frame.width, frame.height, frame.channel));
+        // the top-left pixel sees the floor at the cart's pose, 75 mm left and 75 mm ahead of the camera
+        var (x, y, th) = sim.Pose(frame.counter * 0.05);
+        Assert.Equal(Simulation.Floor(x + Math.Cos(th * Math.PI / 180) * -74.77 - Math.Sin(th * Math.PI / 180) * 74.77,
+                                      y + Math.Sin(th * Math.PI / 180) * -74.77 + Math.Cos(th * Math.PI / 180) * 74.77), frame.pixel[0]);
+        using var bmp = frame.getBitmap();
+        Assert.Equal((320, 320), (bmp.Width, bmp.Height));
+        Assert.False(Camera.TryBytesToBitmap(new byte[10], 320, 320, 1, out _, "test"));
+    }
+
+    static ExternPosition Extern(string name, string inputType = "web")
+    {
+        var ep = new ExternPosition { name = name, inputType = inputType, remap = "gnss_map" };
+        ep.capture();
+        Thread.Sleep(100);
+        return ep;
+    }
+
+    static ExternalFeed Feed(string name, float x, float y, bool remap = false) =>
+        new() { name = name, hasTranslation = true, hasRotation = true, is2D = true, toRemap = remap, x = x, y = y, th = 30 };
+
+    [Fact]
+    public void ExternalFeedsMoveTheCart()
+    {
+        _ = Host.Client;
+        var ep = Extern("ext_plain");
+        Until(() => CartLocation.latest.x == 1500 && CartLocation.latest.y == -700, () => PostExternalFeed(Feed("ext_plain", 1500, -700), "ext_plain"));
+        Assert.Equal(30, CartLocation.latest.th);
+
+        ep.pause();
+        for (int i = 0; i < 5; i++) { PostExternalFeed(Feed("ext_plain", 0, 0), "ext_plain"); Thread.Sleep(20); }
+        Assert.Equal(1500, CartLocation.latest.x);
+        ep.resume();
+        Until(() => CartLocation.latest.x == 10, () => PostExternalFeed(Feed("ext_plain", 10, 0), "ext_plain"));
+        Assert.StartsWith("good@", ep.GetStatus<ExternPosition.ExternStat>().feedstate);
+    }
+
+    [Fact]
+    public void RemappedFeedsLandAtTheRemappedPlace()
+    {
+        _ = Host.Client;
+        Extern("ext_remap");
+        Until(() => Math.Abs(CartLocation.latest.x - 350) < 0.01 && Math.Abs(CartLocation.latest.y - 700) < 0.01,
+            () => PostExternalFeed(Feed("ext_remap", 0.25f, 0.5f, true), "ext_remap"));
+    }
+
+    [Fact]
+    public void ExternalFeedsThroughSharedMemory()
+    {
+        _ = Host.Client;
+        var name = Host.ExtDev;
+        var sim = new Simulation();
+        var write = Program.Extern(sim, name, false);
+        Extern(name, "中继");
+        double t = 0;
+        Until(() => Math.Abs(CartLocation.latest.x - sim.Pose(t).x) < 1, () => write(t += 0.05));
+    }
+
+    [Fact]
+    public void RemapperTransformsInsideAndOutsideItsSites()
+    {
+        _ = Host.Client;
+        var remapper = (Remapper)Configuration.conf.positioning.OfType<RemapperSettings>().Single().GetInstance();
+        var (x, y, ok) = remapper.Transform(0.25f, 0.5f);
+        Assert.True(ok);
+        Assert.Equal((350f, 700f), (MathF.Round(x, 2), MathF.Round(y, 2)));
+        (x, y, ok) = remapper.Transform(2f, 0.5f);
+        Assert.True(ok);
+        Assert.Equal((2100f, 700f), (MathF.Round(x, 2), MathF.Round(y, 2)));
+    }
+}
