@@ -8,6 +8,35 @@ namespace DetourCore
         /// <summary>Heading in [-180, 180).</summary>
         public static float normalizeTh(float th) => ((th % 360) + 540) % 360 - 180;
 
+        /// <summary>Arcsine in radians, the argument clamped to [-1, 1].</summary>
+        public static float Asin(float v) => MathF.Asin(Math.Clamp(v, -1, 1));
+
+        /// <summary>Gaussian membership of x around c with width sigma (1 at c).</summary>
+        public static float gaussmf(float x, float sigma, float c) =>
+            sigma == 0 ? (x == c ? 1 : 0) : MathF.Exp(-(x - c) * (x - c) / (2 * sigma * sigma));
+
+        /// <summary>
+        /// Partially sorts a[first..last] so that a[nth] holds the value it would hold sorted, with
+        /// no greater value before it and no smaller one after it.
+        /// </summary>
+        public static void nth_element(float[] a, int first, int nth, int last)
+        {
+            while (first < last)
+            {
+                float pivot = a[(first + last) / 2];
+                int i = first, j = last;
+                while (i <= j)
+                {
+                    while (a[i] < pivot) i++;
+                    while (a[j] > pivot) j--;
+                    if (i <= j) { (a[i], a[j]) = (a[j], a[i]); i++; j--; }
+                }
+                if (nth <= j) last = j;
+                else if (nth >= i) first = i;
+                else return;
+            }
+        }
+
         /// <summary>Pose b applied in the frame of pose a: a then b.</summary>
         public static Tuple<float, float, float> Transform2D(Tuple<float, float, float> a, Tuple<float, float, float> b)
         {

@@ -17,6 +17,13 @@ namespace DetourCore.LocatorTypes
         public LidarMapSettings settings;
         public ConcurrentDictionary<int, LidarKeyframe> frames = new();
         public readonly HashSet<(int, int)> movingRegions = new(), hardRegions = new();
+        /// <summary>Registered keyframe pairs, the edges the graph optimizer relaxes the map over.</summary>
+        public RegPairContainer pairs = new();
+        /// <summary>The keyframe pairs registered so far, so a pair is registered once.</summary>
+        public RegPairCollider registered = new();
+
+        /// <summary>Mapping (mode 0) and dynamic (mode 3) maps take the odometry's keyframes.</summary>
+        public bool TakesUpdates => settings.mode == 0 || settings.mode == 3;
 
         (int, int) Region(float x, float y) => ((int)MathF.Floor(x / settings.regionSz), (int)MathF.Floor(y / settings.regionSz));
 
@@ -43,10 +50,98 @@ namespace DetourCore.LocatorTypes
             }
             ReadRegions(br, movingRegions);
             ReadRegions(br, hardRegions);
+            pairs.Clear();
+            registered.Clear();
+            for (int n = br.BaseStream.Position < br.BaseStream.Length ? br.ReadInt32() : 0; n > 0; n--)
+            {
+                var (t, c) = (br.ReadInt32(), br.ReadInt32());
+                var pair = new RegPair { dx = br.ReadSingle(), dy = br.ReadSingle(), dth = br.ReadSingle(), score = br.ReadSingle(), stable = br.ReadBoolean() };
+                if (loaded.TryGetValue(t, out var template) && loaded.TryGetValue(c, out var compared))
+                {
+                    (pair.template, pair.compared) = (template, compared);
+                    Connect(pair);
+                }
+            }
             frames = new ConcurrentDictionary<int, LidarKeyframe>(loaded);
             settings.filename = filename;
             Diagnosis.Post($"{settings.name}: loaded {frames.Count} keyframes from {filename}");
             if (started) foreach (var kf in frames.Values) kf.NotifyPropertyChanged();
+        }
+
+        /// <summary>Writes the keyframes, the marked regions and the pairs in the form load reads.</summary>
+        public void save(string filename)
+        {
+            using (var bw = new BinaryWriter(File.Create(filename)))
+            {
+                bw.Write(Magic);
+                var kfs = frames.Values.ToArray();
+                bw.Write(kfs.Length);
+                foreach (var kf in kfs)
+                {
+                    bw.Write(kf.id); bw.Write(kf.x); bw.Write(kf.y); bw.Write(kf.th);
+                    bw.Write(kf.labeledXY); bw.Write(kf.labeledTh); bw.Write(kf.lx); bw.Write(kf.ly); bw.Write(kf.lth);
+                    bw.Write(kf.pc.Length);
+                    foreach (var p in kf.pc) { bw.Write(p.X); bw.Write(p.Y); }
+                }
+                foreach (var set in new[] { movingRegions, hardRegions })
+                    lock (set)
+                    {
+                        bw.Write(set.Count);
+                        foreach (var (x, y) in set) { bw.Write(x); bw.Write(y); }
+                    }
+                var ps = pairs.Dump();
+                bw.Write(ps.Length);
+                foreach (var p in ps)
+                {
+                    bw.Write(p.template.id); bw.Write(p.compared.id);
+                    bw.Write(p.dx); bw.Write(p.dy); bw.Write(p.dth); bw.Write(p.score); bw.Write(p.stable);
+                }
+            }
+            settings.filename = filename;
+            Diagnosis.Post($"{settings.name}: saved {frames.Count} keyframes to {filename}");
+        }
+
+        /// <summary>
+        /// Takes a keyframe from the odometry: pairs it with the one before it (the odometry's own
+        /// measure <paramref name="fromPrev"/>) and registers it against the nearest others.
+        /// </summary>
+        public void CommitFrame(LidarKeyframe kf, LidarKeyframe prev, Tuple<float, float, float> fromPrev)
+        {
+            var near = frames.Values.Where(f => f != prev && LessMath.dist(f.x, f.y, kf.x, kf.y) < settings.neighborMergeDistance)
+                .OrderBy(f => LessMath.dist(f.x, f.y, kf.x, kf.y)).Take(3).ToArray();
+            frames[kf.id] = kf;
+            kf.NotifyPropertyChanged();
+            if (prev != null && frames.ContainsKey(prev.id))
+                Connect(new RegPair { template = prev, compared = kf, dx = fromPrev.Item1, dy = fromPrev.Item2, dth = fromPrev.Item3, score = 1, stable = true });
+            foreach (var f in near) ImmediateCheck(f, kf);
+        }
+
+        void Connect(RegPair pair)
+        {
+            pairs.Add(pair);
+            registered.Add(pair);
+            pair.template.connected.Add(pair.compared.id);
+            pair.compared.connected.Add(pair.template.id);
+        }
+
+        /// <summary>Registers keyframe b against a; a pair scoring ScoreThres or more is kept.</summary>
+        public override void ImmediateCheck(Keyframe a, Keyframe b)
+        {
+            if (a is not LidarKeyframe la || b is not LidarKeyframe lb) return;
+            if (registered.Exist(la.id, lb.id))
+            {
+                Debug.D.Log("* Warning: Already exist link");
+                return;
+            }
+            var r = Algorithms.Registration2D.icp_register([new Algorithms.Reg2D { observed = lb.pc, si = la.Index }],
+                LessMath.SolveTransform2D(la.Get2dP, lb.Get2dP)).result;
+            if (r.score < settings.ScoreThres)
+            {
+                Diagnosis.Post($"{settings.name}: {la.id}-{lb.id} registration score {r.score:0.00} below {settings.ScoreThres}");
+                return;
+            }
+            Connect(new RegPair { template = la, compared = lb, dx = r.x, dy = r.y, dth = r.th, score = r.score, stable = r.score >= settings.RScoreThres });
+            Diagnosis.Post($"{settings.name}: registered {lb.id} on {la.id}, score {r.score:0.00}: {r.x:0.0},{r.y:0.0},{r.th:0.00}");
         }
 
         static void ReadRegions(BinaryReader br, HashSet<(int, int)> set)
@@ -56,11 +151,6 @@ namespace DetourCore.LocatorTypes
                 set.Clear();
                 for (int n = br.ReadInt32(); n > 0; n--) set.Add((br.ReadInt32(), br.ReadInt32()));
             }
-        }
-
-        public override void ImmediateCheck(Keyframe a, Keyframe b)
-        {
-            Diagnosis.Post($"{settings.name}: no registration for {a.id}-{b.id} yet");
         }
 
         public override void Start()
@@ -77,6 +167,7 @@ namespace DetourCore.LocatorTypes
             foreach (var kf in frames.Values.Where(k => k.deletionType == 10).ToArray())
             {
                 frames.TryRemove(kf.id, out _);
+                foreach (var other in kf.connected.ToArray()) pairs.Remove(kf.id, other);
                 LidarKeyframe.map.TryRemove(kf.id, out _);
             }
         }

@@ -24,6 +24,10 @@ namespace DetourCore.Types
         public override string prefix => "lkf_";
 
         PutHandleIcon handle;
+        Misc.Plain2dPointIndex index;
+
+        /// <summary>The points as a spatial index, for registering against this keyframe.</summary>
+        public Misc.Plain2dPointIndex Index => index ??= new Misc.Plain2dPointIndex(pc);
 
         public static int Bin(float bearingRad)
         {

@@ -19,6 +19,33 @@ namespace DetourCore.CartDefinition.Lidar
         public Vector2[] corrected;
         public Vector2[] originalReflex = Array.Empty<Vector2>();
         public Vector2[] correctedReflex = Array.Empty<Vector2>();
+
+        /// <summary>
+        /// Undoes the motion delta (x, y mm, th degrees) the sensor made during the sweep: point i
+        /// was taken at fraction i/n of it and is moved into the frame of the sweep's end.
+        /// </summary>
+        public virtual Vector2[] Correct(Tuple<float, float, float> lastDelta, Tuple<float, float, float> delta) =>
+            corrected = CorrectPoints(original, delta);
+
+        public virtual Vector2[] CorrectReflex(Tuple<float, float, float> lastDelta, Tuple<float, float, float> delta) =>
+            correctedReflex = CorrectPoints(originalReflex, delta);
+
+        static Vector2[] CorrectPoints(Vector2[] pts, Tuple<float, float, float> d)
+        {
+            if (pts == null) return Array.Empty<Vector2>();
+            var ret = new Vector2[pts.Length];
+            for (int i = 0; i < pts.Length; i++)
+            {
+                float f = 1f * i / pts.Length, lth = f * d.Item3 / 180 * MathF.PI;
+                float dcs = MathF.Cos(lth), dsn = MathF.Sin(lth);
+                // the motion still to come after this point, in the frame already turned by f of it
+                float tx = (d.Item1 * (1 - f)) * dcs + (d.Item2 * (1 - f)) * dsn;
+                float ty = -(d.Item1 * (1 - f)) * dsn + (d.Item2 * (1 - f)) * dcs;
+                float mth = -(d.Item3 * (1 - f)) / 180 * MathF.PI, mcs = MathF.Cos(mth), msn = MathF.Sin(mth);
+                ret[i] = new Vector2(pts[i].X * mcs - pts[i].Y * msn + tx, pts[i].X * msn + pts[i].Y * mcs + ty);
+            }
+            return ret;
+        }
     }
 
     public class Lidar2DStat : ComponentStat

@@ -1,0 +1,147 @@
+using System.Numerics;
+using DetourCore;
+using DetourCore.Algorithms;
+using DetourCore.LocatorTypes;
+using DetourCore.Types;
+using Devices;
+using Xunit;
+
+namespace DetourTests;
+
+/// <summary>The 2D lidar odometry, map and graph optimizer.</summary>
+public class LidarSlamTests
+{
+    static LidarKeyframe Kf(float x, float y, float th)
+    {
+        var kf = new LidarKeyframe { x = x, y = y, th = th, pc = RegistrationTests.Scan(x, y, th) };
+        kf.ComputeThs();
+        return kf;
+    }
+
+    [Fact]
+    public void OdometryTracksTheCartAndBuildsAMapThatSavesAndLoads()
+    {
+        _ = Host.Client;
+        var mapSettings = new LidarMapSettings { name = "built", mode = 0 };
+        var odo = new LidarOdometrySettings { name = "lo", lidar = Host.Lidar, correlatedMap = "built" };
+        Configuration.conf.positioning.Add(mapSettings);
+        Configuration.conf.odometries.Add(odo);
+        try
+        {
+            DetourLib.StartAll();
+            var lo = (LidarOdometry)odo.GetInstance();
+            var sim = new Simulation();
+            var write = Program.Lidar2D(sim, Host.Lidar);
+            var p0 = sim.Pose(0);
+            DetourLib.SetLocation(Tuple.Create((float)p0.x, (float)p0.y, (float)p0.th));
+            double t = 0;
+            for (int k = 0; k < 140; k++)
+            {
+                long n = lo.frames;
+                write(t = k * 0.05);
+                var until = DateTime.Now.AddSeconds(5);
+                while (lo.frames == n && DateTime.Now < until) Thread.Sleep(2);
+            }
+            var (x, y, th) = sim.Pose(t);
+            var pos = CartLocation.latest;
+            Assert.True(LessMath.dist(pos.x, pos.y, (float)x, (float)y) < 60, $"at {pos.x},{pos.y}, truly {x},{y}");
+            Assert.InRange(LessMath.normalizeTh(pos.th - (float)th), -2, 2);
+
+            var map = (LidarMap)mapSettings.GetInstance();
+            Assert.True(map.frames.Count >= 2);
+            Assert.True(map.pairs.Dump().Length >= 1);
+            Assert.Contains(Host.Json("/api/agent/status")["locators"], l => (string)l["name"] == "built" && (int)l["info"]["kfs"] == map.frames.Count);
+            Assert.True((int)Host.Json("/getMapParameters")["pt"] > 1998);
+
+            var fn = Path.Combine(Host.Dir, "built.2dlm");
+            map.save(fn);
+            var back = (LidarMap)new LidarMapSettings { name = "back", filename = fn }.GetInstance();
+            Assert.Equal(map.frames.Keys.OrderBy(i => i), back.frames.Keys.OrderBy(i => i));
+            Assert.Equal(map.pairs.Dump().Length, back.pairs.Dump().Length);
+            var kf = map.frames.Values.First();
+            Assert.Equal((kf.x, kf.y, kf.th, kf.pc.Length), (back.frames[kf.id].x, back.frames[kf.id].y, back.frames[kf.id].th, back.frames[kf.id].pc.Length));
+        }
+        finally
+        {
+            Configuration.conf.positioning.Remove(mapSettings);
+            Configuration.conf.odometries.Remove(odo);
+            ((LidarOdometry)odo.GetInstance()).pause = true;
+        }
+    }
+
+    [Fact]
+    public void ImmediateCheckPairsTwoKeyframesOnce()
+    {
+        _ = Host.Client;
+        var map = (LidarMap)new LidarMapSettings { name = "check" }.GetInstance();
+        LidarKeyframe a = Kf(0, 0, 0), b = Kf(300, 200, 5);
+        map.frames[a.id] = a; map.frames[b.id] = b;
+        map.ImmediateCheck(a, b);
+        var pair = Assert.Single(map.pairs.Dump());
+        Assert.InRange(pair.dx, 290, 310);
+        Assert.InRange(pair.dy, 190, 210);
+        Assert.InRange(pair.dth, 4.5f, 5.5f);
+        map.ImmediateCheck(b, a);
+        Assert.Single(map.pairs.Dump());
+    }
+
+    [Fact]
+    public void OptimizerPullsADisturbedKeyframeBack()
+    {
+        _ = Host.Client;
+        var settings = new LidarMapSettings { name = "relax" };
+        var map = (LidarMap)settings.GetInstance();
+        LidarKeyframe a = Kf(0, 0, 0), b = Kf(400, 0, 0), c = Kf(400, 400, 10);
+        a.labeledXY = a.labeledTh = true;
+        foreach (var k in new[] { a, b, c }) map.frames[k.id] = k;
+        map.ImmediateCheck(a, b); map.ImmediateCheck(a, c); map.ImmediateCheck(b, c);
+        Assert.Equal(3, map.pairs.Dump().Length);
+        c.x += 300; c.th += 6;
+        Configuration.conf.positioning.Add(settings);
+        try
+        {
+            GraphOptimizer.Use = true;
+            var until = DateTime.Now.AddSeconds(10);
+            while (LessMath.dist(c.x, c.y, 400, 400) > 15 && DateTime.Now < until) Thread.Sleep(20);
+            Assert.True(LessMath.dist(c.x, c.y, 400, 400) < 15, $"c at {c.x},{c.y}");
+            Assert.InRange(c.th, 9, 11);
+            Assert.Equal((0f, 0f), (a.x, a.y));
+        }
+        finally
+        {
+            GraphOptimizer.Use = false;
+            Configuration.conf.positioning.Remove(settings);
+        }
+    }
+}
+
+public class PainterAndPairTests
+{
+    [Fact]
+    public void PainterDrawingsRenderInTheWorkspacePng()
+    {
+        _ = Host.Client;
+        DetourLib.SetLocation(Tuple.Create(0f, 0f, 0f));
+        var painter = DetourCore.Debug.D.inst.getPainter("test-painter");
+        painter.clear();
+        painter.drawLine(System.Drawing.Color.Red, 1, -1000, 0, 1000, 0);
+        var png = DetourCore.Debug.WorkspacePainter.RenderWorkspacePng("test", 0.1f, 400, 400);
+        using var bmp = new System.Drawing.Bitmap(new MemoryStream(png));
+        Assert.Equal(System.Drawing.Color.Red.ToArgb(), bmp.GetPixel(199, 199).ToArgb());
+        Assert.NotEqual(System.Drawing.Color.Red.ToArgb(), bmp.GetPixel(199, 150).ToArgb());
+        painter.clear();
+    }
+
+    [Fact]
+    public void PairsAreStoredOncePerUnorderedIdPair()
+    {
+        var c = new RegPairContainer();
+        LidarKeyframe a = new() { id = 5 }, b = new() { id = 9 };
+        c.Add(new RegPair { template = a, compared = b });
+        c.Add(new RegPair { template = b, compared = a });
+        Assert.Single(c.Dump());
+        Assert.Same(c.Get(5, 9), c.Get(9, 5));
+        Assert.NotNull(c.Remove(9, 5));
+        Assert.Null(c.Get(5, 9));
+    }
+}

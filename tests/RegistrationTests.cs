@@ -1,0 +1,45 @@
+using System.Numerics;
+using DetourCore;
+using DetourCore.Algorithms;
+using DetourCore.Misc;
+using Xunit;
+
+namespace DetourTests;
+
+/// <summary>2D scan registration.</summary>
+public class RegistrationTests
+{
+    /// <summary>Ray-cast scan (720 beams) of the device stand-in's room from the pose (x, y, th).</summary>
+    public static Vector2[] Scan(double x, double y, double th)
+    {
+        var sim = new Devices.Simulation();
+        return Enumerable.Range(0, 720).Select(i =>
+        {
+            var b = i * 0.5 - 180;
+            var d = (float)sim.Range(x, y, (th + b) / 180 * Math.PI);
+            return new Vector2(d * MathF.Cos((float)(b / 180 * Math.PI)), d * MathF.Sin((float)(b / 180 * Math.PI)));
+        }).ToArray();
+    }
+
+    [Fact]
+    public void IcpRecoversAShiftAndTurn()
+    {
+        _ = Host.Client;
+        var reference = new Plain2dPointIndex(Scan(0, 0, 0));
+        var r = Registration2D.icp_register([new Reg2D { observed = Scan(150, -80, 4), si = reference }], Tuple.Create(0f, 0f, 0f)).result;
+        Assert.InRange(r.x, 140, 160);
+        Assert.InRange(r.y, -90, -70);
+        Assert.InRange(r.th, 3.5f, 4.5f);
+        Assert.True(r.score > 0.8, "score " + r.score);
+    }
+
+    [Fact]
+    public void UnrelatedScansScoreLow()
+    {
+        _ = Host.Client;
+        var reference = new Plain2dPointIndex(Scan(0, 0, 0));
+        var circle = Enumerable.Range(0, 360).Select(i => new Vector2(900 * MathF.Cos(i * MathF.PI / 180), 900 * MathF.Sin(i * MathF.PI / 180))).ToArray();
+        var r = Registration2D.icp_register([new Reg2D { observed = circle, si = reference }], Tuple.Create(0f, 0f, 0f)).result;
+        Assert.True(r.score < 0.3, "score " + r.score);
+    }
+}
