@@ -55,10 +55,10 @@ public class SensorTests
         Camera.CameraFrame frame = null;
         Until(() => (frame = stat.ObtainFrameBW()) != null, () => write(t += 0.05));
         Assert.Equal((320, 320, 1), (frame.width, frame.height, frame.channel));
-        // the top-left pixel sees the floor at the cart's pose, 75 mm left and 75 mm ahead of the camera
+        // the top-left pixel sees the floor 75 mm ahead of the camera and 75 mm to its right
         var (x, y, th) = sim.Pose(frame.counter * 0.05);
-        Assert.Equal(Simulation.Floor(x + Math.Cos(th * Math.PI / 180) * -74.77 - Math.Sin(th * Math.PI / 180) * 74.77,
-                                      y + Math.Sin(th * Math.PI / 180) * -74.77 + Math.Cos(th * Math.PI / 180) * 74.77), frame.pixel[0]);
+        double c = Math.Cos(th * Math.PI / 180), s = Math.Sin(th * Math.PI / 180), d = 159.5 * 150 / 320;
+        Assert.Equal(Simulation.Floor(x + c * d + s * d, y + s * d - c * d), frame.pixel[0]);
         using var bmp = frame.getBitmap();
         Assert.Equal((320, 320), (bmp.Width, bmp.Height));
         Assert.False(Camera.TryBytesToBitmap(new byte[10], 320, 320, 1, out _, "test"));

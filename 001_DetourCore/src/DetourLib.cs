@@ -54,8 +54,9 @@ namespace DetourCore
         /// <summary>Places the cart at (x, y, th): the coupler restarts from there and the trackers re-anchor on it.</summary>
         public static void SetLocation(Tuple<float, float, float> loc)
         {
-            G.IsSettingPosition = true;
             TightCoupler.Reset(() => CartLocation.latest = new CartLocation { x = loc.Item1, y = loc.Item2, th = loc.Item3, l_step = 0 });
+            // raised once the pose is in place, so a tracker re-anchoring on it takes the new pose
+            G.IsSettingPosition = true;
             foreach (var ep in Configuration.conf.layout.components.OfType<ExternPosition>())
                 ep.SetLocation(loc);
             Diagnosis.Post($"set location to {loc.Item1:0.0},{loc.Item2:0.0},{loc.Item3:0.00}");

@@ -16,7 +16,7 @@ namespace DetourCore
         {
             protected override List<MemberInfo> GetSerializableMembers(Type objectType) =>
                 objectType.GetFields(BindingFlags.Public | BindingFlags.Instance)
-                    .Where(f => !f.IsNotSerialized && !f.IsDefined(typeof(JsonIgnoreAttribute))).Cast<MemberInfo>().ToList();
+                    .Where(f => !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsDefined(typeof(JsonIgnoreAttribute))).Cast<MemberInfo>().ToList();
 
             protected override JsonContract CreateContract(Type objectType)
             {

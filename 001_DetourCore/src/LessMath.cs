@@ -1,3 +1,6 @@
+using System.Numerics;
+using MathNet.Numerics.IntegralTransforms;
+
 namespace DetourCore
 {
     /// <summary>Small math helpers shared by the algorithms; angles in degrees unless named otherwise.</summary>
@@ -50,6 +53,19 @@ namespace DetourCore
             float c = MathF.Cos(a.Item3 / 180 * MathF.PI), s = MathF.Sin(a.Item3 / 180 * MathF.PI);
             float dx = b.Item1 - a.Item1, dy = b.Item2 - a.Item2;
             return Tuple.Create(c * dx + s * dy, -s * dx + c * dy, normalizeTh(b.Item3 - a.Item3));
+        }
+    
+        /// <summary>In-place 2D FFT of an n x n row-major grid: 1D transforms of the rows, then of the columns.</summary>
+        public static void Fft2(Complex[] g, int n, bool inverse)
+        {
+            var line = new Complex[n];
+            for (int pass = 0; pass < 2; pass++)
+                for (int k = 0; k < n; k++)
+                {
+                    for (int i = 0; i < n; i++) line[i] = pass == 0 ? g[k * n + i] : g[i * n + k];
+                    if (inverse) Fourier.Inverse(line, FourierOptions.Matlab); else Fourier.Forward(line, FourierOptions.Matlab);
+                    for (int i = 0; i < n; i++) if (pass == 0) g[k * n + i] = line[i]; else g[i * n + k] = line[i];
+                }
         }
     }
 }

@@ -57,7 +57,7 @@ public static class Program
         };
     }
 
-    /// <summary>320x320 grey images of the floor under the camera, after the 28-byte camera header.</summary>
+    /// <summary>320x320 grey images of the floor under the camera (viewfield mm square), after the 28-byte camera header.</summary>
     public static Action<double> Camera(Simulation sim, string name, float viewfield = 150)
     {
         const int size = 320;
@@ -71,7 +71,8 @@ public static class Program
             for (int i = 0; i < size; i++)
                 for (int j = 0; j < size; j++)
                 {
-                    double u = (j - size / 2 + 0.5) * px, v = (size / 2 - i - 0.5) * px;
+                    // stored as the program keeps ground images: forward up, the cart's left to the right (X-flipped)
+                    double u = (size / 2 - i - 0.5) * px, v = (j - size / 2 + 0.5) * px;
                     img[28 + i * size + j] = Simulation.Floor(x + c * u - s * v, y + s * u + c * v);
                 }
             BitConverter.TryWriteBytes(img.AsSpan(0), size);

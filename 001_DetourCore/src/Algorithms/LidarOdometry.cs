@@ -79,6 +79,7 @@ namespace DetourCore.Algorithms
                 var pd = Transform2D(rel, motion);
                 var r = Registration2D.icp_register([new Reg2D { observed = pts, si = reference.Index }], pd, stage: "seq").result;
                 score = r.score;
+                if (G.IsSettingPosition) continue; // placed meanwhile: the next frame anchors there
                 if (r.score < lset.ScoreThres)
                 {
                     status = $"registration score {r.score:0.00} below {lset.ScoreThres}";
@@ -95,8 +96,7 @@ namespace DetourCore.Algorithms
                 status = $"tracking on {reference.id}";
                 if (Math.Sqrt(rel.Item1 * rel.Item1 + rel.Item2 * rel.Item2) > lset.switchingDist || Math.Abs(rel.Item3) > 45 || r.score < lset.GoodScore)
                 {
-                    var prev = reference;
-                    Switch(lidar, pts, CartLocation.latest.Get2dP, prev, SolveTransform2D(prev.Get2dP, CartLocation.latest.Get2dP));
+                    Switch(lidar, pts, pose, reference, rel);
                     rel = Zero;
                 }
             }

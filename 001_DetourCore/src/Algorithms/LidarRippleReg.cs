@@ -1,5 +1,4 @@
 using System.Numerics;
-using MathNet.Numerics.IntegralTransforms;
 
 namespace DetourCore.Algorithms
 {
@@ -35,14 +34,14 @@ namespace DetourCore.Algorithms
             }
             foreach (var p in observed) Splat(a, c * p.X - s * p.Y + dx, s * p.X + c * p.Y + dy);
             foreach (var p in reference) Splat(b, p.X, p.Y);
-            Fft2(a, false);
-            Fft2(b, false);
+            LessMath.Fft2(a, N, false);
+            LessMath.Fft2(b, N, false);
             for (int i = 0; i < a.Length; i++)
             {
                 var r = b[i] * Complex.Conjugate(a[i]);
                 a[i] = r.Magnitude > 1e-12 ? r / r.Magnitude : Complex.Zero;
             }
-            Fft2(a, true);
+            LessMath.Fft2(a, N, true);
 
             int peak = 0;
             double mean = 0, sq = 0;
@@ -61,18 +60,5 @@ namespace DetourCore.Algorithms
         }
 
         static int Wrap(int i) => ((i % N) + N) % N;
-
-        /// <summary>2D transform as 1D transforms of the rows, then of the columns.</summary>
-        static void Fft2(Complex[] g, bool inverse)
-        {
-            var line = new Complex[N];
-            for (int pass = 0; pass < 2; pass++)
-                for (int k = 0; k < N; k++)
-                {
-                    for (int i = 0; i < N; i++) line[i] = pass == 0 ? g[k * N + i] : g[i * N + k];
-                    if (inverse) Fourier.Inverse(line, FourierOptions.Matlab); else Fourier.Forward(line, FourierOptions.Matlab);
-                    for (int i = 0; i < N; i++) if (pass == 0) g[k * N + i] = line[i]; else g[i * N + k] = line[i];
-                }
-        }
     }
 }

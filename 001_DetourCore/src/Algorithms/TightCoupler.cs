@@ -85,7 +85,8 @@ namespace DetourCore.Algorithms
                 if (ixs == null || !Configuration.conf.useTC)
                     return Apply(comp, loc, 1);
 
-                double dt = Math.Max(1, loc.st_time - lastTime) / 1000.0;
+                // a commit measured before the last one is not extrapolated to
+                double dt = Math.Max(0, loc.st_time - lastTime) / 1000.0;
                 double px = ixs[0] + ixs[1] * 1000 * dt, py = iys[0] + iys[1] * 1000 * dt, pth = iths[0] + iths[1] * dt;
                 double jump = Math.Sqrt((loc.x - px) * (loc.x - px) + (loc.y - py) * (loc.y - py));
                 if (!absolute && jump > 10 * Math.Sqrt(guru.TCVarMax) && badEdges < guru.TCMaxBadEdges)
@@ -111,16 +112,18 @@ namespace DetourCore.Algorithms
 
         static (Location, string) Apply(Component comp, Location loc, double k)
         {
-            double dt = Math.Max(1, loc.st_time - lastTime) / 1000.0;
+            double dt = (loc.st_time - lastTime) / 1000.0;
+            loc.th = LessMath.normalizeTh(loc.th);
             if (ixs == null) { ixs = new double[2]; iys = new double[2]; iths = new double[2]; }
-            else
+            else if (dt > 0.005)
             {
-                ixs[1] = (loc.x - ixs[0]) / 1000 / dt;
-                iys[1] = (loc.y - iys[0]) / 1000 / dt;
-                iths[1] = DeltaTh(iths[0], loc.th) / dt;
+                // velocities smoothed over the commits, each at least 5 ms after the last
+                ixs[1] = (ixs[1] + (loc.x - ixs[0]) / 1000 / dt) / 2;
+                iys[1] = (iys[1] + (loc.y - iys[0]) / 1000 / dt) / 2;
+                iths[1] = (iths[1] + DeltaTh(iths[0], loc.th) / dt) / 2;
             }
             (ixs[0], iys[0], iths[0]) = (loc.x, loc.y, loc.th);
-            lastTime = loc.st_time;
+            lastTime = Math.Max(lastTime, loc.st_time);
             badEdges = 0;
             discarding = false;
             CartLocation.latest = new CartLocation { x = loc.x, y = loc.y, th = loc.th, st_time = loc.st_time, l_step = loc.l_step };

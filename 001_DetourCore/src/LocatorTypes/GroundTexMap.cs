@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using DetourCore.Algorithms;
 using DetourCore.CartDefinition;
 using DetourCore.Misc;
 using DetourCore.Types;
@@ -22,6 +23,7 @@ namespace DetourCore.LocatorTypes
         public GroundTexMapSettings settings;
         public ConcurrentDictionary<int, GroundTexKeyframe> points = new();
         RegistrationTelemetry telemetry = new();
+        long lastRegistered;
 
         [StatusMember(Name = "出图")]
         public bool outOfMap;
@@ -53,10 +55,72 @@ namespace DetourCore.LocatorTypes
             Diagnosis.Post($"{settings.name}: loaded {points.Count} ground keyframes from {filename}");
         }
 
+        /// <summary>Writes the keyframes in the form load reads.</summary>
+        public void save(string filename)
+        {
+            using (var bw = new BinaryWriter(File.Create(filename)))
+            {
+                bw.Write(Magic);
+                var kfs = points.Values.ToArray();
+                bw.Write(kfs.Length);
+                foreach (var kf in kfs)
+                {
+                    bw.Write(kf.id); bw.Write(kf.x); bw.Write(kf.y); bw.Write(kf.th); bw.Write(kf.labeledXY); bw.Write(kf.labeledTh);
+                    var img = kf.CroppedImage;
+                    bw.Write(img.Length); bw.Write(img);
+                }
+            }
+            settings.filename = filename;
+            Diagnosis.Post($"{settings.name}: saved {points.Count} ground keyframes to {filename}");
+        }
+
         public override void Start()
         {
             status = "started";
+            lastRegistered = G.watch.TimeStampMillis;
             started = true;
+        }
+
+        /// <summary>
+        /// Takes a keyframe of the ground-texture odometry: registers it against the nearest map
+        /// keyframe within viewField; an accepted registration (MapCalibThres) places the cart and
+        /// the keyframe on the map. With allowUpdate, a keyframe with no map keyframe within half
+        /// the viewField is added.
+        /// </summary>
+        public void Commit(GroundTexKeyframe kf, Camera.DownCamera cam, RegCore rc)
+        {
+            var now = G.watch.TimeStampMillis;
+            var near = points.Values.Select(p => (p, d: LessMath.dist(p.x, p.y, kf.x, kf.y))).Where(p => p.d < settings.viewField)
+                .OrderBy(p => p.d).ToArray();
+            outOfMap = near.Length == 0;
+            if (outOfMap)
+                status = "out of map";
+            else
+            {
+                var t = near[0].p;
+                var prior = GroundTexVO.ToPixels(cam, LessMath.SolveTransform2D(t.Get2dP, kf.Get2dP));
+                var r = rc.Reg(t.CroppedImage, kf.CroppedImage, true, prior.X, prior.Y, prior.th,
+                    (float)settings.max_error_th, (float)settings.max_error_xy * RegCore.AlgoSize / cam.viewfieldX);
+                telemetry = new RegistrationTelemetry { templateId = t.id, comparedId = kf.id, x = r.X, y = r.Y, th = r.th, conf = r.score, time = now };
+                if (r.score >= settings.MapCalibThres)
+                {
+                    var pose = LessMath.Transform2D(t.Get2dP, GroundTexVO.FromPixels(cam, r.X, r.Y, r.th));
+                    (kf.x, kf.y, kf.th) = (pose.Item1, pose.Item2, pose.Item3);
+                    TightCoupler.CommitLocation(cam, new Location(new Frame())
+                        { x = pose.Item1, y = pose.Item2, th = pose.Item3, st_time = kf.st_time, reference = t, l_step = 0 });
+                    badStreak = 0;
+                    lastRegistered = now;
+                    status = $"registered on {t.id}, confidence {r.score:0.0}";
+                }
+                else
+                {
+                    badStreak++;
+                    status = $"confidence {r.score:0.0} on {t.id} below {settings.MapCalibThres}";
+                }
+            }
+            freshness = now - lastRegistered;
+            if (settings.allowUpdate && (near.Length == 0 || near[0].d > settings.viewField / 2))
+                points[kf.id] = kf;
         }
 
         public override void Trim()

@@ -1,0 +1,126 @@
+using DetourCore;
+using DetourCore.Algorithms;
+using DetourCore.LocatorTypes;
+using Devices;
+using Xunit;
+
+namespace DetourTests;
+
+/// <summary>Ground texture registration, odometry and map.</summary>
+public class GroundTexTests
+{
+    /// <summary>The 320 px crop a camera at (x, y, th) takes of the stand-in's floor, 150 mm square.</summary>
+    static byte[] Crop(double x, double y, double th, double offset = 0)
+    {
+        const int n = RegCore.AlgoSize;
+        double c = Math.Cos(th / 180 * Math.PI), s = Math.Sin(th / 180 * Math.PI), px = 150.0 / n;
+        var img = new byte[n * n];
+        for (int i = 0; i < n; i++)
+            for (int j = 0; j < n; j++)
+            {
+                double u = (n / 2 - i - 0.5) * px, v = (j - n / 2 + 0.5) * px;
+                img[i * n + j] = Simulation.Floor(x + c * u - s * v + offset, y + s * u + c * v);
+            }
+        return img;
+    }
+
+    [Fact]
+    public void CoreRecoversAShiftAndTurnAndDoubtsUnrelatedTextures()
+    {
+        IShadowRegCore core = new CpuRegCore();
+        core.InitRegOnly();
+        core.Load(Crop(0, 0, 0), 0); core.Preprocess(0, 0); core.Set(0);
+        // the camera 10 mm ahead, 5 mm to the right and turned 25 degrees: 21.3 px up, 10.7 px left
+        core.Load(Crop(10, -5, 25), 1); core.Preprocess(1, 1);
+        var r = core.Reg(1, false, 0, 0, 0, 0, 0);
+        Assert.InRange(r.th, 24.8f, 25.2f);
+        Assert.InRange(r.X, -11.2f, -10.2f);
+        Assert.InRange(r.Y, -21.8f, -20.8f);
+        Assert.True(r.score > 17, "confidence " + r.score);
+
+        core.Load(Crop(0, 0, 0, 50000), 1); core.Preprocess(1, 1);
+        Assert.True(core.Reg(1, false, 0, 0, 0, 0, 0).score < 17);
+    }
+
+    [Fact]
+    public void ShadowReportsAgreementInRegcore()
+    {
+        _ = Host.Client;
+        var rc = new RegCore((DetourCore.CartDefinition.Camera.DownCamera)Configuration.conf.layout.FindByName(Host.Cam));
+        var template = Crop(0, 0, 0);
+        rc.Reg(template, Crop(5, 0, 2), true, 0, -10, 2, 5, 40);
+        var until = DateTime.Now.AddSeconds(10);
+        while ((long)Host.Json("/api/agent/regcore")["Snapshots"]["acceptBoth"] < 1 && DateTime.Now < until) Thread.Sleep(50);
+        var reg = Host.Json("/api/agent/regcore");
+        Assert.Equal("cpu", (string)reg["Active"]);
+        Assert.True((long)reg["Snapshots"]["acceptBoth"] >= 1);
+        Assert.Contains("dth=0.000", (string)reg["ShadowStat"]);
+    }
+
+    [Fact]
+    public void OdometryFollowsTheCameraAndTheMapRoundTrips()
+    {
+        _ = Host.Client;
+        DetourLib.StartAll();
+        var vo = (GroundTexVO)Configuration.conf.odometries.OfType<GroundTexVOSettings>().Single().GetInstance();
+        var sim = new Simulation();
+        var write = Program.Camera(sim, Host.Cam);
+        // a camera streams at 20 Hz: the cart stands at its start while placed there, drives 3 s, stands again
+        void Stream(double from, double to, double seconds)
+        {
+            var start = DateTime.Now;
+            for (int k = 0; k < seconds * 20; k++)
+            {
+                write(from + (to - from) * Math.Min(1, k / (seconds * 20 - 10)));
+                Thread.Sleep(Math.Max(0, (int)(start.AddMilliseconds((k + 1) * 50) - DateTime.Now).TotalMilliseconds));
+            }
+        }
+        Stream(0, 0, 1);
+        Assert.Equal(Host.Cam, vo.usingCamera);
+        var p0 = sim.Pose(0);
+        DetourLib.SetLocation(Tuple.Create((float)p0.x, (float)p0.y, (float)p0.th));
+        Stream(0, 0, 0.5);
+        double t = 2.5;
+        Stream(0, t, 3.5);
+        var (x, y, th) = sim.Pose(t);
+        var pos = CartLocation.latest;
+        Assert.True(LessMath.dist(pos.x, pos.y, (float)x, (float)y) < 20, $"at {pos.x},{pos.y}, truly {x},{y}, {vo.status}");
+        Assert.InRange(LessMath.normalizeTh(pos.th - (float)th), -2.5f, 2.5f);
+        var state = Host.Json("/api/agent/gtex/state?name=ground");
+        Assert.Equal(Host.Cam, (string)state["usingCamera"]);
+        Assert.Equal(vo.reference.id, (int)state["reference"]["id"]);
+
+        var map = (GroundTexMap)Configuration.conf.positioning.OfType<GroundTexMapSettings>().Single().GetInstance();
+        var fn = Path.Combine(Host.Dir, "ground-copy.gtex");
+        map.save(fn);
+        var back = (GroundTexMap)new GroundTexMapSettings { name = "copy", filename = fn }.GetInstance();
+        Assert.Equal(map.points.Keys.OrderBy(i => i), back.points.Keys.OrderBy(i => i));
+        Assert.Equal(map.points[8].CroppedImage, back.points[8].CroppedImage);
+    }
+
+    [Fact]
+    public void MapRegistersAndAddsKeyframes()
+    {
+        _ = Host.Client;
+        var cam = (DetourCore.CartDefinition.Camera.DownCamera)Configuration.conf.layout.FindByName(Host.Cam);
+        var rc = new RegCore(cam);
+        var map = (GroundTexMap)new GroundTexMapSettings { name = "grow" }.GetInstance();
+        map.Start();
+        var a = new DetourCore.Types.GroundTexKeyframe { x = 1000, y = 1000, CroppedImage = Crop(1000, 1000, 0) };
+        map.Commit(a, cam, rc);
+        Assert.True(map.outOfMap);
+        Assert.Single(map.points);
+        // 30 mm on, thought 8 mm off: registered onto the map keyframe, placed right, not added
+        var b = new DetourCore.Types.GroundTexKeyframe { x = 1038, y = 1000, CroppedImage = Crop(1030, 1000, 0) };
+        map.Commit(b, cam, rc);
+        Assert.False(map.outOfMap);
+        Assert.Equal((a.id, b.id), (map.GetRegistrationTelemetry().templateId, map.GetRegistrationTelemetry().comparedId));
+        Assert.InRange(b.x, 1029, 1031);
+        Assert.Equal(0, map.badStreak);
+        Assert.Single(map.points);
+        // unrelated texture at the same place: refused
+        var c = new DetourCore.Types.GroundTexKeyframe { x = 1000, y = 1000, CroppedImage = Crop(1000, 1000, 0, 50000) };
+        map.Commit(c, cam, rc);
+        Assert.Equal(1, map.badStreak);
+    }
+}
