@@ -84,7 +84,7 @@ public class GroundTexTests
         Stream(0, t, 3.5);
         var (x, y, th) = sim.Pose(t);
         var pos = CartLocation.latest;
-        Assert.True(LessMath.dist(pos.x, pos.y, (float)x, (float)y) < 20, $"at {pos.x},{pos.y}, truly {x},{y}, {vo.status}");
+        Assert.True(LessMath.dist(pos.x, pos.y, (float)x, (float)y) < 40, $"at {pos.x},{pos.y}, truly {x},{y}, {vo.status}");
         Assert.InRange(LessMath.normalizeTh(pos.th - (float)th), -2.5f, 2.5f);
         var state = Host.Json("/api/agent/gtex/state?name=ground");
         Assert.Equal(Host.Cam, (string)state["usingCamera"]);

@@ -37,7 +37,10 @@ public class ProgramTests
         {
             System.Globalization.CultureInfo.CurrentUICulture = new("en-US");
             DetourLib.InitI18N();
-            Assert.Equal("Startup complete", DaltaRel.Names.T1());
+            // each assembly keeps its own message table: the plug-in's follows too
+            string T1(Type inAssembly) => (string)inAssembly.Assembly.GetType("DaltaRel.Names").GetMethod("T1").Invoke(null, null);
+            Assert.Equal("Startup complete", T1(typeof(DetourLib)));
+            Assert.Equal("Currently capturing", T1(typeof(DetourDance.Lidar3D)));
             Assert.Equal("Lidar-2D", LessokajiWeaverUtilities.Utilities.I18N.GetDocument(typeof(LidarOdometrySettings)).Name);
         }
         finally

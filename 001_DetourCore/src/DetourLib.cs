@@ -4,7 +4,6 @@ using System.Text;
 using DetourCore.Algorithms;
 using DetourCore.CartDefinition;
 using DetourCore.Misc;
-using static DaltaRel.Names;
 
 namespace DetourCore
 {
@@ -15,7 +14,9 @@ namespace DetourCore
         public static void InitI18N()
         {
             var locale = CultureInfo.CurrentUICulture.Name;
-            SetLocale(locale);
+            // each assembly (the plug-ins too) keeps its own message table
+            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                asm.GetType("DaltaRel.Names")?.GetMethod("SetLocale")?.Invoke(null, [locale]);
             LessokajiWeaverUtilities.Utilities.I18N.Locale = locale;
         }
 
@@ -39,9 +40,9 @@ namespace DetourCore
             foreach (var o in Configuration.conf.odometries.ToArray())
             {
                 var od = o.GetInstance();
-                if (!od.started) od.Start();
+                if (od is { started: false }) od.Start();
             }
-            Diagnosis.Post(T1());
+            Diagnosis.Post(DaltaRel.Names.T1());
         }
 
         /// <summary>Asks every map to relocalize the cart.</summary>

@@ -1,3 +1,5 @@
+using System.Reflection;
+using DetourCore.Misc;
 using Newtonsoft.Json;
 
 namespace DetourCore
@@ -17,13 +19,24 @@ namespace DetourCore
 
             protected abstract Odometry CreateInstance();
 
-            /// <summary>The one live odometry of these settings, created on first use.</summary>
+            /// <summary>The one live odometry of these settings, created on first use; null when the licence refuses it.</summary>
             public Odometry GetInstance()
             {
                 lock (Configuration.conf)
                 {
                     if (!oMap.TryGetValue(this, out var ret))
-                        oMap[this] = ret = CreateInstance();
+                    {
+                        try
+                        {
+                            Protection.Gate(GetType().GetMethod(nameof(CreateInstance), BindingFlags.Instance | BindingFlags.NonPublic));
+                            ret = CreateInstance();
+                        }
+                        catch (UnauthorizedAccessException ex)
+                        {
+                            Diagnosis.Critical($"odometry {name}: {ex.Message}");
+                        }
+                        oMap[this] = ret;
+                    }
                     return ret;
                 }
             }

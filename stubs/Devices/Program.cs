@@ -1,7 +1,7 @@
 // Stand-in for the cart's devices, which cannot be had here: it simulates a cart driving a circle
 // in a simple room and writes, into the named shared memory each component of DetourCore reads,
 // what that device would measure from the simulated motion.
-//   dotnet run --project stubs/Devices -- lidar2d=lidar1 camera=downcam extern=gnss[:remap]
+//   dotnet run --project stubs/Devices -- lidar2d=lidar1 camera=downcam extern=gnss[:remap] lidar3d=lidar3d camera3d=cam3d
 using FundamentalLib;
 
 namespace Devices;
@@ -21,6 +21,8 @@ public static class Program
                 "lidar2d" => Lidar2D(sim, opts[0]),
                 "camera" => Camera(sim, opts[0]),
                 "extern" => Extern(sim, opts[0], opts.Contains("remap")),
+                "lidar3d" => Lidar3D(sim, opts[0]),
+                "camera3d" => Camera3D(sim, opts[0]),
                 _ => throw new ArgumentException("unknown device " + arg),
             });
             Console.WriteLine($"writing {kv[0]} for {opts[0]}");
@@ -86,6 +88,60 @@ public static class Program
     }
 
     /// <summary>
+    /// 3D lidar frames, a non-repetitive sweep of 20000 readings at altitudes -7..52 degrees:
+    /// a frame counter, the reading count, then (azimuth, altitude degrees, range mm, intensity) floats.
+    /// </summary>
+    public static Action<double> Lidar3D(Simulation sim, string name)
+    {
+        const int maxPoints = 1 << 16, n = 20000;
+        var dobj = new DObject(name, 8 + 16 * maxPoints);
+        int counter = 0;
+        return t =>
+        {
+            var (x, y, th) = sim.Pose(t);
+            using var ms = new MemoryStream();
+            using var bw = new BinaryWriter(ms);
+            bw.Write(++counter);
+            bw.Write(n);
+            for (int i = 0; i < n; i++)
+            {
+                double az = (i * 137.50776 + counter * 11.3) % 360 - 180, al = -7 + 59 * ((i * 0.6180339887) % 1);
+                var (d, floor) = sim.Range3D(x, y, (th + az) / 180 * Math.PI, al / 180 * Math.PI);
+                bw.Write((float)az); bw.Write((float)al); bw.Write((float)d); bw.Write(floor ? 40f : 120f);
+            }
+            dobj.Post(ms.ToArray());
+        };
+    }
+
+    /// <summary>
+    /// 3D camera clouds of the ceiling above the cart (64 x 48 rays, 70 x 55 degrees): a frame
+    /// counter, the point count, then (x, y, z mm in the cart-aligned frame, intensity) floats.
+    /// </summary>
+    public static Action<double> Camera3D(Simulation sim, string name)
+    {
+        const int maxPoints = 1 << 18, w = 64, h = 48;
+        var dobj = new DObject(name, 8 + 16 * maxPoints);
+        int counter = 0;
+        return t =>
+        {
+            var (x, y, th) = sim.Pose(t);
+            double c = Math.Cos(th / 180 * Math.PI), s = Math.Sin(th / 180 * Math.PI);
+            using var ms = new MemoryStream();
+            using var bw = new BinaryWriter(ms);
+            bw.Write(++counter);
+            bw.Write(w * h);
+            for (int i = 0; i < h; i++)
+                for (int j = 0; j < w; j++)
+                {
+                    double u = Math.Tan((j - w / 2 + 0.5) / w * 70 / 180 * Math.PI), v = Math.Tan((i - h / 2 + 0.5) / h * 55 / 180 * Math.PI);
+                    double wx = x + (c * u - s * v) * 2000, wy = y + (s * u + c * v) * 2000, z = Simulation.Ceiling(wx, wy);
+                    bw.Write((float)(u * z)); bw.Write((float)(v * z)); bw.Write((float)z); bw.Write((float)Simulation.Floor(wx, wy));
+                }
+            dobj.Post(ms.ToArray());
+        };
+    }
+
+    /// <summary>
     /// External position records in the layout ExternPosition reads: the cart's 2D pose in mm and
     /// degrees, or, with remap, its position in metres for a remapper to place.
     /// </summary>
@@ -140,6 +196,21 @@ public class Simulation
         }
         return best;
     }
+
+    /// <summary>Sensor height above the floor and the ceiling's height above the sensor (mm).</summary>
+    public double SensorHeight = 500, CeilingHeight = 2500;
+
+    /// <summary>Range (mm) from the sensor along azimuth a and altitude al (radians), and whether the floor is what it hits.</summary>
+    public (double d, bool floor) Range3D(double x, double y, double a, double al)
+    {
+        double wall = Range(x, y, a) / Math.Cos(al), sin = Math.Sin(al);
+        if (sin < -1e-9 && SensorHeight / -sin < wall) return (SensorHeight / -sin, true);
+        if (sin > 1e-9 && CeilingHeight / sin < wall) return (CeilingHeight / sin, false);
+        return (wall, false);
+    }
+
+    /// <summary>The ceiling's height above the 3D camera (mm) at world (x, y): 2500, with 300 mm beams every 1.2 m.</summary>
+    public static double Ceiling(double x, double y) => ((x % 1200 + 1200) % 1200 < 200 || (y % 1500 + 1500) % 1500 < 150) ? 2200 : 2500;
 
     /// <summary>The floor's grey level at world (x, y) mm: value noise at 2 and 6 mm.</summary>
     public static byte Floor(double x, double y) => (byte)(Noise(x / 2, y / 2) * 150 + Noise(x / 6, y / 6) * 105);

@@ -7,22 +7,19 @@ using System.Linq;
 using System.Numerics;
 using System.Threading;
 using DetourCore;
+using DetourCore.CartDefinition;
 using DetourCore.CartDefinition.Lidar;
-using DetourCore.CartDefinition.LayoutDefinition;
-using DetourCore.CharUtility;
-using DetourCore.Configuration;
+using static DetourCore.CartDefinition.LayoutDefinition;
+using static DetourCore.Configuration;
 using DetourCore.Misc;
-using DetourCore.Utilities;
 using ILGPU;
 using ILGPU.Runtime.Cuda;
 using ILGPU.Algorithms;
-using LessokajiWeaverUtilities.Utilities.DebugTools;
-using LessokajiWeaverUtilities.Utilities.I18N;
+using static LessokajiWeaverUtilities.Utilities.I18N;
 using MoreLinq;
 using MoreLinq.Extensions;
-using static DetourDance.Libs;
 using LessokajiWeaverUtilities.Utilities;
-using Lidar3D = DetourCore.CartDefinition.Lidar.Lidar3D;
+using Lidar3D = DetourDance.Lidar3D;
 
 namespace DetourDance;
 

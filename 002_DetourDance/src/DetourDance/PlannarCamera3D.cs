@@ -5,14 +5,12 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using DetourCore;
 using DetourCore.CartDefinition;
-using DetourCore.CartDefinition.Camera;
-using DetourCore.CartDefinition.LayoutDefinition;
-using DetourCore.CartDefinition.Serialize;
+using static DetourCore.CartDefinition.Camera;
+using static DetourCore.CartDefinition.LayoutDefinition;
 using DetourCore.Debug;
-using DetourCore.Detection;
 using DetourCore.Misc;
 using LessokajiProtect;
-using LessokajiWeaverUtilities.Utilities.I18N;
+using static LessokajiWeaverUtilities.Utilities.I18N;
 using OpenCvSharp;
 
 namespace DetourDance;

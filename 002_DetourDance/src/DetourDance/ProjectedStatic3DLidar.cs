@@ -5,12 +5,12 @@ using System.Numerics;
 using System.Threading;
 using DetourCore;
 using DetourCore.Misc;
-using DetourCore.Configuration;
-using LessokajiWeaverUtilities.Utilities.DebugTools;
+using static DetourCore.Configuration;
+using DetourCore.CartDefinition;
 using DetourCore.CartDefinition.Lidar;
-using DetourCore.CartDefinition.LayoutDefinition;
+using static DetourCore.CartDefinition.LayoutDefinition;
 using LessokajiProtect;
-using LessokajiWeaverUtilities.Utilities.I18N;
+using static LessokajiWeaverUtilities.Utilities.I18N;
 
 namespace DetourDance;
 

@@ -122,6 +122,16 @@ namespace DetourCore.CartDefinition.Lidar
             stat.th = new Thread(() =>
             {
                 Diagnosis.Post(name + T31(), "L2D-" + name);
+                try
+                {
+                    Protection.Gate(GetType().GetMethod(nameof(ReadLidar), Type.EmptyTypes));
+                }
+                catch (UnauthorizedAccessException ex)
+                {
+                    stat.status = ex.Message;
+                    Diagnosis.Critical($"[{name}] {ex.Message}", "L2D-" + name);
+                    return;
+                }
                 InitReadLidar();
                 long last = G.watch.TimeStampMillis;
                 while (true)

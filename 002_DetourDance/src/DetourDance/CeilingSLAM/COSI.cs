@@ -3,17 +3,8 @@ using System.IO.Compression;
 using System.Numerics;
 using DetourCore;
 using DetourCore.Debug;
-using DetourCore.Display;
-using DetourCore.Display.Painter;
-using DetourCore.FRP;
-using DetourCore.Math;
-using DetourCore.Odometry;
-using DetourCore.Synchronization;
-using DetourCore.UtilsCs;
-using DetourCore.UtilsCs.Icp;
-using DetourCore.Workers;
+using static DetourCore.Odometry;
 using MoreLinq;
-using DetourCore.QuickSetting;
 using LessokajiWeaverUtilities.Utilities;
 
 namespace DetourDance.CeilingSLAM;

@@ -1,23 +1,15 @@
-using DetourCore.Core;
 using DetourCore.Debug;
-using DetourCore.Helpers;
 using DetourCore.LocatorTypes;
-using DetourCore.SensorTypes;
 using ILGPU;
 using ILGPU.Runtime;
-using ILGPU.Runtime.Velocity;
-using CalvanexWeaverUtilities.Utilities.IO;
-using FundamentalLib.Drawing;
 using OpenCvSharp;
-using CalvanexWeaverUtilities.Utilities.Math;
 using System.Runtime.CompilerServices;
 using MoreLinq;
-using DetourCore.Streams;
 using ILGPU.Util;
 using ILGPU.Runtime.Cuda;
 using DetourDance.GPULib;
 using DetourCore.CartDefinition;
-using CalvanexWeaverUtilities.Utilities.I18N;
+using static CalvanexWeaverUtilities.Utilities.I18N;
 using ILGPU.Runtime.OpenCL;
 
 namespace DetourDance.CeilingSLAM;

@@ -1,13 +1,11 @@
 using DetourCore;
 using DetourCore.CartDefinition;
-using DetourCore.Odometry;
+using static DetourCore.Odometry;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
-using DetourCore.Display.Painter;
-using DetourCore.Workers;
 using System.Numerics;
-using LessokajiWeaverUtilities.Utilities.I18N;
+using static LessokajiWeaverUtilities.Utilities.I18N;
 
 namespace DetourDance.CeilingSLAM;
 

@@ -2,7 +2,6 @@
 #pragma warning disable CS0162 // 检测到无法访问的代码
 using ILGPU;
 using ILGPU.Algorithms;
-using ILGPU.Numerics;
 using ILGPU.Runtime;
 using ILGPU.Runtime.Cuda;
 using System.Numerics;
@@ -10,10 +9,6 @@ using System.Runtime.CompilerServices;
 using CycleGUI;
 using DetourCore;
 using Index1D = ILGPU.Index1D;
-using static DetourCore.JsonPatch;
-using static DetourCore.FundamentalLib.FLib;
-using static DetourCore.FundamentalLib.Algs;
-using static DetourCore.FundamentalLib.MathLib;
 using static DetourCore.LessMath;
 
 namespace DetourDance.GPULib;
@@ -41,7 +36,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
     public AcceleratorStream Stream => stream;
     private GPUSpatialIndex3D(string name = ""){
         stream = GPU.GetStream(name);
-        scan = ILGPU.Algorithms.ScanExtensions.CreateScan<int, Stride1D.Dense, Stride1D.Dense, ScanReduceOperations.AddInt32>(
+        scan = ILGPU.Algorithms.ScanExtensions.CreateScan<int, Stride1D.Dense, Stride1D.Dense, ILGPU.Algorithms.ScanReduceOperations.AddInt32>(
             GPU.ilacc,
             ScanKind.Inclusive);
         // Create temporary storage
@@ -338,11 +333,11 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
             NNDistCmp<Vector3, TIndexed, TFinDist>,
             stream,
             (Index1D)length,
-            tmpQuery.View,
-            idx1.View,
-            dict1.View,
-            vectors.View,
-            hitSlot.View
+            tmpQuery.View.BaseView,
+            idx1.View.BaseView,
+            dict1.View.BaseView,
+            vectors.View.BaseView,
+            hitSlot.View.BaseView
         );
     }
     
@@ -397,12 +392,12 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
             NNDistTraverse<TAggregator, TAggregate>,
             stream,
             (Index1D)length,
-            tmpQuery.View,
-            idx1.View,
-            dict1.View,
-            vectors.View,
-            hitSlot.View, 
-            aggregate.View
+            tmpQuery.View.BaseView,
+            idx1.View.BaseView,
+            dict1.View.BaseView,
+            vectors.View.BaseView,
+            hitSlot.View.BaseView, 
+            aggregate.View.BaseView
             
         );
         
@@ -419,10 +414,10 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
             NN<Vector3, VectorSloterR<TParams, TIndexed>>,
             stream,
             (Index1D)length,
-            tmpQuery.View,
-            dict1.View,
-            hitSlot.View,
-            failIdx.View
+            tmpQuery.View.BaseView,
+            dict1.View.BaseView,
+            hitSlot.View.BaseView,
+            failIdx.View.BaseView
         );
         if (default(TParams).stages > 1)
         {
@@ -440,19 +435,19 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
                     GPU.CompressIdx,
                     stream,
                     (Index1D)length,
-                    compressedIdx1Buffer.View,
-                    reduceIdx.View
+                    compressedIdx1Buffer.View.BaseView,
+                    reduceIdx.View.BaseView
                 );
             
                 accelerator.LaunchAutoGrouped(
                     NNIdx<Vector3, Sloter2X<VectorSloterR<TParams, TIndexed>>>,
                     stream,
                     (Index1D)nextLength,
-                    tmpQuery.View,
-                    compressedIdx1Buffer.View,
-                    dict2.View,
-                    hitSlot.View,
-                    failIdx.View
+                    tmpQuery.View.BaseView,
+                    compressedIdx1Buffer.View.BaseView,
+                    dict2.View.BaseView,
+                    hitSlot.View.BaseView,
+                    failIdx.View.BaseView
                 );
                 
                 scan.Invoke(stream, failIdx.View, reduceIdx.View, tempBuffer.View);
@@ -473,20 +468,20 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
                             GPU.Compress<int>,
                             stream,
                             (Index1D)length,
-                            compressedIdx1Buffer.View,
-                            compressedIdx2Buffer.View,
-                            reduceIdx.View
+                            compressedIdx1Buffer.View.BaseView,
+                            compressedIdx2Buffer.View.BaseView,
+                            reduceIdx.View.BaseView
                         );
             
                         accelerator.LaunchAutoGrouped(
                             NNIdx<Vector3, Sloter2X<Sloter2X<VectorSloterR<TParams, TIndexed>>>>,
                             stream,
                             (Index1D)nextLength2,
-                            tmpQuery.View,
-                            compressedIdx2Buffer.View,
-                            dict3.View,
-                            hitSlot.View,
-                            failIdx.View
+                            tmpQuery.View.BaseView,
+                            compressedIdx2Buffer.View.BaseView,
+                            dict3.View.BaseView,
+                            hitSlot.View.BaseView,
+                            failIdx.View.BaseView
                         );
                         
                         scan.Invoke(stream, failIdx.View, reduceIdx.View, tempBuffer.View);
@@ -498,12 +493,12 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
                             NNDistCmpIdx<Vector3, DictStruct, VectorDictStage3>,
                             stream,
                             (Index1D)nextLength2,
-                            tmpQuery.View,
-                            compressedIdx2Buffer.View,
-                            idx3.View,
-                            dict3.View,
-                            dict2.View,
-                            hitSlot.View
+                            tmpQuery.View.BaseView,
+                            compressedIdx2Buffer.View.BaseView,
+                            idx3.View.BaseView,
+                            dict3.View.BaseView,
+                            dict2.View.BaseView,
+                            hitSlot.View.BaseView
                         );
                     }
                     
@@ -518,12 +513,12 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
                     NNDistCmpIdx<Vector3, DictStruct, VectorDictStage2>,
                     stream,
                     (Index1D)nextLength,
-                    tmpQuery.View,
-                    compressedIdx1Buffer.View,
-                    idx2.View,
-                    dict2.View,
-                    dict1.View,
-                    hitSlot.View
+                    tmpQuery.View.BaseView,
+                    compressedIdx1Buffer.View.BaseView,
+                    idx2.View.BaseView,
+                    dict2.View.BaseView,
+                    dict1.View.BaseView,
+                    hitSlot.View.BaseView
                 );
             }
             
@@ -547,10 +542,10 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
             NNHierachy<TIndexed, TSloter1>,
             stream,
             (Index1D)(length * 8),
-            gpuVecs.View,
-            idx1.View,
-            dict1.View,
-            reduceIdx.View
+            gpuVecs.View.BaseView,
+            idx1.View.BaseView,
+            dict1.View.BaseView,
+            reduceIdx.View.BaseView
         );
         
         if (default(TParams).stages > 1)
@@ -563,9 +558,9 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
             accelerator.LaunchAutoGrouped(
                 GPU.CompressIdx,
                 stream,
-                (Index1D)default(TParams).dictSz,
-                tmpIdxBuffer.View,
-                ResultIdx.View
+                (Index1D)(int)default(TParams).dictSz,
+                tmpIdxBuffer.View.BaseView,
+                ResultIdx.View.BaseView
             );
             reduceIdx.MemSetToZero(stream);
 
@@ -575,11 +570,11 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
                 NNHierachyIdx<DictStruct, SloterDict2X>,
                 stream,
                 (Index1D)(res[0] * 8),
-                tmpIdxBuffer.View,
-                dict1.View,
-                idx2.View,
-                dict2.View,
-                reduceIdx.View
+                tmpIdxBuffer.View.BaseView,
+                dict1.View.BaseView,
+                idx2.View.BaseView,
+                dict2.View.BaseView,
+                reduceIdx.View.BaseView
             );
             
             if (default(TParams).stages > 2)
@@ -590,19 +585,19 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
                 accelerator.LaunchAutoGrouped(
                     GPU.CompressIdx,
                     stream,
-                    (Index1D)default(TParams).dictSz,
-                    tmpIdxBuffer.View,
-                    ResultIdx.View
+                    (Index1D)(int)default(TParams).dictSz,
+                    tmpIdxBuffer.View.BaseView,
+                    ResultIdx.View.BaseView
                 );
                 accelerator.LaunchAutoGrouped(
                     NNHierachyIdx<DictStruct, SloterDict2X>,
                     stream,
                     (Index1D)(res2[0] * 8),
-                    tmpIdxBuffer.View,
-                    dict2.View,
-                    idx3.View,
-                    dict3.View,
-                    reduceIdx.View
+                    tmpIdxBuffer.View.BaseView,
+                    dict2.View.BaseView,
+                    idx3.View.BaseView,
+                    dict3.View.BaseView,
+                    reduceIdx.View.BaseView
                 );
             
             

@@ -266,7 +266,7 @@ public class AxialPhaseCorrelation3D {
             }
 
             var featArr = feat.View.SubView(0, featureAmount*featureLen).GetAsArray1D();
-            Mat src = new Mat([featureAmount, featureLen], MatType.CV_32FC1, featArr.Select(p => (float)p).ToArray());
+            Mat src = Mat.FromPixelData([featureAmount, featureLen], MatType.CV_32FC1, featArr.Select(p => (float)p).ToArray());
             Mat img = new();
             Cv2.Normalize(src, img, 0, 255, NormTypes.MinMax);
             img.ConvertTo(img, MatType.CV_8UC1, 1, 0);
@@ -480,7 +480,7 @@ public class AxialPhaseCorrelation3D {
                 stream.Synchronize();
                 var heatkp = heat.GetAsArray1D();
                 {
-                    Mat tmp_mat = new Mat([featureAmount, featureLen], MatType.CV_32FC1, heatkp);
+                    Mat tmp_mat = Mat.FromPixelData([featureAmount, featureLen], MatType.CV_32FC1, heatkp);
                     Mat norm_mat = new();
                     Cv2.Normalize(tmp_mat, norm_mat, 0, 255, NormTypes.MinMax);
                     norm_mat.ConvertTo(norm_mat, MatType.CV_8UC1, 1, 0);
@@ -535,7 +535,7 @@ public class AxialPhaseCorrelation3D {
                 var baz = ts * cs.Z + td * cd.Z;
 
                 Mat Sx = new(), Ux = new(), Vt = new();
-                Cv2.SVDecomp(new Mat(3, 3, MatType.CV_32FC1, new float[] {
+                Cv2.SVDecomp(Mat.FromPixelData(3, 3, MatType.CV_32FC1, new float[] {
                     bas.X, bas.Y, bas.Z,
                     bat.X, bat.Y, bat.Z,
                     baz.X, baz.Y, baz.Z
@@ -544,7 +544,7 @@ public class AxialPhaseCorrelation3D {
                 // det(U)·det(Vt) is ±1. Putting it on the last diagonal entry makes the result a
                 // rotation rather than a reflection.
                 float r00 = (float)(Ux.Determinant()*Vt.Determinant());
-                Mat it1 = Ux*new Mat(3,3,MatType.CV_32FC1,new float[] {
+                Mat it1 = Ux*Mat.FromPixelData(3,3,MatType.CV_32FC1,new float[] {
                     1,0,0,
                     0,1,0,
                     0,0,r00

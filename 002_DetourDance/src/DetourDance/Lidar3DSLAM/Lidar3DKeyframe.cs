@@ -4,14 +4,9 @@ using System.Linq;
 using System.Numerics;
 using DetourCore;
 using DetourCore.Algorithms;
-using DetourCore.Cart;
 using DetourCore.CartDefinition;
 using DetourCore.Debug;
-using DetourCore.Internal;
-using DetourCore.LessDebug;
-using DetourCore.LessIO;
 using DetourCore.Misc;
-using DetourCore.Misc.IPC;
 using DetourCore.Types;
 using DetourCore.UI;
 using MoreLinq;
@@ -439,7 +434,7 @@ public class Lidar3DKeyframe : Keyframe
                 var pureEstimateVoxel = tf(getMature, 450);
                 var lk = new List<GridContent>();
                 // Shuffled order makes it random which cell's point claims each 10-unit voxel.
-                foreach (GridContent t in grid.Values.Shuffle())
+                foreach (GridContent t in MoreEnumerable.Shuffle(grid.Values))
                 {
                     var tw = G.rnd.Next();
                     if (t.optimizeIters < matureIters)

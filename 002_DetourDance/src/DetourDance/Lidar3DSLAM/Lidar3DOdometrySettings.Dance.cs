@@ -1,4 +1,3 @@
-using DetourCore.FocusDance;
 using LessokajiProtect;
 using System.Runtime.CompilerServices;
 using static LessokajiWeaverUtilities.Utilities.I18N;
