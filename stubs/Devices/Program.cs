@@ -105,7 +105,7 @@ public static class Program
             bw.Write(n);
             for (int i = 0; i < n; i++)
             {
-                double az = (i * 137.50776 + counter * 11.3) % 360 - 180, al = -7 + 59 * ((i * 0.6180339887) % 1);
+                double az = (i * 137.50776 + counter * 11.3) % 360 - 180, al = -7 + 59 * ((i * 0.7548776662) % 1);
                 var (d, floor) = sim.Range3D(x, y, (th + az) / 180 * Math.PI, al / 180 * Math.PI);
                 bw.Write((float)az); bw.Write((float)al); bw.Write((float)d); bw.Write(floor ? 40f : 120f);
             }

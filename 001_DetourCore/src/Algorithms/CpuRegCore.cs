@@ -82,7 +82,8 @@ namespace DetourCore.Algorithms
                             tp[i * h + j] = tFineImg[ti * Fine + tj];
                             if (di >= 0 && dj >= 0 && di < Fine && dj < Fine) dp[i * h + j] = d[di * Fine + dj];
                         }
-                    var p = Correlate(Spectrum(tp, h), dp, h, true, whole.x - ox, whole.y - oy, 4);
+                    // plain correlation: its broad peak takes a sub-pixel shift without leaning to whole pixels
+                    var p = Correlate(Spectrum(tp, h), dp, h, true, whole.x - ox, whole.y - oy, 4, false);
                     float cx = qj * h + h / 2f - Fine / 2f, cy = qi * h + h / 2f - Fine / 2f;
                     float ex = p.x + ox - whole.x, ey = p.y + oy - whole.y;
                     num += cx * ey - cy * ex;
@@ -189,13 +190,13 @@ namespace DetourCore.Algorithms
         struct Peak { public float x, y, z; }
 
         /// <summary>Phase correlation of the template spectrum with img: the shift t with template(q) = img(q - t).</summary>
-        static Peak Correlate(Complex[] t, float[] img, int n, bool withPos, float px, float py, float range)
+        static Peak Correlate(Complex[] t, float[] img, int n, bool withPos, float px, float py, float range, bool phase = true)
         {
             var g = Spectrum(img, n);
             for (int k = 0; k < g.Length; k++)
             {
                 var r = t[k] * Complex.Conjugate(g[k]);
-                g[k] = r.Magnitude > 1e-12 ? r / r.Magnitude : Complex.Zero;
+                g[k] = !phase ? r : r.Magnitude > 1e-12 ? r / r.Magnitude : Complex.Zero;
             }
             LessMath.Fft2(g, n, true);
             double mean = 0, sq = 0;

@@ -1,0 +1,144 @@
+using System.Numerics;
+using DetourCore;
+using DetourCore.Algorithms;
+using DetourCore.CartDefinition;
+using DetourCore.CartDefinition.Lidar;
+using DetourDance;
+using DetourDance.CeilingSLAM;
+using DetourDance.Lidar3DSLAM;
+using Devices;
+using Xunit;
+
+namespace DetourTests;
+
+/// <summary>The DetourDance plug-in as the program loads it.</summary>
+public class PluginTests
+{
+    static void Until(Func<bool> cond, Action step)
+    {
+        var until = DateTime.Now.AddSeconds(10);
+        while (!cond())
+        {
+            Assert.True(DateTime.Now < until, "timed out");
+            step();
+            Thread.Sleep(50);
+        }
+    }
+
+    [Fact]
+    public void PluginTypesRoundTripThroughTheConfiguration()
+    {
+        _ = Host.Client;
+        Assert.Contains(DetourLite.Program.Plugins, p => AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == p));
+        Assert.Contains(typeof(PlanarMid360), FundamentalLib.AsmHelper.Of<LayoutDefinition.Component>(FundamentalLib.AsmHelper.StaticGetAllTypes()));
+        var fn = Path.Combine(Host.Dir, "plugin.json");
+        var conf = Configuration.FromFile(fn);
+        conf.layout.components.Add(new PlanarMid360 { name = "mid", decay = 0.5f });
+        conf.layout.components.Add(new PlannarCamera3D { name = "pc", span = 4000 });
+        conf.odometries.Add(new CeilingOdometrySettings { name = "ceil", camera = "cam" });
+        conf.odometries.Add(new Lidar3DOdometrySettings { name = "l3d", switchingDist = 1234 });
+        conf.positioning.Add(new CeilingMapSettings { name = "cm", refineDist = 99 });
+        File.WriteAllText(fn, Newtonsoft.Json.JsonConvert.SerializeObject(conf));
+        var back = Configuration.FromFile(fn);
+        Assert.Equal(0.5f, ((PlanarMid360)back.layout.components[0]).decay);
+        Assert.Equal(4000, ((PlannarCamera3D)back.layout.components[1]).span);
+        Assert.Equal("cam", ((CeilingOdometrySettings)back.odometries[0]).camera);
+        Assert.Equal(1234, ((Lidar3DOdometrySettings)back.odometries[1]).switchingDist);
+        Assert.Equal(99, ((CeilingMapSettings)back.positioning[0]).refineDist);
+
+        Assert.Equal("PlanarMid360", (string)Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Mid)["type"]);
+    }
+
+    [Fact]
+    public void PlanarMid360TurnsThreeDFramesIntoScans()
+    {
+        _ = Host.Client;
+        DetourLib.StartAll();
+        var write = Program.Lidar3D(new Simulation(), Host.Lidar3D);
+        double t = 0;
+        Until(() => (bool?)Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Mid)["hasFrame"] == true, () => write(t += 0.05));
+        var st = Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Mid);
+        Assert.True((int)st["validPoints"] > 300, "points " + st["validPoints"]);
+        // the planarized scan lies on the room's walls, 1.4 m to 8.1 m from a cart 2 m off the centre
+        var frame = ((Lidar2D)Configuration.conf.layout.FindByName(Host.Mid)).GetStatus<Lidar2DStat>().lastCapture;
+        Assert.All(frame.original, p => Assert.InRange(p.Length(), 1400, 8100));
+        using var bmp = new System.Drawing.Bitmap(new MemoryStream(Host.GetBytes((string)st["imageHint"] + "&size=200")));
+        Assert.Equal(200, bmp.Width);
+    }
+
+    [Fact]
+    public void PlannarCamera3DRendersThePointsFromAbove()
+    {
+        _ = Host.Client;
+        DetourLib.StartAll();
+        var cam = (PlannarCamera3D)Configuration.conf.layout.FindByName(Host.PCam);
+        var stat = cam.GetStatus<Camera.CameraStat>();
+        var write = Program.Camera3D(new Simulation(), Host.Cam3D);
+        Camera.CameraFrame frame = null;
+        Until(() => (frame = stat.ObtainFrameBW()) != null, () => write(0));
+        Assert.Equal((320, 320), (frame.width, frame.height));
+        Assert.True(frame.pixel.Count(p => p != cam.background) > 1000);
+        Assert.Equal(cam.background, frame.pixel[0]);
+    }
+
+    [Fact]
+    public void LicenceRefusesTheGatedParts()
+    {
+        _ = Host.Client;
+        DetourLib.StartAll();
+        var proj = Configuration.conf.layout.FindByName(Host.Proj);
+        var until = DateTime.Now.AddSeconds(5);
+        while (!proj.GetStatus<Lidar2DStat>().status.Contains("licence refused") && DateTime.Now < until) Thread.Sleep(20);
+        Assert.Equal("ProjectedStatic3DLidar.ReadLidar blocked: licence refused", proj.GetStatus<Lidar2DStat>().status);
+
+        var since = (long)Host.Json("/api/agent/log?n=1")["nextSinceId"];
+        Assert.Null(new Lidar3DOdometrySettings { name = "l3d" }.GetInstance());
+        Assert.Contains(Host.Json($"/api/agent/log?sinceId={since}")["items"], i => ((string)i["content"]).Contains("Lidar3DOdometrySettings.CreateInstance blocked: licence refused"));
+    }
+
+    static Lidar3DFrame Room3D(double x, double y, double th)
+    {
+        var sim = new Simulation();
+        var f = new Lidar3DFrame { rawAZD = new Lidar3D.LidarPoint3D[4000], rawXYZ = new Vector3[4000], rawOK = new byte[4000] };
+        for (int i = 0; i < 4000; i++)
+        {
+            double az = (i * 137.50776) % 360 - 180, al = -7 + 59 * ((i * 0.7548776662) % 1);
+            var (d, _) = sim.Range3D(x, y, (th + az) / 180 * Math.PI, al / 180 * Math.PI);
+            float a = (float)(az / 180 * Math.PI), l = (float)(al / 180 * Math.PI);
+            f.rawAZD[i] = new Lidar3D.LidarPoint3D { azimuth = (float)az, altitude = (float)al, d = (float)d };
+            f.rawXYZ[i] = new Vector3((float)d * MathF.Cos(l) * MathF.Cos(a), (float)d * MathF.Cos(l) * MathF.Sin(a), (float)d * MathF.Sin(l));
+            f.rawOK[i] = 1;
+        }
+        f.corrected = f.rawXYZ;
+        return f;
+    }
+
+    [Fact]
+    public void Lidar3DKeyframeSamplesAScanAndRoundTrips()
+    {
+        _ = Host.Client;
+        var kf = new Lidar3DKeyframe { x = 100, y = 200, th = 30, labeledXY = true };
+        kf.AddScanToMerge(Room3D(0, 0, 0), QT_Transform.Zero);
+        kf.FinalizeSampling();
+        Assert.InRange(kf.rawpc.Length, 100, 4000);
+        Assert.True(kf.reducedpc.Length < kf.rawpc.Length);
+        var back = Lidar3DKeyframe.FromBytes3D(kf.GetBytes3D());
+        Assert.Equal((kf.id, kf.x, kf.y, kf.th, kf.labeledXY), (back.id, back.x, back.y, back.th, back.labeledXY));
+        Assert.Equal(kf.rawpc, back.rawpc);
+        Assert.Equal(kf.reducedpc, back.reducedpc);
+    }
+
+    [Fact]
+    public void LabelMarksMovedPointsAndLeavesStillOnes()
+    {
+        var reference = Room3D(0, 0, 0).rawXYZ.Where(p => p.Z > -400).ToArray();
+        // a box 600 mm wide and 1.5 m high appears 1.5 m ahead in the current cloud
+        var box = Enumerable.Range(0, 400).Select(i => new Vector3(1500, -300 + i % 20 * 30, i / 20 * 75)).ToArray();
+        var current = reference.Concat(box).ToArray();
+        var r = Lidar3DTemporalResidualSemantic.Label(reference, current, QT_Transform.Zero);
+        Assert.False(r.Rejected, r.Reason);
+        // the box's lowest rows stand within the ground clearance and stay unlabelled
+        Assert.True(r.Labels.Skip(reference.Length).Count(l => l is CloudPointLabel.Dynamic or CloudPointLabel.Movable) >= 250);
+        Assert.True(r.Labels.Take(reference.Length).Count(l => l is CloudPointLabel.Dynamic or CloudPointLabel.Movable) < reference.Length / 50);
+    }
+}
