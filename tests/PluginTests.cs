@@ -96,22 +96,7 @@ public class PluginTests
         Assert.Contains(Host.Json($"/api/agent/log?sinceId={since}")["items"], i => ((string)i["content"]).Contains("Lidar3DOdometrySettings.CreateInstance blocked: licence refused"));
     }
 
-    static Lidar3DFrame Room3D(double x, double y, double th)
-    {
-        var sim = new Simulation();
-        var f = new Lidar3DFrame { rawAZD = new Lidar3D.LidarPoint3D[4000], rawXYZ = new Vector3[4000], rawOK = new byte[4000] };
-        for (int i = 0; i < 4000; i++)
-        {
-            double az = (i * 137.50776) % 360 - 180, al = -7 + 59 * ((i * 0.7548776662) % 1);
-            var (d, _) = sim.Range3D(x, y, (th + az) / 180 * Math.PI, al / 180 * Math.PI);
-            float a = (float)(az / 180 * Math.PI), l = (float)(al / 180 * Math.PI);
-            f.rawAZD[i] = new Lidar3D.LidarPoint3D { azimuth = (float)az, altitude = (float)al, d = (float)d };
-            f.rawXYZ[i] = new Vector3((float)d * MathF.Cos(l) * MathF.Cos(a), (float)d * MathF.Cos(l) * MathF.Sin(a), (float)d * MathF.Sin(l));
-            f.rawOK[i] = 1;
-        }
-        f.corrected = f.rawXYZ;
-        return f;
-    }
+    static Lidar3DFrame Room3D(double x, double y, double th) => PluginTestsRoom.Room3D(x, y, th);
 
     [Fact]
     public void Lidar3DKeyframeSamplesAScanAndRoundTrips()
@@ -140,5 +125,26 @@ public class PluginTests
         // the box's lowest rows stand within the ground clearance and stay unlabelled
         Assert.True(r.Labels.Skip(reference.Length).Count(l => l is CloudPointLabel.Dynamic or CloudPointLabel.Movable) >= 250);
         Assert.True(r.Labels.Take(reference.Length).Count(l => l is CloudPointLabel.Dynamic or CloudPointLabel.Movable) < reference.Length / 50);
+    }
+}
+
+public static class PluginTestsRoom
+{
+    /// <summary>A 3D lidar frame of the device stand-in's room from (x, y, th): 4000 readings of its sweep.</summary>
+    public static Lidar3DFrame Room3D(double x, double y, double th)
+    {
+        var sim = new Simulation();
+        var f = new Lidar3DFrame { rawAZD = new Lidar3D.LidarPoint3D[4000], rawXYZ = new Vector3[4000], rawOK = new byte[4000] };
+        for (int i = 0; i < 4000; i++)
+        {
+            double az = (i * 137.50776) % 360 - 180, al = -7 + 59 * ((i * 0.7548776662) % 1);
+            var (d, _) = sim.Range3D(x, y, (th + az) / 180 * Math.PI, al / 180 * Math.PI);
+            float a = (float)(az / 180 * Math.PI), l = (float)(al / 180 * Math.PI);
+            f.rawAZD[i] = new Lidar3D.LidarPoint3D { azimuth = (float)az, altitude = (float)al, d = (float)d };
+            f.rawXYZ[i] = new Vector3((float)d * MathF.Cos(l) * MathF.Cos(a), (float)d * MathF.Cos(l) * MathF.Sin(a), (float)d * MathF.Sin(l));
+            f.rawOK[i] = 1;
+        }
+        f.corrected = f.rawXYZ;
+        return f;
     }
 }

@@ -120,6 +120,7 @@ namespace DetourCore
                 .AllAccelerators()
                 .Optimize(OptimizationLevel.O2)
                 .Math(MathMode.Fast32BitOnly)
+                .Arrays(ArrayMode.InlineMutableStaticArrays)
                 .EnableAlgorithms()
                 .ToContext();
 

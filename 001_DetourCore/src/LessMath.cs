@@ -17,8 +17,8 @@ namespace DetourCore
         public static float fract(float v) => v - MathF.Floor(v);
         public static float clamp(float v, float lo, float hi) => MathF.Max(lo, MathF.Min(hi, v));
 
-        /// <summary>Hash id of an integer cell (x, y, z).</summary>
-        public static int toId(int x, int y, int z) => x * 73856093 ^ y * 19349663 ^ z * 83492791;
+        /// <summary>Hash id of an integer cell (x, y, z); never 0, which hash tables keep for free slots.</summary>
+        public static int toId(int x, int y, int z) => (x * 73856093 ^ y * 19349663 ^ z * 83492791) is var h && h != 0 ? h : 1;
 
         /// <summary>Hash id of the unit cell holding v.</summary>
         public static int toId(Vector3 v) => toId((int)MathF.Floor(v.X), (int)MathF.Floor(v.Y), (int)MathF.Floor(v.Z));

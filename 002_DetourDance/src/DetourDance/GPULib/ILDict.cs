@@ -14,7 +14,7 @@ public class ILDict<T> where T : unmanaged
 		public int K;
 		public T V;
 	}
-	public static uint[] rnds = [
+	public static readonly uint[] rnds = [
 		3543764227u, 4097877221u, 3642913321u, 3567237353u, 2294909083u, 3193692941u, 2560269653u, 2306424403u, 3052360187u, 1863507203u,
 		2243316077u, 1136873611u, 2418908003u, 1344875621u, 4019331119u, 2566796957u, 2588616493u, 3129009133u, 3091343249u, 1188055391u,
 		];
@@ -23,7 +23,7 @@ public class ILDict<T> where T : unmanaged
 		for(int i =0;i<10;i++){
 			// Long math keeps multiplier times key from wrapping before the modulo.
 			long residue = ((long)rnds[2 * i]*(long)k + rnds[2 * i + 1]) % dictlen;
-			if (s[residue].K!=k) {
+			if (s[residue].K == 0 || s[residue].K == k) {
 				s[residue] = kVPair;
 				return;
 			}

@@ -4,14 +4,30 @@ using ILGPU.Util;
 using ILGPU.Algorithms;
 using ILGPU.Algorithms.ScanReduceOperations;
 using ILGPU.AtomicOperations;
+using ILGPU.Runtime;
 
 namespace DetourDance.GPULib;
 internal class Reducer
 {
+	/// <summary>The smallest value of <paramref name="values"/> and its position, by a reduction on the accelerator.</summary>
+	public static (float val, int pos) ArgMin(ArrayView<float> values)
+	{
+		var acc = DetourCore.GPU.ilacc;
+		var stream = DetourCore.GPU.GetStream();
+		using var entries = acc.Allocate1D<Entry>(values.Length);
+		using var result = acc.Allocate1D<Entry>(1);
+		acc.LaunchAutoGrouped<Index1D, ArrayView<float>, ArrayView<Entry>>(ToEntry, stream, (int)values.Length, values, entries.View);
+		acc.Reduce<Entry, Entry>(stream, entries.View, result.View);
+		var r = result.GetAsArray1D(stream)[0];
+		return (r.Val, r.Pos);
+	}
+
+	static void ToEntry(Index1D i, ArrayView<float> values, ArrayView<Entry> entries) => entries[i] = new Entry(values[i], i);
+
 	/// <summary>
 	/// Min-reduction element: keeps the smaller Val together with its Pos.
 	/// </summary>
-	readonly struct Entry(float val, int pos) : IScanReduceOperation<Entry>, IAtomicOperation<Entry>, ICompareExchangeOperation<Entry>
+	internal readonly struct Entry(float val, int pos) : IScanReduceOperation<Entry>, IAtomicOperation<Entry>, ICompareExchangeOperation<Entry>
 	{
 		public float Val { get; } = val;
 		public int Pos { get; } = pos;
@@ -26,7 +42,7 @@ internal class Reducer
 		/// <summary>
 		/// On equal Val the second argument is kept.
 		/// </summary>
-		public Entry Apply(Entry first, Entry second) => Utilities.Select(first.Val > second.Val, first, second);
+		public Entry Apply(Entry first, Entry second) => Utilities.Select(first.Val < second.Val, first, second);
 		public Entry Operation(Entry current, Entry value) => Apply(current, value);
 
 		public void AtomicApply(ref Entry target, Entry value)

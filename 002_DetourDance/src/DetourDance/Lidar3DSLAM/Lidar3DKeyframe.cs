@@ -467,7 +467,7 @@ public class Lidar3DKeyframe : Keyframe
                                 if (!visitedVoxel.Contains(idv))
                                 {
                                     visitedVoxel.Add(idv);
-                                    azd.Add(new Lidar3D.LidarPoint3D { intensity = t.scan.rawAZD[(int)p].intensity });
+                                    azd.Add(new Lidar3D.LidarPoint3D { intensity = t.scan.rawAZD[asd].intensity });
                                     corrected.Add(vt);
                                 }
                             }
