@@ -129,8 +129,9 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
     /// </summary>
     private struct VectorDictStage2 : IDist<DictStruct, Vector3> {
         public float Dist(DictStruct dictk, Vector3 what) {
-            var dictv = new Vector3(dictk.x, dictk.y, dictk.z);;
-            return (dictv * default(TParams).stage1Rect - what).LengthSquared();
+            // per component: ILGPU 1.5.3 cannot compile .NET 10's vectorised Vector3 operators
+            float r = default(TParams).stage1Rect, dx = dictk.x * r - what.X, dy = dictk.y * r - what.Y, dz = dictk.z * r - what.Z;
+            return dx * dx + dy * dy + dz * dz;
         }
     }
     /// <summary>
@@ -138,8 +139,8 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
     /// </summary>
     private struct VectorDictStage3 : IDist<DictStruct, Vector3> {
         public float Dist(DictStruct dictk, Vector3 what) {
-            var dictv = new Vector3(dictk.x, dictk.y, dictk.z);;
-            return (dictv * default(TParams).stage1Rect * default(TParams).stage2X - what).LengthSquared();
+            float r = default(TParams).stage1Rect * default(TParams).stage2X, dx = dictk.x * r - what.X, dy = dictk.y * r - what.Y, dz = dictk.z * r - what.Z;
+            return dx * dx + dy * dy + dz * dz;
         }
     }
     
