@@ -23,6 +23,13 @@ public class ProgramTests
         Assert.Equal((120f, -40f, 15f), (CartLocation.latest.x, CartLocation.latest.y, CartLocation.latest.th));
         Assert.True(G.IsSettingPosition);
 
+        Configuration.conf.recordPosInterval = 20;
+        Configuration.conf.recordLastPos = true;
+        var until = DateTime.Now.AddSeconds(5);
+        while (!(File.Exists(DetourLib.LastPosFile) && File.ReadAllText(DetourLib.LastPosFile) == "120,-40,15") && DateTime.Now < until) Thread.Sleep(10);
+        Configuration.conf.recordLastPos = false;
+        Assert.Equal("120,-40,15", File.ReadAllText(Path.Combine(Host.Dir, DetourLib.LastPosFile)));
+
         DetourLib.Relocalize();
         var stat = DetourLib.DumpStat();
         Assert.Contains($"component {Host.Lidar} (Lidar2D)", stat);

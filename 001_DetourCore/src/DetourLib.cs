@@ -21,6 +21,10 @@ namespace DetourCore
         }
 
         static readonly HashSet<LayoutDefinition.Component> capturing = new();
+        static int recording;
+
+        /// <summary>The file the latest pose is kept in while recordLastPos is set.</summary>
+        public const string LastPosFile = "lastpos.txt";
 
         /// <summary>Starts each component's capture, and every configured map and odometry, that is not running yet.</summary>
         public static void StartAll()
@@ -42,7 +46,33 @@ namespace DetourCore
                 var od = o.GetInstance();
                 if (od is { started: false }) od.Start();
             }
+            if (Interlocked.Exchange(ref recording, 1) == 0)
+            {
+                RestorePose();
+                new Thread(RecordPose) { Name = "PoseRecorder", IsBackground = true }.Start();
+            }
             Diagnosis.Post(DaltaRel.Names.T1());
+        }
+
+        /// <summary>With recordLastPos set, places the cart where the last run left it.</summary>
+        static void RestorePose()
+        {
+            if (!Configuration.conf.recordLastPos || !File.Exists(LastPosFile)) return;
+            var v = File.ReadAllText(LastPosFile).Split(',').Select(p => float.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+            Location.lastInitPosFn = LastPosFile;
+            SetLocation(Tuple.Create(v[0], v[1], v[2]));
+        }
+
+        /// <summary>Writes the latest pose every recordPosInterval ms while recordLastPos is set.</summary>
+        static void RecordPose()
+        {
+            while (true)
+            {
+                Thread.Sleep(Math.Max(10, Configuration.conf.recordPosInterval));
+                if (!Configuration.conf.recordLastPos) continue;
+                var pos = CartLocation.latest;
+                File.WriteAllText(LastPosFile, FormattableString.Invariant($"{pos.x},{pos.y},{pos.th}"));
+            }
         }
 
         /// <summary>Asks every map to relocalize the cart.</summary>
