@@ -122,5 +122,10 @@ public class GroundTexTests
         var c = new DetourCore.Types.GroundTexKeyframe { x = 1000, y = 1000, CroppedImage = Crop(1000, 1000, 0, 50000) };
         map.Commit(c, cam, rc);
         Assert.Equal(1, map.badStreak);
+        // thought 500 mm and 30 degrees off: after Relocalize it is found without a prior
+        var d = new DetourCore.Types.GroundTexKeyframe { x = 1500, y = 1200, th = 40, CroppedImage = Crop(1010, 1000, 10) };
+        map.Relocalize();
+        map.Commit(d, cam, rc);
+        Assert.Equal((1010f, 1000f, 10f), (MathF.Round(d.x), MathF.Round(d.y), MathF.Round(d.th)));
     }
 }

@@ -70,6 +70,66 @@ public class LidarSlamTests
     }
 
     [Fact]
+    public void MapPlacesTheCartAndRelocalizesIt()
+    {
+        _ = Host.Client;
+        var sim = new Simulation();
+        var settings = new LidarMapSettings { name = "prod", mode = 1 };
+        var map = (LidarMap)settings.GetInstance();
+        foreach (var t in new[] { 0.0, 2.5, 5, 7.5 })
+        {
+            var (x, y, th) = sim.Pose(t);
+            var kf = Kf((float)x, (float)y, (float)th);
+            map.frames[kf.id] = kf;
+        }
+        var odo = new LidarOdometrySettings { name = "lo2", lidar = Host.Lidar, correlatedMap = "prod" };
+        Configuration.conf.positioning.Add(settings);
+        Configuration.conf.odometries.Add(odo);
+        try
+        {
+            DetourLib.StartAll();
+            var lo = (LidarOdometry)odo.GetInstance();
+            var write = Program.Lidar2D(sim, Host.Lidar);
+            void Drive(double from, double to)
+            {
+                for (double t = from; t <= to + 1e-9; t += 0.05)
+                {
+                    long n = lo.frames;
+                    write(t);
+                    var until = DateTime.Now.AddSeconds(5);
+                    while (lo.frames == n && DateTime.Now < until) Thread.Sleep(2);
+                }
+                Thread.Sleep(100);
+            }
+            void AtTruth(double t)
+            {
+                var (x, y, th) = sim.Pose(t);
+                var pos = CartLocation.latest;
+                Assert.True(LessMath.dist(pos.x, pos.y, (float)x, (float)y) < 60, $"at {pos.x},{pos.y}, truly {x},{y}, {map.status}");
+                Assert.InRange(LessMath.normalizeTh(pos.th - (float)th), -2, 2);
+            }
+
+            // placed 250 mm and 4 degrees off: the map puts the cart right
+            var p0 = sim.Pose(1);
+            DetourLib.SetLocation(Tuple.Create((float)p0.x + 200, (float)p0.y - 150, (float)p0.th + 4));
+            Drive(1, 1.5);
+            AtTruth(1.5);
+
+            // placed far off: after Relocalize the map finds the cart again
+            DetourLib.SetLocation(Tuple.Create(-3000f, -2000f, 0f));
+            DetourLib.Relocalize();
+            Drive(3, 3.5);
+            AtTruth(3.5);
+        }
+        finally
+        {
+            Configuration.conf.positioning.Remove(settings);
+            Configuration.conf.odometries.Remove(odo);
+            ((LidarOdometry)odo.GetInstance()).pause = true;
+        }
+    }
+
+    [Fact]
     public void ImmediateCheckPairsTwoKeyframesOnce()
     {
         _ = Host.Client;

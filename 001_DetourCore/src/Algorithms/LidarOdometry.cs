@@ -10,8 +10,7 @@ namespace DetourCore.Algorithms
 {
     /// <summary>
     /// Tracks the cart by registering each frame of its 2D lidar against a reference keyframe; the
-    /// reference moves on every switchingDist, and each reference goes to the correlated map when
-    /// that map takes updates.
+    /// reference moves on every switchingDist, and each reference goes to the correlated map.
     /// </summary>
     public class LidarOdometry : Odometry
     {
@@ -111,8 +110,8 @@ namespace DetourCore.Algorithms
             reference = kf;
             keyframes++;
             if (Configuration.conf.positioning.FirstOrDefault(p => p.name == lset.correlatedMap) is LidarMapSettings ms
-                && ms.GetInstance() is LidarMap map && map.TakesUpdates)
-                map.CommitFrame(kf, prev, fromPrev);
+                && ms.GetInstance() is LidarMap { started: true } map)
+                map.Take(kf, prev, fromPrev, lidar);
         }
     }
 }

@@ -83,24 +83,31 @@ namespace DetourCore.LocatorTypes
 
         /// <summary>
         /// Takes a keyframe of the ground-texture odometry: registers it against the nearest map
-        /// keyframe within viewField; an accepted registration (MapCalibThres) places the cart and
-        /// the keyframe on the map. With allowUpdate, a keyframe with no map keyframe within half
-        /// the viewField is added.
+        /// keyframe within viewField (after Relocalize: against the five nearest within
+        /// relocalizationDist, with no prior); an accepted registration (MapCalibThres) places the
+        /// cart and the keyframe on the map. With allowUpdate, a keyframe with no map keyframe
+        /// within half the viewField is added.
         /// </summary>
         public void Commit(GroundTexKeyframe kf, Camera.DownCamera cam, RegCore rc)
         {
             var now = G.watch.TimeStampMillis;
-            var near = points.Values.Select(p => (p, d: LessMath.dist(p.x, p.y, kf.x, kf.y))).Where(p => p.d < settings.viewField)
-                .OrderBy(p => p.d).ToArray();
+            bool reloc = relocalizing;
+            var near = points.Values.Select(p => (p, d: LessMath.dist(p.x, p.y, kf.x, kf.y)))
+                .Where(p => p.d < (reloc ? settings.relocalizationDist : settings.viewField)).OrderBy(p => p.d).ToArray();
             outOfMap = near.Length == 0;
             if (outOfMap)
                 status = "out of map";
             else
             {
-                var t = near[0].p;
-                var prior = GroundTexVO.ToPixels(cam, LessMath.SolveTransform2D(t.Get2dP, kf.Get2dP));
-                var r = rc.Reg(t.CroppedImage, kf.CroppedImage, true, prior.X, prior.Y, prior.th,
-                    (float)settings.max_error_th, (float)settings.max_error_xy * RegCore.AlgoSize / cam.viewfieldX);
+                GroundTexKeyframe t = null;
+                (float X, float Y, float th, float score) r = default;
+                foreach (var (p, _) in near.Take(reloc ? 5 : 1))
+                {
+                    var prior = GroundTexVO.ToPixels(cam, LessMath.SolveTransform2D(p.Get2dP, kf.Get2dP));
+                    var pr = rc.Reg(p.CroppedImage, kf.CroppedImage, !reloc, prior.X, prior.Y, prior.th,
+                        (float)settings.max_error_th, (float)settings.max_error_xy * RegCore.AlgoSize / cam.viewfieldX);
+                    if (t == null || pr.score > r.score) (t, r) = (p, pr);
+                }
                 telemetry = new RegistrationTelemetry { templateId = t.id, comparedId = kf.id, x = r.X, y = r.Y, th = r.th, conf = r.score, time = now };
                 if (r.score >= settings.MapCalibThres)
                 {
@@ -111,6 +118,12 @@ namespace DetourCore.LocatorTypes
                     badStreak = 0;
                     lastRegistered = now;
                     status = $"registered on {t.id}, confidence {r.score:0.0}";
+                    if (reloc)
+                    {
+                        (relocalizing, relocalized, lastRelocalizeBestScore) = (false, true, r.score);
+                        relocalizedItems++;
+                        Diagnosis.Post($"{settings.name}: relocalized on {t.id}, confidence {r.score:0.0}");
+                    }
                 }
                 else
                 {

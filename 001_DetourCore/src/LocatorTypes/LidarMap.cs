@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Numerics;
+using DetourCore.CartDefinition;
 using DetourCore.Misc;
 using DetourCore.Types;
 using DetourCore.UI;
@@ -99,6 +100,55 @@ namespace DetourCore.LocatorTypes
             }
             settings.filename = filename;
             Diagnosis.Post($"{settings.name}: saved {frames.Count} keyframes to {filename}");
+        }
+
+        /// <summary>
+        /// Takes a keyframe of the lidar odometry of <paramref name="source"/>: outside mapping
+        /// (mode 0), or when asked to relocalize, the map places it and the cart; mapping and
+        /// dynamic maps also add it.
+        /// </summary>
+        public void Take(LidarKeyframe kf, LidarKeyframe prev, Tuple<float, float, float> fromPrev, LayoutDefinition.Component source)
+        {
+            if (settings.mode != 0 || relocalizing) Localize(kf, source);
+            if (TakesUpdates) CommitFrame(kf, prev, fromPrev);
+        }
+
+        /// <summary>
+        /// Registers a keyframe against the nearest map keyframes within frame_distant (after
+        /// Relocalize: against every map keyframe, from eight headings); the best registration
+        /// scoring ScoreThres or more moves the keyframe onto the map and commits the cart's pose.
+        /// </summary>
+        public bool Localize(LidarKeyframe kf, LayoutDefinition.Component source)
+        {
+            bool reloc = relocalizing;
+            var cands = reloc ? frames.Values.ToArray()
+                : frames.Values.Where(f => f != kf && LessMath.dist(f.x, f.y, kf.x, kf.y) < settings.frame_distant)
+                    .OrderBy(f => LessMath.dist(f.x, f.y, kf.x, kf.y)).Take(settings.immediateNeighborMatch).ToArray();
+            Algorithms.Reg2DPosScore best = null;
+            LidarKeyframe on = null;
+            foreach (var t in cands)
+                foreach (var pd in reloc ? Enumerable.Range(0, 8).Select(i => Tuple.Create(0f, 0f, i * 45f - 180)) : [LessMath.SolveTransform2D(t.Get2dP, kf.Get2dP)])
+                {
+                    var r = Algorithms.Registration2D.icp_register([new Algorithms.Reg2D { observed = kf.pc, si = t.Index }], pd).result;
+                    if (best == null || r.score > best.score) (best, on) = (r, t);
+                }
+            if (best == null || best.score < settings.ScoreThres)
+            {
+                status = reloc ? $"relocalizing: best score {best?.score ?? 0:0.00}" : $"not localized: best score {best?.score ?? 0:0.00}";
+                return false;
+            }
+            var pose = LessMath.Transform2D(on.Get2dP, Tuple.Create(best.x, best.y, best.th));
+            (kf.x, kf.y, kf.th, kf.l_step) = (pose.Item1, pose.Item2, LessMath.normalizeTh(pose.Item3), 0);
+            Algorithms.TightCoupler.CommitLocation(source, new Location(new Frame())
+                { x = kf.x, y = kf.y, th = kf.th, st_time = kf.st_time, reference = on, l_step = 0 });
+            status = $"localized on {on.id}, score {best.score:0.00}";
+            if (reloc)
+            {
+                (relocalizing, relocalized, lastRelocalizeBestScore) = (false, true, best.score);
+                relocalizedItems++;
+                Diagnosis.Post($"{settings.name}: relocalized at {kf.x:0.0},{kf.y:0.0},{kf.th:0.00} on {on.id}, score {best.score:0.00}");
+            }
+            return true;
         }
 
         /// <summary>

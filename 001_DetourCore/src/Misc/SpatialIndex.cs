@@ -21,6 +21,7 @@ namespace DetourCore.Misc
         readonly Vector2[] normals;
         readonly bool[] plain;
         readonly ConcurrentDictionary<long, idx> cache = new();
+        int cached;
 
         public Plain2dPointIndex(Vector2[] pts)
         {
@@ -81,7 +82,7 @@ namespace DetourCore.Misc
         {
             var nn = Search(fine, v, small);
             if (nn.id < 0) nn = Search(coarse, v, big);
-            if (cache.Count < cacheCap) cache[Key(v)] = nn;
+            if (cached < cacheCap && cache.TryAdd(Key(v), nn)) Interlocked.Increment(ref cached);
             return nn;
         }
 
