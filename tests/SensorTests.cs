@@ -43,6 +43,30 @@ public class SensorTests
     }
 
     [Fact]
+    public void ScansAreOrderedAndSmoothedWithTheirEdgesKept()
+    {
+        _ = Host.Client;
+        DetourLib.StartAll();
+        var stat = ((DetourCore.CartDefinition.Lidar.Lidar2D)Configuration.conf.layout.FindByName(Host.Lidar)).GetStatus<DetourCore.CartDefinition.Lidar.Lidar2DStat>();
+        // 40 readings from 200 degrees down (so past 180 and out of order): a wall at 2000 mm with
+        // one 60 mm bump, then a step to 3000 mm
+        var dobj = new FundamentalLib.DObject(Host.Lidar, 8 + 8 * 8192);
+        using var ms = new MemoryStream();
+        using var bw = new BinaryWriter(ms);
+        bw.Write(424242); bw.Write(40);
+        for (int i = 0; i < 40; i++) { bw.Write(200f - i); bw.Write(i == 10 ? 2060f : i < 20 ? 2000f : 3000f); }
+        var last = stat.lastCapture;
+        Until(() => stat.lastCapture != last && stat.lastCapture.counter == 424242, () => { dobj.Post(ms.ToArray()); });
+        var raw = stat.lastCapture.raw;
+        Assert.Equal(raw.Select(r => r.th).OrderBy(t => t), raw.Select(r => r.th));
+        Assert.All(raw, r => Assert.InRange(r.th, -180, 179.99f));
+        // 190 degrees is -170: the bump is smoothed; 181 (-179) and 180 (-180) meet at the step, which stays
+        Assert.InRange(raw.Single(r => MathF.Abs(r.th + 170) < 0.01f).d, 2001, 2040);
+        Assert.Equal(2000, raw.Single(r => MathF.Abs(r.th + 179) < 0.01f).d, 1);
+        Assert.Equal(3000, raw.Single(r => MathF.Abs(r.th + 180) < 0.01f).d, 1);
+    }
+
+    [Fact]
     public void CameraImagesComeOutOfObtainFrameBW()
     {
         _ = Host.Client;

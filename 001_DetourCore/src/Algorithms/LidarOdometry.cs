@@ -48,7 +48,7 @@ namespace DetourCore.Algorithms
             var stat = lidar.GetStatus<Lidar2DStat>();
             status = DaltaRel.Names.T63() + DaltaRel.Names.T64() + lidar.name;
             Tuple<float, float, float> rel = Zero, motion = Zero;
-            LidarFrame frame = null;
+            LidarFrame frame = stat.lastCapture; // tracking starts with the next frame
             while (true)
             {
                 lock (stat.notify)

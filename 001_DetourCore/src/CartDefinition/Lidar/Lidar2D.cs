@@ -109,6 +109,34 @@ namespace DetourCore.CartDefinition.Lidar
             return new LidarFrame { counter = BitConverter.ToInt32(bytes, 0), raw = raw };
         }
 
+        /// <summary>Bearings into [-180, 180), readings in bearing order.</summary>
+        static RawLidar[] Normalize(RawLidar[] raw) =>
+            raw.Select(r => new RawLidar { th = LessMath.normalizeTh(r.th), d = r.d }).OrderBy(r => r.th).ToArray();
+
+        /// <summary>
+        /// Edge-keeping smoothing of the ranges: each reading becomes the mean of its neighbours
+        /// (two each side) weighted by how near they are in order and in range (sigma 50 mm).
+        /// </summary>
+        static RawLidar[] Bilateral(RawLidar[] raw)
+        {
+            var ret = new RawLidar[raw.Length];
+            for (int i = 0; i < raw.Length; i++)
+            {
+                ret[i] = raw[i];
+                if (raw[i].d <= 0) continue;
+                float sum = 0, w = 0;
+                for (int j = Math.Max(0, i - 2); j <= Math.Min(raw.Length - 1, i + 2); j++)
+                {
+                    if (raw[j].d <= 0) continue;
+                    float dd = raw[j].d - raw[i].d, wj = MathF.Exp(-(j - i) * (j - i) / 2f - dd * dd / 5000f);
+                    sum += raw[j].d * wj;
+                    w += wj;
+                }
+                ret[i].d = sum / w;
+            }
+            return ret;
+        }
+
         [MethodMember(Name = "捕捉")]
         [LessokajiWeaverUtilities.Utilities.I18N.DocumentTranslation(Name = "Capture", locale = "en")]
         public void capture()
@@ -140,6 +168,11 @@ namespace DetourCore.CartDefinition.Lidar
                     {
                         var frame = ReadLidar();
                         frame.source = this;
+                        if (frame.original == null)
+                        {
+                            if (useNormalization) frame.raw = Normalize(frame.raw);
+                            if (useBilateralFilter) frame.raw = Bilateral(frame.raw);
+                        }
                         frame.original ??= frame.raw.Where(r => r.d > 0)
                             .Select(r => new Vector2(r.d * MathF.Cos(r.th / 180 * MathF.PI), r.d * MathF.Sin(r.th / 180 * MathF.PI))).ToArray();
                         var now = G.watch.TimeStampMillis;
