@@ -51,6 +51,13 @@ public class GpuTests
     }
 
     [Fact]
+    public void AxialPhaseCorrelationSaysItNeedsCuda()
+    {
+        _ = acc;
+        Assert.Contains("needs a CUDA device", Assert.Throws<NotSupportedException>(() => AxialPhaseCorrelation3D.Get("test")).Message);
+    }
+
+    [Fact]
     public void CompressKernelsKeepTheFlaggedItemsInOrder()
     {
         var stream = acc.DefaultStream;

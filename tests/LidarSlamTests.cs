@@ -52,6 +52,9 @@ public class LidarSlamTests
             Assert.True(map.pairs.Dump().Length >= 1);
             Assert.Contains(Host.Json("/api/agent/status")["locators"], l => (string)l["name"] == "built" && (int)l["info"]["kfs"] == map.frames.Count);
             Assert.True((int)Host.Json("/getMapParameters")["pt"] > 1998);
+            var cloud = Host.Client.PostAsync("/api/agent/mapcloud?name=built", new StringContent("")).Result.Content.ReadAsByteArrayAsync().Result;
+            Assert.Equal(1, BitConverter.ToInt32(cloud, 4));
+            Assert.Equal(map.frames.Count, BitConverter.ToInt32(cloud, 8 + 4 + "built".Length));
 
             var fn = Path.Combine(Host.Dir, "built.2dlm");
             map.save(fn);
