@@ -130,6 +130,9 @@ namespace DetourCore.Algorithms
                 var pd = Transform2D(rel, motion);
                 var prior = ToPixels(cam, pd);
                 var r = rc.Reg(reference.CroppedImage, crop, true, prior.X, prior.Y, prior.th, 5, 120, frame.pixel);
+                // far off the prediction (frames missed, say): searched again without it
+                if (r.score < RegCore.AcceptConf)
+                    r = rc.Reg(reference.CroppedImage, crop, false, 0, 0, 0, 0, 0, frame.pixel);
                 score = r.score;
                 if (G.IsSettingPosition) continue; // placed meanwhile: the next frame anchors there
                 if (r.score < RegCore.AcceptConf)
