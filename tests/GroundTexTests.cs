@@ -96,6 +96,8 @@ public class GroundTexTests
         var back = (GroundTexMap)new GroundTexMapSettings { name = "copy", filename = fn }.GetInstance();
         Assert.Equal(map.points.Keys.OrderBy(i => i), back.points.Keys.OrderBy(i => i));
         Assert.Equal(map.points[8].CroppedImage, back.points[8].CroppedImage);
+        var bmp = back.points[8].bmp;
+        Assert.Equal((320, 320), (bmp.Width, bmp.Height));
     }
 
     [Fact]

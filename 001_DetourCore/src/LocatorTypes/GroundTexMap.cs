@@ -48,7 +48,18 @@ namespace DetourCore.LocatorTypes
                     id = br.ReadInt32(), x = br.ReadSingle(), y = br.ReadSingle(), th = br.ReadSingle(),
                     labeledXY = br.ReadBoolean(), labeledTh = br.ReadBoolean(),
                 };
-                kf.CroppedImage = br.ReadBytes(br.ReadInt32());
+                // images stay in the file and come into the keyframes' shared image cache when used
+                int len = br.ReadInt32();
+                long at = br.BaseStream.Position;
+                br.BaseStream.Seek(len, SeekOrigin.Current);
+                kf.RecoverCroppedImage = () =>
+                {
+                    using var f = File.OpenRead(filename);
+                    f.Position = at;
+                    var img = new byte[len];
+                    f.ReadExactly(img);
+                    return img;
+                };
                 points[kf.id] = kf;
             }
             settings.filename = filename;
@@ -58,16 +69,17 @@ namespace DetourCore.LocatorTypes
         /// <summary>Writes the keyframes in the form load reads.</summary>
         public void save(string filename)
         {
+            var kfs = points.Values.ToArray();
+            var imgs = kfs.Select(k => k.CroppedImage).ToArray(); // read before the file is rewritten
             using (var bw = new BinaryWriter(File.Create(filename)))
             {
                 bw.Write(Magic);
-                var kfs = points.Values.ToArray();
                 bw.Write(kfs.Length);
-                foreach (var kf in kfs)
+                for (int i = 0; i < kfs.Length; i++)
                 {
+                    var kf = kfs[i];
                     bw.Write(kf.id); bw.Write(kf.x); bw.Write(kf.y); bw.Write(kf.th); bw.Write(kf.labeledXY); bw.Write(kf.labeledTh);
-                    var img = kf.CroppedImage;
-                    bw.Write(img.Length); bw.Write(img);
+                    bw.Write(imgs[i].Length); bw.Write(imgs[i]);
                 }
             }
             settings.filename = filename;
