@@ -9,20 +9,8 @@ namespace DetourTests;
 /// <summary>Ground texture registration, odometry and map.</summary>
 public class GroundTexTests
 {
-    /// <summary>The 320 px crop a camera at (x, y, th) takes of the stand-in's floor, 150 mm square.</summary>
-    static byte[] Crop(double x, double y, double th, double offset = 0)
-    {
-        const int n = RegCore.AlgoSize;
-        double c = Math.Cos(th / 180 * Math.PI), s = Math.Sin(th / 180 * Math.PI), px = 150.0 / n;
-        var img = new byte[n * n];
-        for (int i = 0; i < n; i++)
-            for (int j = 0; j < n; j++)
-            {
-                double u = (n / 2 - i - 0.5) * px, v = (j - n / 2 + 0.5) * px;
-                img[i * n + j] = Simulation.Floor(x + c * u - s * v + offset, y + s * u + c * v);
-            }
-        return img;
-    }
+    /// <summary>The 320 px crop a camera at (x, y, th) takes of the stand-in's floor, 150 mm square; offset moves the floor.</summary>
+    static byte[] Crop(double x, double y, double th, double offset = 0) => Simulation.FloorView(x + offset, y, th);
 
     [Fact]
     public void CoreRecoversAShiftAndTurnAndDoubtsUnrelatedTextures()

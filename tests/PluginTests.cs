@@ -14,17 +14,6 @@ namespace DetourTests;
 /// <summary>The DetourDance plug-in as the program loads it.</summary>
 public class PluginTests
 {
-    static void Until(Func<bool> cond, Action step)
-    {
-        var until = DateTime.Now.AddSeconds(10);
-        while (!cond())
-        {
-            Assert.True(DateTime.Now < until, "timed out");
-            step();
-            Thread.Sleep(50);
-        }
-    }
-
     [Fact]
     public void PluginTypesRoundTripThroughTheConfiguration()
     {
@@ -56,7 +45,7 @@ public class PluginTests
         DetourLib.StartAll();
         var write = Program.Lidar3D(new Simulation(), Host.Lidar3D);
         double t = 0;
-        Until(() => (bool?)Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Mid)["hasFrame"] == true, () => write(t += 0.05));
+        Host.Until(() => (bool?)Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Mid)["hasFrame"] == true, () => write(t += 0.05));
         var st = Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Mid);
         Assert.True((int)st["validPoints"] > 300, "points " + st["validPoints"]);
         // the planarized scan lies on the room's walls, 1.4 m to 8.1 m from a cart 2 m off the centre
@@ -75,7 +64,7 @@ public class PluginTests
         var stat = cam.GetStatus<Camera.CameraStat>();
         var write = Program.Camera3D(new Simulation(), Host.Cam3D);
         Camera.CameraFrame frame = null;
-        Until(() => (frame = stat.ObtainFrameBW()) != null, () => write(0));
+        Host.Until(() => (frame = stat.ObtainFrameBW()) != null, () => write(0));
         Assert.Equal((320, 320), (frame.width, frame.height));
         Assert.True(frame.pixel.Count(p => p != cam.background) > 1000);
         Assert.Equal(cam.background, frame.pixel[0]);
@@ -133,17 +122,14 @@ public static class PluginTestsRoom
     /// <summary>A 3D lidar frame of the device stand-in's room from (x, y, th): 4000 readings of its sweep.</summary>
     public static Lidar3DFrame Room3D(double x, double y, double th)
     {
-        var sim = new Simulation();
-        var f = new Lidar3DFrame { rawAZD = new Lidar3D.LidarPoint3D[4000], rawXYZ = new Vector3[4000], rawOK = new byte[4000] };
-        for (int i = 0; i < 4000; i++)
+        var sweep = new Simulation().Sweep3D(x, y, th, 4000);
+        var f = new Lidar3DFrame
         {
-            double az = (i * 137.50776) % 360 - 180, al = -7 + 59 * ((i * 0.7548776662) % 1);
-            var (d, _) = sim.Range3D(x, y, (th + az) / 180 * Math.PI, al / 180 * Math.PI);
-            float a = (float)(az / 180 * Math.PI), l = (float)(al / 180 * Math.PI);
-            f.rawAZD[i] = new Lidar3D.LidarPoint3D { azimuth = (float)az, altitude = (float)al, d = (float)d };
-            f.rawXYZ[i] = new Vector3((float)d * MathF.Cos(l) * MathF.Cos(a), (float)d * MathF.Cos(l) * MathF.Sin(a), (float)d * MathF.Sin(l));
-            f.rawOK[i] = 1;
-        }
+            rawAZD = sweep.Select(r => new Lidar3D.LidarPoint3D { azimuth = r.az, altitude = r.al, d = r.d }).ToArray(),
+            rawXYZ = sweep.Select(r => r.d * new Vector3(MathF.Cos(r.al / 180 * MathF.PI) * MathF.Cos(r.az / 180 * MathF.PI),
+                MathF.Cos(r.al / 180 * MathF.PI) * MathF.Sin(r.az / 180 * MathF.PI), MathF.Sin(r.al / 180 * MathF.PI))).ToArray(),
+            rawOK = Enumerable.Repeat((byte)1, sweep.Length).ToArray(),
+        };
         f.corrected = f.rawXYZ;
         return f;
     }

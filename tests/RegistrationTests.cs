@@ -10,16 +10,8 @@ namespace DetourTests;
 public class RegistrationTests
 {
     /// <summary>Ray-cast scan (720 beams) of the device stand-in's room from the pose (x, y, th).</summary>
-    public static Vector2[] Scan(double x, double y, double th)
-    {
-        var sim = new Devices.Simulation();
-        return Enumerable.Range(0, 720).Select(i =>
-        {
-            var b = i * 0.5 - 180;
-            var d = (float)sim.Range(x, y, (th + b) / 180 * Math.PI);
-            return new Vector2(d * MathF.Cos((float)(b / 180 * Math.PI)), d * MathF.Sin((float)(b / 180 * Math.PI)));
-        }).ToArray();
-    }
+    public static Vector2[] Scan(double x, double y, double th) =>
+        new Devices.Simulation().Scan2D(x, y, th).Select(r => new Vector2(r.d * MathF.Cos(r.bearing / 180 * MathF.PI), r.d * MathF.Sin(r.bearing / 180 * MathF.PI))).ToArray();
 
     [Fact]
     public void IcpRecoversAShiftAndTurn()

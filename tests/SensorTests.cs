@@ -11,17 +11,6 @@ namespace DetourTests;
 /// <summary>The sensors reading their devices through shared memory, as the device stand-in writes them.</summary>
 public class SensorTests
 {
-    static void Until(Func<bool> cond, Action step = null)
-    {
-        var until = DateTime.Now.AddSeconds(10);
-        while (!cond())
-        {
-            Assert.True(DateTime.Now < until, "timed out");
-            step?.Invoke();
-            Thread.Sleep(20);
-        }
-    }
-
     [Fact]
     public void LidarScansReachStatusAndSensorPng()
     {
@@ -29,7 +18,7 @@ public class SensorTests
         DetourLib.StartAll();
         var write = Program.Lidar2D(new Simulation(), Host.Lidar);
         double t = 0;
-        Until(() => (bool?)Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Lidar)["hasFrame"] == true, () => write(t += 0.05));
+        Host.Until(() => (bool?)Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Lidar)["hasFrame"] == true, () => write(t += 0.05));
         var st = Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Lidar);
         Assert.Equal(720, (int)st["validPoints"]);
         Assert.True((long)st["tick"] >= 1);
@@ -56,7 +45,7 @@ public class SensorTests
         bw.Write(424242); bw.Write(40);
         for (int i = 0; i < 40; i++) { bw.Write(200f - i); bw.Write(i == 10 ? 2060f : i < 20 ? 2000f : 3000f); }
         var last = stat.lastCapture;
-        Until(() => stat.lastCapture != last && stat.lastCapture.counter == 424242, () => { dobj.Post(ms.ToArray()); });
+        Host.Until(() => stat.lastCapture != last && stat.lastCapture.counter == 424242, () => { dobj.Post(ms.ToArray()); });
         var raw = stat.lastCapture.raw;
         Assert.Equal(raw.Select(r => r.th).OrderBy(t => t), raw.Select(r => r.th));
         Assert.All(raw, r => Assert.InRange(r.th, -180, 179.99f));
@@ -77,7 +66,7 @@ public class SensorTests
         var write = Program.Camera(sim, Host.Cam);
         double t = 0;
         Camera.CameraFrame frame = null;
-        Until(() => (frame = stat.ObtainFrameBW()) != null, () => write(t += 0.05));
+        Host.Until(() => (frame = stat.ObtainFrameBW()) != null, () => write(t += 0.05));
         Assert.Equal((320, 320, 1), (frame.width, frame.height, frame.channel));
         // the top-left pixel sees the floor 75 mm ahead of the camera and 75 mm to its right
         var (x, y, th) = sim.Pose(frame.counter * 0.05);
@@ -104,14 +93,14 @@ public class SensorTests
     {
         _ = Host.Client;
         var ep = Extern("ext_plain");
-        Until(() => CartLocation.latest.x == 1500 && CartLocation.latest.y == -700, () => PostExternalFeed(Feed("ext_plain", 1500, -700), "ext_plain"));
+        Host.Until(() => CartLocation.latest.x == 1500 && CartLocation.latest.y == -700, () => PostExternalFeed(Feed("ext_plain", 1500, -700), "ext_plain"));
         Assert.Equal(30, CartLocation.latest.th);
 
         ep.pause();
         for (int i = 0; i < 5; i++) { PostExternalFeed(Feed("ext_plain", 0, 0), "ext_plain"); Thread.Sleep(20); }
         Assert.Equal(1500, CartLocation.latest.x);
         ep.resume();
-        Until(() => CartLocation.latest.x == 10, () => PostExternalFeed(Feed("ext_plain", 10, 0), "ext_plain"));
+        Host.Until(() => CartLocation.latest.x == 10, () => PostExternalFeed(Feed("ext_plain", 10, 0), "ext_plain"));
         Assert.StartsWith("good@", ep.GetStatus<ExternPosition.ExternStat>().feedstate);
     }
 
@@ -120,7 +109,7 @@ public class SensorTests
     {
         _ = Host.Client;
         Extern("ext_remap");
-        Until(() => Math.Abs(CartLocation.latest.x - 350) < 0.01 && Math.Abs(CartLocation.latest.y - 700) < 0.01,
+        Host.Until(() => Math.Abs(CartLocation.latest.x - 350) < 0.01 && Math.Abs(CartLocation.latest.y - 700) < 0.01,
             () => PostExternalFeed(Feed("ext_remap", 0.25f, 0.5f, true), "ext_remap"));
     }
 
@@ -133,7 +122,7 @@ public class SensorTests
         var write = Program.Extern(sim, name, false);
         Extern(name, "中继");
         double t = 0;
-        Until(() => Math.Abs(CartLocation.latest.x - sim.Pose(t).x) < 1, () => write(t += 0.05));
+        Host.Until(() => Math.Abs(CartLocation.latest.x - sim.Pose(t).x) < 1, () => write(t += 0.05));
     }
 
     [Fact]

@@ -45,16 +45,12 @@ public static class Program
         return t =>
         {
             var (x, y, th) = sim.Pose(t);
+            var scan = sim.Scan2D(x, y, th, beams);
             using var ms = new MemoryStream();
             using var bw = new BinaryWriter(ms);
             bw.Write(++counter);
             bw.Write(beams);
-            for (int i = 0; i < beams; i++)
-            {
-                float bearing = i * 360f / beams - 180;
-                bw.Write(bearing);
-                bw.Write((float)sim.Range(x, y, (th + bearing) / 180 * Math.PI));
-            }
+            foreach (var (bearing, d) in scan) { bw.Write(bearing); bw.Write(d); }
             dobj.Post(ms.ToArray());
         };
     }
@@ -62,21 +58,14 @@ public static class Program
     /// <summary>320x320 grey images of the floor under the camera (viewfield mm square), after the 28-byte camera header.</summary>
     public static Action<double> Camera(Simulation sim, string name, float viewfield = 150)
     {
-        const int size = 320;
+        const int size = Simulation.ViewSize;
         var dobj = new DObject(name, 16 * 1024 * 1024);
         int counter = 0;
         var img = new byte[28 + size * size];
         return t =>
         {
             var (x, y, th) = sim.Pose(t);
-            double c = Math.Cos(th / 180 * Math.PI), s = Math.Sin(th / 180 * Math.PI), px = viewfield / size;
-            for (int i = 0; i < size; i++)
-                for (int j = 0; j < size; j++)
-                {
-                    // stored as the program keeps ground images: forward up, the cart's left to the right (X-flipped)
-                    double u = (size / 2 - i - 0.5) * px, v = (j - size / 2 + 0.5) * px;
-                    img[28 + i * size + j] = Simulation.Floor(x + c * u - s * v, y + s * u + c * v);
-                }
+            Simulation.FloorView(x, y, th, viewfield).CopyTo(img, 28);
             BitConverter.TryWriteBytes(img.AsSpan(0), size);
             BitConverter.TryWriteBytes(img.AsSpan(4), size);
             BitConverter.TryWriteBytes(img.AsSpan(8), 1);
@@ -103,11 +92,9 @@ public static class Program
             using var bw = new BinaryWriter(ms);
             bw.Write(++counter);
             bw.Write(n);
-            for (int i = 0; i < n; i++)
+            foreach (var (az, al, d, floor) in sim.Sweep3D(x, y, th, n, counter * 11.3))
             {
-                double az = (i * 137.50776 + counter * 11.3) % 360 - 180, al = -7 + 59 * ((i * 0.7548776662) % 1);
-                var (d, floor) = sim.Range3D(x, y, (th + az) / 180 * Math.PI, al / 180 * Math.PI);
-                bw.Write((float)az); bw.Write((float)al); bw.Write((float)d); bw.Write(floor ? 40f : 120f);
+                bw.Write(az); bw.Write(al); bw.Write(d); bw.Write(floor ? 40f : 120f);
             }
             dobj.Post(ms.ToArray());
         };
@@ -182,6 +169,43 @@ public class Simulation
         (-5000, -4000, 5000, -4000), (5000, -4000, 5000, 4000), (5000, 4000, -5000, 4000), (-5000, 4000, -5000, -4000),
         (3200, 800, 3800, 800), (3800, 800, 3800, 1400), (3800, 1400, 3200, 1400), (3200, 1400, 3200, 800),
     };
+
+    public const int ViewSize = 320;
+
+    /// <summary>
+    /// What a down camera at (x, y, th) sees of the floor: ViewSize-square grey pixels over
+    /// viewfield mm, stored as the program keeps ground images: forward up, the cart's left to
+    /// the right (X-flipped).
+    /// </summary>
+    public static byte[] FloorView(double x, double y, double th, float viewfield = 150)
+    {
+        var img = new byte[ViewSize * ViewSize];
+        double c = Math.Cos(th / 180 * Math.PI), s = Math.Sin(th / 180 * Math.PI), px = viewfield / ViewSize;
+        for (int i = 0; i < ViewSize; i++)
+            for (int j = 0; j < ViewSize; j++)
+            {
+                double u = (ViewSize / 2 - i - 0.5) * px, v = (j - ViewSize / 2 + 0.5) * px;
+                img[i * ViewSize + j] = Floor(x + c * u - s * v, y + s * u + c * v);
+            }
+        return img;
+    }
+
+    /// <summary>A 2D lidar scan from (x, y, th): beams evenly from -180 degrees, (bearing degrees, range mm) each.</summary>
+    public (float bearing, float d)[] Scan2D(double x, double y, double th, int beams = 720) =>
+        Enumerable.Range(0, beams).Select(i => i * 360f / beams - 180)
+            .Select(b => (b, (float)Range(x, y, (th + b) / 180 * Math.PI))).ToArray();
+
+    /// <summary>
+    /// A 3D lidar sweep from (x, y, th): n readings at azimuths on a golden-angle spiral turned by
+    /// spin degrees, altitudes -7..52 degrees; (azimuth, altitude degrees, range mm, whether the floor is hit) each.
+    /// </summary>
+    public (float az, float al, float d, bool floor)[] Sweep3D(double x, double y, double th, int n, double spin = 0) =>
+        Enumerable.Range(0, n).Select(i =>
+        {
+            double az = (i * 137.50776 + spin) % 360 - 180, al = -7 + 59 * ((i * 0.7548776662) % 1);
+            var (d, floor) = Range3D(x, y, (th + az) / 180 * Math.PI, al / 180 * Math.PI);
+            return ((float)az, (float)al, (float)d, floor);
+        }).ToArray();
 
     /// <summary>Distance (mm) from (x, y) along the world bearing a (radians) to the nearest wall.</summary>
     public double Range(double x, double y, double a)
