@@ -133,6 +133,30 @@ public class LidarSlamTests
     }
 
     [Fact]
+    public void EveryTrackerReanchorsOnAPlacement()
+    {
+        _ = Host.Client;
+        var odo = new LidarOdometrySettings { name = "lo3", lidar = Host.Lidar, correlatedMap = "" };
+        Configuration.conf.odometries.Add(odo);
+        try
+        {
+            DetourLib.StartAll();
+            var lo = (LidarOdometry)odo.GetInstance();
+            var vo = (GroundTexVO)Configuration.conf.odometries.OfType<GroundTexVOSettings>().Single().GetInstance();
+            var sim = new Simulation();
+            Action<double> lidar = Program.Lidar2D(sim, Host.Lidar), camera = Program.Camera(sim, Host.Cam);
+            Host.Until(() => lo.reference != null && vo.reference != null, () => { lidar(0); camera(0); });
+            DetourLib.SetLocation(Tuple.Create(5000f, 5000f, 45f));
+            Host.Until(() => lo.reference.x == 5000 && vo.reference.x == 5000, () => { lidar(0); camera(0); });
+        }
+        finally
+        {
+            Configuration.conf.odometries.Remove(odo);
+            ((LidarOdometry)odo.GetInstance()).pause = true;
+        }
+    }
+
+    [Fact]
     public void ImmediateCheckPairsTwoKeyframesOnce()
     {
         _ = Host.Client;

@@ -27,7 +27,21 @@ namespace DetourCore
         public static Random rnd = new();
         public static volatile bool paused;
         public static volatile bool need_reboot;
-        public static volatile bool IsSettingPosition;
+        static int placements;
+
+        /// <summary>
+        /// Setting it records that the cart was placed anew (a new pose, or a coupler reset):
+        /// every tracker then re-anchors once on CartLocation.latest (see <see cref="Placements"/>).
+        /// Reads whether the cart was ever placed.
+        /// </summary>
+        public static bool IsSettingPosition
+        {
+            get => Volatile.Read(ref placements) > 0;
+            set { if (value) Interlocked.Increment(ref placements); }
+        }
+
+        /// <summary>How many times the cart was placed: a tracker re-anchors when this moved on since it last did.</summary>
+        public static int Placements => Volatile.Read(ref placements);
 
         static readonly ThreadLocal<(long tick, Dictionary<string, double> marks)> perf = new(() => (0, new()));
 

@@ -26,6 +26,9 @@ namespace DetourCore.Algorithms
         public GroundTexVOSettings vset;
         public bool pause;
         public GroundTexKeyframe reference;
+        /// <summary>The placement (G.Placements) this tracker last anchored on.</summary>
+        int anchored;
+
         [StatusMember(Name = "使用相机")]
         public string usingCamera;
         [StatusMember(Name = "相机切换")]
@@ -120,9 +123,9 @@ namespace DetourCore.Algorithms
                 if (pause) continue;
                 frames++;
                 var crop = rc.Crop(frame.pixel);
-                if (reference == null || G.IsSettingPosition)
+                if (reference == null || anchored != G.Placements)
                 {
-                    G.IsSettingPosition = false;
+                    anchored = G.Placements;
                     (rel, motion) = (Zero, Zero);
                     NewReference(crop, CartLocation.latest.Get2dP, frame.st_time);
                     continue;
@@ -134,7 +137,7 @@ namespace DetourCore.Algorithms
                 if (r.score < RegCore.AcceptConf)
                     r = rc.Reg(reference.CroppedImage, crop, false, 0, 0, 0, 0, 0, frame.pixel);
                 score = r.score;
-                if (G.IsSettingPosition) continue; // placed meanwhile: the next frame anchors there
+                if (anchored != G.Placements) continue; // placed meanwhile: the next frame anchors there
                 if (r.score < RegCore.AcceptConf)
                 {
                     status = $"lost: confidence {r.score:0.0}, going on from the prediction";

@@ -27,6 +27,8 @@ namespace DetourCore.Algorithms
         public int keyframes;
 
         public LidarKeyframe reference;
+        /// <summary>The placement (G.Placements) this tracker last anchored on.</summary>
+        int anchored;
 
         public override void Start()
         {
@@ -67,9 +69,9 @@ namespace DetourCore.Algorithms
                     status = $"too few points ({pts.Length})";
                     continue;
                 }
-                if (reference == null || G.IsSettingPosition)
+                if (reference == null || anchored != G.Placements)
                 {
-                    G.IsSettingPosition = false;
+                    anchored = G.Placements;
                     (rel, motion) = (Zero, Zero);
                     Switch(lidar, pts, CartLocation.latest.Get2dP, null, null);
                     continue;
@@ -78,7 +80,7 @@ namespace DetourCore.Algorithms
                 var pd = Transform2D(rel, motion);
                 var r = Registration2D.icp_register([new Reg2D { observed = pts, si = reference.Index }], pd, stage: "seq").result;
                 score = r.score;
-                if (G.IsSettingPosition) continue; // placed meanwhile: the next frame anchors there
+                if (anchored != G.Placements) continue; // placed meanwhile: the next frame anchors there
                 if (r.score < lset.ScoreThres)
                 {
                     status = $"registration score {r.score:0.00} below {lset.ScoreThres}";

@@ -35,6 +35,8 @@ public class CeilingOdometry : Odometry
     public int edgePoints;
 
     public CeilingKeyframe reference;
+    /// <summary>The placement (G.Placements) this tracker last anchored on.</summary>
+    int anchored;
 
     public override void Start()
     {
@@ -79,9 +81,9 @@ public class CeilingOdometry : Odometry
                 status = $"too few ceiling edge points ({pts.Length})";
                 continue;
             }
-            if (reference == null || G.IsSettingPosition)
+            if (reference == null || anchored != G.Placements)
             {
-                G.IsSettingPosition = false;
+                anchored = G.Placements;
                 (rel, motion) = (Zero, Zero);
                 Switch(cam, pts, CartLocation.latest.Get2dP, frame.st_time);
                 continue;
@@ -90,7 +92,7 @@ public class CeilingOdometry : Odometry
             var pd = Transform2D(rel, motion);
             var r = Registration2D.icp_register([new Reg2D { observed = pts, si = reference.Index }], pd, stage: "seq").result;
             score = r.score;
-            if (G.IsSettingPosition) continue; // placed meanwhile: the next frame anchors there
+            if (anchored != G.Placements) continue; // placed meanwhile: the next frame anchors there
             if (r.score < cset.switchingScore)
             {
                 // the view has moved off the reference: go on from the prediction with this frame
