@@ -53,14 +53,19 @@ public class GroundTexTests
         var vo = (GroundTexVO)Configuration.conf.odometries.OfType<GroundTexVOSettings>().Single().GetInstance();
         var sim = new Simulation();
         var write = Program.Camera(sim, Host.Cam);
-        // a camera streams at 20 Hz: the cart stands at its start while placed there, drives 3 s, stands again
+        // a camera streams at 20 Hz: the cart stands at its start while placed there, drives 3 s, stands again;
+        // where the odometry runs slower, the cart waits at each place until it has taken a frame of it
         void Stream(double from, double to, double seconds)
         {
-            var start = DateTime.Now;
-            for (int k = 0; k < seconds * 20; k++)
+            int n = (int)(seconds * 20);
+            for (int k = 0; k < n; k++)
             {
-                write(from + (to - from) * Math.Min(1, k / (seconds * 20 - 10)));
-                Thread.Sleep(Math.Max(0, (int)(start.AddMilliseconds((k + 1) * 50) - DateTime.Now).TotalMilliseconds));
+                var (taken, until) = (vo.frames, DateTime.Now.AddSeconds(5));
+                do
+                {
+                    write(k < n - 10 ? from + (to - from) * k / (n - 10) : to);
+                    Thread.Sleep(50);
+                } while (vo.usingCamera != null && vo.frames == taken && DateTime.Now < until);
             }
         }
         Stream(0, 0, 1);
