@@ -51,6 +51,7 @@ public class GroundTexTests
         _ = Host.Client;
         DetourLib.StartAll();
         var vo = (GroundTexVO)Configuration.conf.odometries.OfType<GroundTexVOSettings>().Single().GetInstance();
+        Host.Behind(vo, vo.Loop);
         var sim = new Simulation();
         var write = Program.Camera(sim, Host.Cam);
         // a camera streams at 20 Hz: the cart stands at its start while placed there, drives 3 s, stands again;

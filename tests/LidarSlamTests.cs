@@ -29,6 +29,7 @@ public class LidarSlamTests
         try
         {
             DetourLib.StartAll();
+            Host.Capture(Host.Lidar);
             var lo = (LidarOdometry)odo.GetInstance();
             var sim = new Simulation();
             var write = Program.Lidar2D(sim, Host.Lidar);
@@ -91,6 +92,7 @@ public class LidarSlamTests
         try
         {
             DetourLib.StartAll();
+            Host.Capture(Host.Lidar);
             var lo = (LidarOdometry)odo.GetInstance();
             var write = Program.Lidar2D(sim, Host.Lidar);
             void Drive(double from, double to)
@@ -141,8 +143,10 @@ public class LidarSlamTests
         try
         {
             DetourLib.StartAll();
+            Host.Capture(Host.Lidar);
             var lo = (LidarOdometry)odo.GetInstance();
             var vo = (GroundTexVO)Configuration.conf.odometries.OfType<GroundTexVOSettings>().Single().GetInstance();
+            Host.Behind(vo, vo.Loop);
             var sim = new Simulation();
             Action<double> lidar = Program.Lidar2D(sim, Host.Lidar), camera = Program.Camera(sim, Host.Cam);
             Host.Until(() => lo.reference != null && vo.reference != null, () => { lidar(0); camera(0); });

@@ -42,7 +42,8 @@ public class PluginTests
     public void PlanarMid360TurnsThreeDFramesIntoScans()
     {
         _ = Host.Client;
-        DetourLib.StartAll();
+        Host.Capture(Host.Lidar3D);
+        Host.Capture(Host.Mid);
         var write = Program.Lidar3D(new Simulation(), Host.Lidar3D);
         double t = 0;
         Host.Until(() => (bool?)Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Mid)["hasFrame"] == true, () => write(t += 0.05));
@@ -68,21 +69,6 @@ public class PluginTests
         Assert.Equal((320, 320), (frame.width, frame.height));
         Assert.True(frame.pixel.Count(p => p != cam.background) > 1000);
         Assert.Equal(cam.background, frame.pixel[0]);
-    }
-
-    [Fact]
-    public void LicenceRefusesTheGatedParts()
-    {
-        _ = Host.Client;
-        DetourLib.StartAll();
-        var proj = Configuration.conf.layout.FindByName(Host.Proj);
-        var until = DateTime.Now.AddSeconds(5);
-        while (!proj.GetStatus<Lidar2DStat>().status.Contains("licence refused") && DateTime.Now < until) Thread.Sleep(20);
-        Assert.Equal("ProjectedStatic3DLidar.ReadLidar blocked: licence refused", proj.GetStatus<Lidar2DStat>().status);
-
-        var since = (long)Host.Json("/api/agent/log?n=1")["nextSinceId"];
-        Assert.Null(new Lidar3DOdometrySettings { name = "l3d" }.GetInstance());
-        Assert.Contains(Host.Json($"/api/agent/log?sinceId={since}")["items"], i => ((string)i["content"]).Contains("Lidar3DOdometrySettings.CreateInstance blocked: licence refused"));
     }
 
     static Lidar3DFrame Room3D(double x, double y, double th) => PluginTestsRoom.Room3D(x, y, th);

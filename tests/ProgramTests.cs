@@ -17,7 +17,6 @@ public class ProgramTests
         DetourLib.StartAll();
         var map = (LidarMap)Configuration.conf.positioning[0].GetInstance();
         Assert.True(map.started);
-        Assert.True(Configuration.conf.odometries[0].GetInstance().started);
 
         DetourLib.SetLocation(Tuple.Create(120f, -40f, 15f));
         Assert.Equal((120f, -40f, 15f), (CartLocation.latest.x, CartLocation.latest.y, CartLocation.latest.th));
@@ -34,6 +33,36 @@ public class ProgramTests
         var stat = DetourLib.DumpStat();
         Assert.Contains($"component {Host.Lidar} (Lidar2D)", stat);
         Assert.Contains("positioning mainmap (LidarMapSettings)", stat);
+    }
+
+    [Fact]
+    public void LicenceRefusesEveryGatedEntry()
+    {
+        _ = Host.Client;
+        var since = (long)Host.Json("/api/agent/log?n=1")["nextSinceId"];
+        var l2d = new Lidar2D { name = "gate_l2d" };
+        l2d.capture();
+        Assert.Equal("Lidar2D.capture blocked: licence refused", l2d.GetStatus<Lidar2DStat>().status);
+        Assert.Null(l2d.GetStatus<Lidar2DStat>().th);
+        var l3d = new DetourDance.Lidar3D { name = "gate_l3d" };
+        l3d.capture();
+        l3d.StartRecording();
+        var st = l3d.GetStatus<DetourDance.Lidar3D.Lidar3DStat>();
+        Assert.Equal(("Lidar3D.capture blocked: licence refused", "Lidar3D.StartRecording blocked: licence refused"), (st.status, st.recording));
+        Assert.Null(st.th);
+        var vo = (GroundTexVO)new GroundTexVOSettings { name = "gate_vo" }.GetInstance();
+        vo.Start();
+        Assert.Equal(("GroundTexVO.Start blocked: licence refused", false), (vo.status, vo.started));
+        Assert.Null(new DetourDance.Lidar3DSLAM.Lidar3DOdometrySettings { name = "gate_l3do" }.GetInstance());
+        // the readers the capture loop gates before its first read
+        foreach (var l in new Lidar2D[] { new DetourDance.AggregateLidar(), new DetourDance.DeepPlanar3DLidar(), new DetourDance.PlanarRotary3DLidar(), new DetourDance.ProjectedStatic3DLidar() })
+        {
+            l.CaptureLoop();
+            Assert.Equal($"{l.GetType().Name}.ReadLidar blocked: licence refused", l.GetStatus<Lidar2DStat>().status);
+        }
+        var log = Host.Json($"/api/agent/log?sinceId={since}")["items"].Select(i => (string)i["content"]).ToArray();
+        foreach (var gated in new[] { "Lidar2D.capture", "Lidar3D.capture", "Lidar3D.StartRecording", "GroundTexVO.Start", "Lidar3DOdometrySettings.CreateInstance", "DeepPlanar3DLidar.ReadLidar" })
+            Assert.Contains(log, c => c.Contains(gated + " blocked: licence refused"));
     }
 
     [Fact]

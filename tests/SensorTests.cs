@@ -15,7 +15,7 @@ public class SensorTests
     public void LidarScansReachStatusAndSensorPng()
     {
         _ = Host.Client;
-        DetourLib.StartAll();
+        Host.Capture(Host.Lidar);
         var write = Program.Lidar2D(new Simulation(), Host.Lidar);
         double t = 0;
         Host.Until(() => (bool?)Host.Json("/api/agent/status")["sensors"].Single(s => (string)s["name"] == Host.Lidar)["hasFrame"] == true, () => write(t += 0.05));
@@ -35,7 +35,7 @@ public class SensorTests
     public void ScansAreOrderedAndSmoothedWithTheirEdgesKept()
     {
         _ = Host.Client;
-        DetourLib.StartAll();
+        Host.Capture(Host.Lidar);
         var stat = ((DetourCore.CartDefinition.Lidar.Lidar2D)Configuration.conf.layout.FindByName(Host.Lidar)).GetStatus<DetourCore.CartDefinition.Lidar.Lidar2DStat>();
         // 40 readings from 200 degrees down (so past 180 and out of order): a wall at 2000 mm with
         // one 60 mm bump, then a step to 3000 mm

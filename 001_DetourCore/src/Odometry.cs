@@ -1,5 +1,4 @@
 using System.Reflection;
-using DetourCore.Misc;
 using Newtonsoft.Json;
 
 namespace DetourCore
@@ -26,15 +25,8 @@ namespace DetourCore
                 {
                     if (!oMap.TryGetValue(this, out var ret))
                     {
-                        try
-                        {
-                            Protection.Gate(GetType().GetMethod(nameof(CreateInstance), BindingFlags.Instance | BindingFlags.NonPublic));
+                        if (Protection.Pass(GetType().GetMethod(nameof(CreateInstance), BindingFlags.Instance | BindingFlags.NonPublic), "odometry " + name, null))
                             ret = CreateInstance();
-                        }
-                        catch (UnauthorizedAccessException ex)
-                        {
-                            Diagnosis.Critical($"odometry {name}: {ex.Message}");
-                        }
                         oMap[this] = ret;
                     }
                     return ret;

@@ -1,6 +1,8 @@
+using System.Reflection;
 using DetourCore.CartDefinition;
 using DetourCore.LocatorTypes;
 using DetourCore.Types;
+using LessokajiProtect;
 using static DetourCore.CartDefinition.Camera;
 using static DetourCore.LessMath;
 
@@ -43,8 +45,10 @@ namespace DetourCore.Algorithms
         DownCamera cam;
         RegCore rc;
 
+        [LicenseOrBlock]
         public override void Start()
         {
+            if (!Protection.Pass(MethodBase.GetCurrentMethod(), vset.name, s => status = s, "GTVO-" + vset.name)) return;
             if (started) return;
             started = true;
             new Thread(Loop) { Name = "GroundTexVO-" + vset.name, IsBackground = true }.Start();
@@ -96,7 +100,8 @@ namespace DetourCore.Algorithms
             cameraSwitchState = "using " + cam.name;
         }
 
-        void Loop()
+        /// <summary>The tracking thread: registers each camera frame on the reference and commits the pose.</summary>
+        internal void Loop()
         {
             Tuple<float, float, float> rel = Zero, motion = Zero;
             long lastCounter = -1;

@@ -3,6 +3,7 @@ using DetourCore;
 using DetourCore.CartDefinition;
 using DetourCore.CartDefinition.Lidar;
 using static DetourCore.CartDefinition.LayoutDefinition;
+using LessokajiProtect;
 using static LessokajiWeaverUtilities.Utilities.I18N;
 
 namespace DetourDance;
@@ -28,6 +29,7 @@ public class AggregateLidar : Lidar2D
         if (sources.Length == 0) throw new Exception($"{name} aggregates no lidar");
     }
 
+    [LicenseOrBlock]
     public override LidarFrame ReadLidar()
     {
         var first = sources[0].GetStatus<Lidar2DStat>();

@@ -1,5 +1,6 @@
 using DetourCore.CartDefinition;
 using DetourCore.CartDefinition.Lidar;
+using LessokajiProtect;
 using static LessokajiWeaverUtilities.Utilities.I18N;
 
 namespace DetourDance;
@@ -15,6 +16,7 @@ public class DeepPlanar3DLidar : PlanarRotary3DLidar
     [FieldMember(Description = "合并帧数")] [DocumentTranslation(locale = "en", Description = "Frames merged")]
     public int depth = 3;
 
+    [LicenseOrBlock]
     public override LidarFrame ReadLidar()
     {
         var frames = new List<Lidar3DFrame>();

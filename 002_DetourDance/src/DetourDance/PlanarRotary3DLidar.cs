@@ -4,6 +4,7 @@ using DetourCore;
 using DetourCore.CartDefinition;
 using DetourCore.CartDefinition.Lidar;
 using static DetourCore.CartDefinition.LayoutDefinition;
+using LessokajiProtect;
 using static LessokajiWeaverUtilities.Utilities.I18N;
 
 namespace DetourDance;
@@ -57,6 +58,7 @@ public class PlanarRotary3DLidar : Lidar2D
         copy = l3d.GetStatus<Lidar3D.Lidar3DStat>();
     }
 
+    [LicenseOrBlock]
     public override LidarFrame ReadLidar()
     {
         Lidar3DFrame f;

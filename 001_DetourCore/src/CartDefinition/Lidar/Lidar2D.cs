@@ -1,7 +1,9 @@
 using System.Numerics;
+using System.Reflection;
 using DetourCore.Misc;
 using DetourCore.Types;
 using FundamentalLib;
+using LessokajiProtect;
 using static DaltaRel.Names;
 using static DetourCore.CartDefinition.LayoutDefinition;
 
@@ -139,64 +141,60 @@ namespace DetourCore.CartDefinition.Lidar
 
         [MethodMember(Name = "捕捉")]
         [LessokajiWeaverUtilities.Utilities.I18N.DocumentTranslation(Name = "Capture", locale = "en")]
+        [LicenseOrBlock]
         public void capture()
         {
+            if (!Protection.Pass(MethodBase.GetCurrentMethod(), name, s => stat.status = s, "L2D-" + name)) return;
             if (stat.th != null && stat.th.IsAlive)
             {
                 Debug.D.Toast(T59());
                 return;
             }
             stat.status = T60();
-            stat.th = new Thread(() =>
+            stat.th = new Thread(CaptureLoop) { Name = "Lidar2D-" + name, IsBackground = true };
+            stat.th.Start();
+        }
+
+        /// <summary>The capture thread: reads the device's frames and hands each on to the status, where the odometries take it.</summary>
+        internal void CaptureLoop()
+        {
+            Diagnosis.Post(name + T31(), "L2D-" + name);
+            if (!Protection.Pass(GetType().GetMethod(nameof(ReadLidar), Type.EmptyTypes), name, s => stat.status = s, "L2D-" + name)) return;
+            InitReadLidar();
+            long last = G.watch.TimeStampMillis;
+            while (true)
             {
-                Diagnosis.Post(name + T31(), "L2D-" + name);
                 try
                 {
-                    Protection.Gate(GetType().GetMethod(nameof(ReadLidar), Type.EmptyTypes));
-                }
-                catch (UnauthorizedAccessException ex)
-                {
-                    stat.status = ex.Message;
-                    Diagnosis.Critical($"[{name}] {ex.Message}", "L2D-" + name);
-                    return;
-                }
-                InitReadLidar();
-                long last = G.watch.TimeStampMillis;
-                while (true)
-                {
-                    try
+                    var frame = ReadLidar();
+                    frame.source = this;
+                    if (frame.original == null)
                     {
-                        var frame = ReadLidar();
-                        frame.source = this;
-                        if (frame.original == null)
-                        {
-                            if (useNormalization) frame.raw = Normalize(frame.raw);
-                            if (useBilateralFilter) frame.raw = Bilateral(frame.raw);
-                        }
-                        frame.original ??= frame.raw.Where(r => r.d > 0)
-                            .Select(r => new Vector2(r.d * MathF.Cos(r.th / 180 * MathF.PI), r.d * MathF.Sin(r.th / 180 * MathF.PI))).ToArray();
-                        var now = G.watch.TimeStampMillis;
-                        frame.st_time = now + time_bias_ms;
-                        lock (stat.notify)
-                        {
-                            stat.interval = now - last;
-                            stat.lidar_tick++;
-                            stat.validPoints = frame.original.Length;
-                            stat.lastCapture = frame;
-                            stat.status = T59();
-                            Monitor.PulseAll(stat.notify);
-                        }
-                        last = now;
+                        if (useNormalization) frame.raw = Normalize(frame.raw);
+                        if (useBilateralFilter) frame.raw = Bilateral(frame.raw);
                     }
-                    catch (Exception ex)
+                    frame.original ??= frame.raw.Where(r => r.d > 0)
+                        .Select(r => new Vector2(r.d * MathF.Cos(r.th / 180 * MathF.PI), r.d * MathF.Sin(r.th / 180 * MathF.PI))).ToArray();
+                    var now = G.watch.TimeStampMillis;
+                    frame.st_time = now + time_bias_ms;
+                    lock (stat.notify)
                     {
-                        stat.status = "error: " + ex.Message;
-                        Diagnosis.Critical("[" + name + "] lidar loop exception: " + ex.Message, "L2D-" + name);
-                        Thread.Sleep(100);
+                        stat.interval = now - last;
+                        stat.lidar_tick++;
+                        stat.validPoints = frame.original.Length;
+                        stat.lastCapture = frame;
+                        stat.status = T59();
+                        Monitor.PulseAll(stat.notify);
                     }
+                    last = now;
                 }
-            }) { Name = "Lidar2D-" + name, IsBackground = true };
-            stat.th.Start();
+                catch (Exception ex)
+                {
+                    stat.status = "error: " + ex.Message;
+                    Diagnosis.Critical("[" + name + "] lidar loop exception: " + ex.Message, "L2D-" + name);
+                    Thread.Sleep(100);
+                }
+            }
         }
     }
 }
