@@ -59,6 +59,29 @@ public class AgentApiTests
     }
 
     [Fact]
+    public void CallAndSetReachMethodsAndSettings()
+    {
+        Assert.Contains($"component {Host.Lidar} (Lidar2D)", (string)Host.Json("/call?cmd=DetourLib.DumpStat()")["result"]);
+        var mainmap = (DetourCore.LocatorTypes.LidarMapSettings)DetourCore.Configuration.conf.positioning[0];
+        try
+        {
+            Assert.Equal("void", (string)Host.Json("/call?cmd=mainmap.SwitchMode(1)")["result"]);
+            Assert.Equal(1, mainmap.mode);
+        }
+        finally { mainmap.mode = 0; }
+        Assert.Equal("subject nothing not found", (string)Host.Json("/call?cmd=nothing.Relocalize()")["error"]);
+
+        var guru = DetourCore.Configuration.conf.guru;
+        var was = guru.rotMapProjectionLength;
+        try
+        {
+            Assert.True((bool)Host.Json("/set?path=guru.rotMapProjectionLength&val=640&nosave=1")["success"]);
+            Assert.Equal(640, guru.rotMapProjectionLength);
+        }
+        finally { guru.rotMapProjectionLength = was; }
+    }
+
+    [Fact]
     public void RegcoreNamesTheBackend() => Assert.NotNull(Host.Json("/api/agent/regcore")["Active"]);
 
     [Fact]

@@ -168,6 +168,12 @@ namespace DetourCore
                     var bmp = RenderGtexMap(Query.name, Query.centerX, Query.centerY, Query.scale, Query.width <= 0 ? 600 : Query.width, Query.height <= 0 ? 600 : Query.height);
                     return new BytesWithContentType { bytes = bmp.SavePngToBytes(), contentType = "image/png" };
                 });
+
+            // — legacy reflective routes (their /api/agent/* mirrors stay purged)
+            PicoHttpServer.AddGetHandler("/call", new { cmd = "" },
+                [I18N.Document(Name = "reflective call", Description = "Calls cmd=<subject>.<Method>(a,b): a public method of the component, odometry or map of that name, else a static of the class of that name; args are converted from strings. Returns {result} or {error}.", Content = "/call?cmd=DetourLib.DumpStat()")] static (Query) => CallReflection(Query.cmd));
+            PicoHttpServer.AddGetHandler("/set", new { path = "", val = "", nosave = 0 },
+                [I18N.Document(Name = "reflective set", Description = "Sets the field path=<subject>.<field> (subject guru, conf, chassis, a component/odometry/map setting's name, or a class) to val=; saved to detour.json unless nosave=1. Returns {success} or {error}.", Content = "/set?path=guru.dumpLocation&val=true&nosave=1")] static (Query) => SetField(Query.path, Query.val, Query.nosave));
         }
 
         // ------------------------------------------------------------------

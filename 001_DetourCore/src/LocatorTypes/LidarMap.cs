@@ -211,6 +211,13 @@ namespace DetourCore.LocatorTypes
             started = true;
         }
 
+        /// <summary>Switches the running map to mode (0 mapping, 1 production, 3 dynamic), as its mode in detour.json would.</summary>
+        public void SwitchMode(int mode)
+        {
+            settings.mode = mode;
+            Diagnosis.Post($"{settings.name}: switched to mode {mode}");
+        }
+
         /// <summary>Removes the keyframes marked for deletion (deletionType 10).</summary>
         public override void Trim()
         {

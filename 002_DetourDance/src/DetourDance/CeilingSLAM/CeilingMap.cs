@@ -130,6 +130,13 @@ public class CeilingMap : Locator
         Diagnosis.Post($"{settings.name}: saved {frames.Count} ceiling keyframes to {filename}");
     }
 
+    /// <summary>Switches the running map to mode (0 mapping, 1 production, 3 dynamic), as its mode in detour.json would.</summary>
+    public void SwitchMode(int mode)
+    {
+        settings.mode = mode;
+        Diagnosis.Post($"{settings.name}: switched to mode {mode}");
+    }
+
     public override void Start()
     {
         if (started) return;
