@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Reflection;
 using DetourCore;
+using DetourCore.Misc;
 using DetourCore.UI;
 using FundamentalLib;
 
@@ -18,7 +20,16 @@ namespace DetourLite
         public static void Main()
         {
             Start();
-            Thread.Sleep(Timeout.Infinite);
+            // a reboot request (G.need_reboot: a silent camera, the UI's button) restarts the
+            // program when autoRebootIfNeeded is set: the same program, arguments and working directory
+            while (!(G.need_reboot && Configuration.conf.autoRebootIfNeeded)) Thread.Sleep(1000);
+            Diagnosis.Post("reboot requested: restarting");
+            var args = Environment.GetCommandLineArgs();
+            var psi = new ProcessStartInfo(Environment.ProcessPath!) { WorkingDirectory = Environment.CurrentDirectory };
+            // run as "dotnet DetourLite.dll": the first argument is the program's assembly
+            foreach (var a in Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? args : args.Skip(1)) psi.ArgumentList.Add(a);
+            Process.Start(psi);
+            Environment.Exit(0);
         }
 
         public static void Start()

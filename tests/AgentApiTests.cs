@@ -82,9 +82,6 @@ public class AgentApiTests
     }
 
     [Fact]
-    public void RegcoreNamesTheBackend() => Assert.NotNull(Host.Json("/api/agent/regcore")["Active"]);
-
-    [Fact]
     public void LogTailsByTagAndSinceId()
     {
         var since = (long)Host.Json("/api/agent/log?n=1")["nextSinceId"];

@@ -51,13 +51,6 @@ public class GpuTests
     }
 
     [Fact]
-    public void AxialPhaseCorrelationSaysItNeedsCuda()
-    {
-        _ = acc;
-        Assert.Contains("needs a CUDA device", Assert.Throws<NotSupportedException>(() => AxialPhaseCorrelation3D.Get("test")).Message);
-    }
-
-    [Fact]
     public void CompressKernelsKeepTheFlaggedItemsInOrder()
     {
         var stream = acc.DefaultStream;
@@ -96,15 +89,6 @@ public class GpuTests
         acc.LaunchAutoGrouped<Index1D, ArrayView<ILDict<float>.KVPair>, int>(Fill, stream, 1, dict.View, 200);
         acc.LaunchAutoGrouped<Index1D, ArrayView<ILDict<float>.KVPair>, ArrayView<float>>(Read, stream, 200, dict.View, got.View);
         Assert.Equal(Enumerable.Range(1, 200).Select(k => k * 0.5f), got.GetAsArray1D(stream));
-    }
-
-    [Fact]
-    public void ReducerFindsTheMinimumAndItsPosition()
-    {
-        var values = Enumerable.Range(0, 5000).Select(i => (float)Math.Sin(i * 0.37) * 100 + 50).ToArray();
-        values[3210] = -77;
-        using var buf = acc.Allocate1D(values);
-        Assert.Equal((-77f, 3210), Reducer.ArgMin(buf.View));
     }
 
     public struct IndexParams : GPUSpatialIndex3DParams

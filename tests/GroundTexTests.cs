@@ -35,13 +35,14 @@ public class GroundTexTests
     {
         _ = Host.Client;
         var rc = new RegCore((DetourCore.CartDefinition.Camera.DownCamera)Configuration.conf.layout.FindByName(Host.Cam));
-        var template = Crop(0, 0, 0);
-        rc.Reg(template, Crop(5, 0, 2), true, 0, -10, 2, 5, 40);
-        var until = DateTime.Now.AddSeconds(10);
-        while ((long)Host.Json("/api/agent/regcore")["Snapshots"]["acceptBoth"] < 1 && DateTime.Now < until) Thread.Sleep(50);
+        long Count(Newtonsoft.Json.Linq.JToken reg, string name) => (long)reg["Snapshots"][name];
+        var before = Host.Json("/api/agent/regcore");
+        // accepted by the active core: the shadow, run on the same pair, accepts it too, and agrees
+        Assert.True(rc.Reg(Crop(0, 0, 0), Crop(5, 0, 2), true, 0, -10, 2, 5, 40).score > RegCore.AcceptConf);
+        Host.Until(() => Count(Host.Json("/api/agent/regcore"), "ran") > Count(before, "ran"));
         var reg = Host.Json("/api/agent/regcore");
-        Assert.Equal("cpu", (string)reg["Active"]);
-        Assert.True((long)reg["Snapshots"]["acceptBoth"] >= 1);
+        Assert.Equal(("cpu", "cpu", "cpu"), ((string)reg["Active"], (string)reg["Shadow"], (string)reg["Snapshots"]["backend"]));
+        Assert.Equal((1L, 1L, 0L), (Count(reg, "posted") - Count(before, "posted"), Count(reg, "acceptBoth") - Count(before, "acceptBoth"), Count(reg, "acceptGpuOnly") - Count(before, "acceptGpuOnly")));
         Assert.Contains("dth=0.000", (string)reg["ShadowStat"]);
     }
 

@@ -120,11 +120,14 @@ public class LidarSlamTests
             Drive(1, 1.5);
             AtTruth(1.5);
 
-            // placed far off: after Relocalize the map finds the cart again
+            // placed far off while standing: the map does not find it there, after Relocalize it does
+            var before = lo.reference;
             DetourLib.SetLocation(Tuple.Create(-3000f, -2000f, 0f));
+            Host.Until(() => lo.reference != before && map.status.StartsWith("not localized"), () => write(1.5));
             DetourLib.Relocalize();
-            Drive(3, 3.5);
-            AtTruth(3.5);
+            var (tx, ty, _) = sim.Pose(1.5);
+            Host.Until(() => LessMath.dist(CartLocation.latest.x, CartLocation.latest.y, (float)tx, (float)ty) < 60, () => write(1.5));
+            AtTruth(1.5);
         }
         finally
         {

@@ -23,6 +23,14 @@ public class RegistrationTests
         Assert.InRange(r.y, -90, -70);
         Assert.InRange(r.th, 3.5f, 4.5f);
         Assert.True(r.score > 0.8, "score " + r.score);
+
+        // reflector points follow the scan's in both arrays: the phase correlation counts only the scan's
+        var scan = Scan(150, -80, 4);
+        var reflectors = Enumerable.Range(0, 8).Select(i => new Vector2(900 * i - 3000, 400 * (i % 3) - 600)).ToArray();
+        var plain = LidarRippleReg.RippleRegistration(scan, reference.oxys, 147, 0.5, 0, 0, 1, 0, scan.Length, reference.oxys.Length, 1.1);
+        var withReflectors = LidarRippleReg.RippleRegistration(scan.Concat(reflectors).ToArray(), reference.oxys.Concat(reflectors).ToArray(),
+            147, 0.5, 0, 0, 1, 0, scan.Length, reference.oxys.Length, 1.1);
+        Assert.Equal(plain, withReflectors);
     }
 
     [Fact]

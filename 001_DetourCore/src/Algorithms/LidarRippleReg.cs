@@ -11,7 +11,9 @@ namespace DetourCore.Algorithms
         const int N = 32;
 
         /// <summary>
-        /// Observed points are placed by (dx, dy, c = cos, s = sin) first. Each point is splatted as
+        /// Only the first observedLen observed and referenceLen reference points, the scan's, are
+        /// used: reflector points follow them in both arrays. Observed points are placed by
+        /// (dx, dy, c = cos, s = sin) first. Each point is splatted as
         /// a Gaussian of gaussw * pixsz cells on cells of px mm. Returns the shift (mm, in
         /// [0, 32 px)) and the peak's height in standard deviations of the correlation surface.
         /// </summary>
@@ -32,8 +34,8 @@ namespace DetourCore.Algorithms
                         g[Wrap(iy + j) * N + Wrap(ix + i)] += Math.Exp(-(ex * ex + ey * ey) / (2 * sigma * sigma));
                     }
             }
-            foreach (var p in observed) Splat(a, c * p.X - s * p.Y + dx, s * p.X + c * p.Y + dy);
-            foreach (var p in reference) Splat(b, p.X, p.Y);
+            foreach (var p in observed.Take(observedLen)) Splat(a, c * p.X - s * p.Y + dx, s * p.X + c * p.Y + dy);
+            foreach (var p in reference.Take(referenceLen)) Splat(b, p.X, p.Y);
             LessMath.Fft2(a, N, false);
             LessMath.Fft2(b, N, false);
             for (int i = 0; i < a.Length; i++)

@@ -40,7 +40,11 @@ namespace DetourCore.LocatorTypes
         {
             using var br = new BinaryReader(File.OpenRead(filename));
             if (br.ReadInt32() != Magic) throw new InvalidDataException(filename + " is not a ground texture map");
-            if (clearFrames) points.Clear();
+            if (clearFrames)
+            {
+                foreach (var kf in points.Values) kf.RemoveHandle();
+                points.Clear();
+            }
             for (int n = br.ReadInt32(); n > 0; n--)
             {
                 var kf = new GroundTexKeyframe
@@ -61,6 +65,7 @@ namespace DetourCore.LocatorTypes
                     return img;
                 };
                 points[kf.id] = kf;
+                if (started) kf.NotifyPropertyChanged();
             }
             settings.filename = filename;
             Diagnosis.Post($"{settings.name}: loaded {points.Count} ground keyframes from {filename}");
@@ -88,9 +93,19 @@ namespace DetourCore.LocatorTypes
 
         public override void Start()
         {
+            foreach (var kf in points.Values) kf.NotifyPropertyChanged();
             status = "started";
             lastRegistered = G.watch.TimeStampMillis;
             started = true;
+        }
+
+        /// <summary>The latest keyframe the odometry handed over, with its camera and registration core.</summary>
+        (GroundTexKeyframe kf, Camera.DownCamera cam, RegCore rc) latest;
+
+        protected override void RelocalizeNow()
+        {
+            var (kf, cam, rc) = latest;
+            if (kf != null) Task.Run(() => Commit(kf, cam, rc));
         }
 
         /// <summary>
@@ -102,6 +117,7 @@ namespace DetourCore.LocatorTypes
         /// </summary>
         public void Commit(GroundTexKeyframe kf, Camera.DownCamera cam, RegCore rc)
         {
+            latest = (kf, cam, rc);
             var now = G.watch.TimeStampMillis;
             bool reloc = relocalizing;
             var near = points.Values.Select(p => (p, d: LessMath.dist(p.x, p.y, kf.x, kf.y)))
@@ -145,13 +161,19 @@ namespace DetourCore.LocatorTypes
             }
             freshness = now - lastRegistered;
             if (settings.allowUpdate && (near.Length == 0 || near[0].d > settings.viewField / 2))
+            {
                 points[kf.id] = kf;
+                kf.NotifyPropertyChanged();
+            }
         }
 
         public override void Trim()
         {
             foreach (var kf in points.Values.Where(k => k.deletionType == 10).ToArray())
+            {
                 points.TryRemove(kf.id, out _);
+                kf.RemoveHandle();
+            }
         }
 
         public override UISelection ExtractSelection(string name)

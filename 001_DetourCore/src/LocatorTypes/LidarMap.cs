@@ -102,6 +102,15 @@ namespace DetourCore.LocatorTypes
             Diagnosis.Post($"{settings.name}: saved {frames.Count} keyframes to {filename}");
         }
 
+        /// <summary>The latest keyframe the odometry handed over, and its lidar.</summary>
+        (LidarKeyframe kf, LayoutDefinition.Component source) latest;
+
+        protected override void RelocalizeNow()
+        {
+            var (kf, source) = latest;
+            if (kf != null) Task.Run(() => Localize(kf, source));
+        }
+
         /// <summary>
         /// Takes a keyframe of the lidar odometry of <paramref name="source"/>: outside mapping
         /// (mode 0), or when asked to relocalize, the map places it and the cart; mapping and
@@ -109,6 +118,7 @@ namespace DetourCore.LocatorTypes
         /// </summary>
         public void Take(LidarKeyframe kf, LidarKeyframe prev, Tuple<float, float, float> fromPrev, LayoutDefinition.Component source)
         {
+            latest = (kf, source);
             if (settings.mode != 0 || relocalizing) Localize(kf, source);
             if (TakesUpdates) CommitFrame(kf, prev, fromPrev);
         }

@@ -137,10 +137,16 @@ namespace DetourCore.LocatorTypes
         /// </summary>
         public void Relocalize()
         {
-            // This only raises the request. Resetting the best score keeps an earlier attempt's
-            // score out of the new one.
+            // This raises the request; the map acts on it at once with the latest frame it has
+            // from its odometry (RelocalizeNow), else with the next one. Resetting the best score
+            // keeps an earlier attempt's score out of the new one.
             relocalizing = true;
             lastRelocalizeBestScore = 0;
+            RelocalizeNow();
+        }
+        /// <summary>Acts on a relocalization request with the latest frame the map has from its odometry.</summary>
+        protected virtual void RelocalizeNow()
+        {
         }
         protected int relocalizedItems;
         protected bool relocalizing;

@@ -1,3 +1,5 @@
+using CycleGUI;
+using CycleGUI.API;
 using DetourCore.Algorithms;
 using DetourCore.CartDefinition;
 using DetourCore.Misc;
@@ -187,6 +189,27 @@ namespace DetourCore.Types
             return 20f;
         }
         public override string prefix => "gtkf_";
+
+        [NonSerialized]
+        PutHandleIcon handle;
+
+        /// <summary>Shows the keyframe as a handle in the workspace, so it can be selected.</summary>
+        public override void NotifyPropertyChanged()
+        {
+            handle?.Remove();
+            handle = Workspace.AddProp(new PutHandleIcon
+            {
+                name = $"H_{prefix}{id}",
+                position = new System.Numerics.Vector3(x / 1000, y / 1000, 0),
+                color = labeledXY || labeledTh ? Color.Gold : Color.SandyBrown,
+                bgColor = Color.Transparent,
+                icon = labeledXY || labeledTh ? "\uf329" : "\uf1b2",
+            });
+            DetourCore.UI.DetourUI.NotifyHandleAdded();
+        }
+
+        /// <summary>Takes the handle out of the workspace.</summary>
+        internal void RemoveHandle() => handle?.Remove();
 
 
         public GroundTexVO source;

@@ -25,7 +25,7 @@ namespace DetourCore.UI
                 });
                 foreach (var c in Configuration.conf.layout.components.ToArray())
                 {
-                    var name = $"U!w-{c.name}:";
+                    var name = $"w-{c.name}:"; // not under "U!", which the main view hides
                     c.DrawWorld(Painter.GetPainter(name), name);
                 }
             }

@@ -102,7 +102,11 @@ public class Lidar3D : Component
                 f.rawOK[i] = (byte)(p.d > 0 ? 1 : 0);
             }
             f.corrected = f.rawXYZ;
-            lock (this) recorder?.Write(bytes, 0, 8 + 16 * n);
+            lock (this)
+            {
+                recorder?.Write(bytes, 0, 8 + 16 * n);
+                recorder?.Flush(); // each frame reaches the file whole: the recording is never closed
+            }
             var now = G.watch.TimeStampMillis;
             lock (stat.notify)
             {

@@ -4,30 +4,14 @@ using ILGPU.Util;
 using ILGPU.Algorithms;
 using ILGPU.Algorithms.ScanReduceOperations;
 using ILGPU.AtomicOperations;
-using ILGPU.Runtime;
 
 namespace DetourDance.GPULib;
 internal class Reducer
 {
-	/// <summary>The smallest value of <paramref name="values"/> and its position, by a reduction on the accelerator.</summary>
-	public static (float val, int pos) ArgMin(ArrayView<float> values)
-	{
-		var acc = DetourCore.GPU.ilacc;
-		var stream = DetourCore.GPU.GetStream();
-		using var entries = acc.Allocate1D<Entry>(values.Length);
-		using var result = acc.Allocate1D<Entry>(1);
-		acc.LaunchAutoGrouped<Index1D, ArrayView<float>, ArrayView<Entry>>(ToEntry, stream, (int)values.Length, values, entries.View);
-		acc.Reduce<Entry, Entry>(stream, entries.View, result.View);
-		var r = result.GetAsArray1D(stream)[0];
-		return (r.Val, r.Pos);
-	}
-
-	static void ToEntry(Index1D i, ArrayView<float> values, ArrayView<Entry> entries) => entries[i] = new Entry(values[i], i);
-
 	/// <summary>
 	/// Min-reduction element: keeps the smaller Val together with its Pos.
 	/// </summary>
-	internal readonly struct Entry(float val, int pos) : IScanReduceOperation<Entry>, IAtomicOperation<Entry>, ICompareExchangeOperation<Entry>
+	readonly struct Entry(float val, int pos) : IScanReduceOperation<Entry>, IAtomicOperation<Entry>, ICompareExchangeOperation<Entry>
 	{
 		public float Val { get; } = val;
 		public int Pos { get; } = pos;

@@ -304,9 +304,6 @@ public class AxialPhaseCorrelation3D {
     }
 
     private AxialPhaseCorrelation3D(string name) {
-        // cuFFT runs on CUDA devices only
-        if (DetourCore.GPU.ilacc is not CudaAccelerator)
-            throw new NotSupportedException($"AxialPhaseCorrelation3D {name} needs a CUDA device for cuFFT, and the accelerator is {DetourCore.GPU.ilacc?.AcceleratorType.ToString() ?? "none"}");
         this.name = name;
         cufft = new();
 
