@@ -101,12 +101,13 @@ public static class Program
     }
 
     /// <summary>
-    /// 3D camera clouds of the ceiling above the cart (64 x 48 rays, 70 x 55 degrees): a frame
-    /// counter, the point count, then (x, y, z mm in the cart-aligned frame, intensity) floats.
+    /// 3D camera clouds of the ceiling above the cart (192 x 144 rays, 70 x 55 degrees), each point
+    /// where its ray meets the ceiling: a frame counter, the point count, then (x, y, z mm in the
+    /// cart-aligned frame, intensity) floats.
     /// </summary>
     public static Action<double> Camera3D(Simulation sim, string name)
     {
-        const int maxPoints = 1 << 18, w = 64, h = 48;
+        const int maxPoints = 1 << 18, w = 192, h = 144;
         var dobj = new DObject(name, 8 + 16 * maxPoints);
         int counter = 0;
         return t =>
@@ -121,8 +122,8 @@ public static class Program
                 for (int j = 0; j < w; j++)
                 {
                     double u = Math.Tan((j - w / 2 + 0.5) / w * 70 / 180 * Math.PI), v = Math.Tan((i - h / 2 + 0.5) / h * 55 / 180 * Math.PI);
-                    double wx = x + (c * u - s * v) * 2000, wy = y + (s * u + c * v) * 2000, z = Simulation.Ceiling(wx, wy);
-                    bw.Write((float)(u * z)); bw.Write((float)(v * z)); bw.Write((float)z); bw.Write((float)Simulation.Floor(wx, wy));
+                    double dx = c * u - s * v, dy = s * u + c * v, z = Simulation.CeilingAlong(x, y, dx, dy);
+                    bw.Write((float)(u * z)); bw.Write((float)(v * z)); bw.Write((float)z); bw.Write((float)Simulation.Floor(x + dx * z, y + dy * z));
                 }
             dobj.Post(ms.ToArray());
         };
@@ -233,8 +234,30 @@ public class Simulation
         return (wall, false);
     }
 
-    /// <summary>The ceiling's height above the 3D camera (mm) at world (x, y): 2500, with 300 mm beams every 1.2 m.</summary>
+    /// <summary>The ceiling's height above the 3D camera (mm) at world (x, y): 2500, with 300 mm deep beams every 1.2 m in x (200 mm wide) and 1.5 m in y (150 mm wide).</summary>
     public static double Ceiling(double x, double y) => ((x % 1200 + 1200) % 1200 < 200 || (y % 1500 + 1500) % 1500 < 150) ? 2200 : 2500;
+
+    /// <summary>
+    /// The height (mm) at which the ray from the 3D camera at world (x, y), rising dx, dy mm across
+    /// per mm up, first meets the ceiling: a beam's underside at 2200, else a beam's side, else the
+    /// ceiling at 2500.
+    /// </summary>
+    public static double CeilingAlong(double x, double y, double dx, double dy)
+    {
+        if (Ceiling(x + dx * 2200, y + dy * 2200) == 2200) return 2200;
+        return Math.Min(2500, Math.Min(BeamSide(x, dx, 1200, 200), BeamSide(y, dy, 1500, 150)));
+    }
+
+    /// <summary>
+    /// The height at which p + d z, between beams (every period mm, width mm wide) at 2200, reaches
+    /// the side of the next beam it runs to.
+    /// </summary>
+    static double BeamSide(double p, double d, double period, double width)
+    {
+        if (d == 0) return double.MaxValue;
+        double q = p + d * 2200, side = d > 0 ? Math.Ceiling(q / period) * period : Math.Floor(q / period) * period + width;
+        return (side - p) / d;
+    }
 
     /// <summary>The floor's grey level at world (x, y) mm: value noise at 2 and 6 mm.</summary>
     public static byte Floor(double x, double y) => (byte)(Noise(x / 2, y / 2) * 150 + Noise(x / 6, y / 6) * 105);

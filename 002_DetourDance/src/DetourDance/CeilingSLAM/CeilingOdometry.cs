@@ -1,3 +1,4 @@
+extern alias Core;
 using System.Drawing;
 using System.Numerics;
 using DetourCore;
@@ -24,7 +25,7 @@ public class CeilingOdometry : Odometry
     public bool pause;
 
     [StatusMember(Name = "状态")]
-    public string status = DaltaRel.Names.T17();
+    public string status = Core::DaltaRel.Names.T17();
     [StatusMember(Name = "配准分数")]
     public float score;
     [StatusMember(Name = "帧数")]
