@@ -39,9 +39,9 @@ public class CeilingTests
             Assert.True(LessMath.dist(pos.x, pos.y, (float)x, (float)y) < 60, $"at {pos.x},{pos.y}, truly {x},{y}, {co.status}");
             Assert.InRange(LessMath.normalizeTh(pos.th - (float)th), -2, 2);
 
+            // the map registers the keyframes handed over beside the tracking
             var map = (CeilingMap)mapSettings.GetInstance();
-            Assert.True(map.frames.Count >= 2, map.status);
-            Assert.True(map.frames.Values.Count(f => f.connected.Count > 0) >= 2, map.status);
+            Host.Until(() => map.frames.Values.Count(f => f.connected.Count > 0) >= 2);
         }
         finally
         {

@@ -130,7 +130,8 @@ public class CeilingOdometry : Odometry
         keyframes++;
         if (Configuration.conf.positioning.FirstOrDefault(p => p.name == cset.correlatedMap) is CeilingMapSettings ms
             && ms.GetInstance() is CeilingMap map && map.started)
-            map.Commit(kf, cam);
+            // off the tracking thread, one at a time: registering on the map takes longer than a frame
+            Task.Run(() => { lock (map) map.Commit(kf, cam); });
     }
 
     /// <summary>The camera's point (mm) on the cart: the mount's offset and heading applied to x, y; z kept.</summary>
