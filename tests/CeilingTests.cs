@@ -28,12 +28,7 @@ public class CeilingTests
             double t = 0;
             // the last place twice: the odometry takes a frame once it is through with the one before
             for (int k = 0; k <= 100; k++)
-            {
-                long n = co.frames;
-                write(t = Math.Min(k, 99) * 0.05);
-                var until = DateTime.Now.AddSeconds(5);
-                while (co.frames == n && DateTime.Now < until) Thread.Sleep(2);
-            }
+                Host.Feed(() => write(t = Math.Min(k, 99) * 0.05), () => co.frames);
             var (x, y, th) = sim.Pose(t);
             var pos = CartLocation.latest;
             Assert.True(LessMath.dist(pos.x, pos.y, (float)x, (float)y) < 60, $"at {pos.x},{pos.y}, truly {x},{y}, {co.status}");

@@ -37,12 +37,7 @@ public class LidarSlamTests
             DetourLib.SetLocation(Tuple.Create((float)p0.x, (float)p0.y, (float)p0.th));
             double t = 0;
             for (int k = 0; k < 140; k++)
-            {
-                long n = lo.frames;
-                write(t = k * 0.05);
-                var until = DateTime.Now.AddSeconds(5);
-                while (lo.frames == n && DateTime.Now < until) Thread.Sleep(2);
-            }
+                Host.Feed(() => write(t = k * 0.05), () => lo.frames);
             var (x, y, th) = sim.Pose(t);
             var pos = CartLocation.latest;
             Assert.True(LessMath.dist(pos.x, pos.y, (float)x, (float)y) < 60, $"at {pos.x},{pos.y}, truly {x},{y}");
@@ -98,12 +93,7 @@ public class LidarSlamTests
             void Drive(double from, double to)
             {
                 for (double t = from; t <= to + 1e-9; t += 0.05)
-                {
-                    long n = lo.frames;
-                    write(t);
-                    var until = DateTime.Now.AddSeconds(5);
-                    while (lo.frames == n && DateTime.Now < until) Thread.Sleep(2);
-                }
+                    Host.Feed(() => write(t), () => lo.frames);
                 Thread.Sleep(100);
             }
             void AtTruth(double t)
