@@ -57,6 +57,59 @@ public class PluginTests
     }
 
     [Fact]
+    public void ProjectedPlanarizedAndAggregatedLidarsReadFramesBehindTheirGates()
+    {
+        _ = Host.Client;
+        Host.Capture(Host.Lidar3D);
+        Host.Capture(Host.Lidar);
+        var second = new Lidar2D { name = "t_lidar2", x = 500, th = 180 };
+        Configuration.conf.layout.components.Add(second);
+        try
+        {
+            Host.Capture(second.name);
+            var sim = new Simulation();
+            Action<double> write3d = Program.Lidar3D(sim, Host.Lidar3D), write1 = Program.Lidar2D(sim, Host.Lidar), write2 = Program.Lidar2D(sim, second.name);
+            // as the capture loop does once its licence check has passed; the stand-in writes the cart's view at time 0 until the read returns
+            LidarFrame Read(Lidar2D l)
+            {
+                l.InitReadLidar();
+                var read = Task.Run(l.ReadLidar);
+                Host.Until(() => read.IsCompleted, () => { write3d(0); write1(0); write2(0); });
+                return read.Result;
+            }
+            // the room's walls lie 1.4 m to 8.1 m from the cart, 2 m off the centre
+            var proj = (ProjectedStatic3DLidar)Configuration.conf.layout.FindByName(Host.Proj);
+            var f = Read(proj);
+            Assert.InRange(f.original.Length, 100, 4096);
+            Assert.All(f.original, p => Assert.InRange(p.Length(), 1400, 8100));
+            var st = proj.GetStatus<ProjectedStatic3DLidar.ProjectedStatic3DLidarStat>();
+            Assert.Equal((f.original.Length, false), (st.projectedPoints, st.lowConfidence));
+            Assert.Matches(@"^valid=[1-9]\d*, ground=[1-9]\d*, vertical=[1-9]\d*, static=[1-9]\d*, dyn=\d+$", st.labels);
+
+            var planar = Read(new PlanarRotary3DLidar { name = "t_planar", lidar3dName = Host.Lidar3D });
+            Assert.True(planar.original.Length > 300);
+            Assert.All(planar.original, p => Assert.InRange(p.Length(), 1400, 8100));
+            var deep = (PlanarRotary3DLidar.PlannarizedLidar3dFrame)Read(new DeepPlanar3DLidar { name = "t_deep", lidar3dName = Host.Lidar3D, depth = 3 });
+            Assert.Equal(3 * 20000, deep.frame3d.rawXYZ.Length);
+            Assert.All(deep.original, p => Assert.InRange(p.Length(), 1400, 8100));
+
+            var agg = Read(new AggregateLidar { name = "t_agg", lidars = $"{Host.Lidar}, {second.name}" });
+            var (a, b) = (((Lidar2D)Configuration.conf.layout.FindByName(Host.Lidar)).GetStatus<Lidar2DStat>().lastCapture.original, second.GetStatus<Lidar2DStat>().lastCapture.original);
+            Assert.Equal(a.Length + b.Length, agg.original.Length);
+            Assert.All(a.Select((p, i) => (p, i)), q => Assert.True(Vector2.Distance(q.p, agg.original[q.i]) < 0.1f));
+            // the second lidar sits 500 mm ahead, turned round
+            Assert.All(b.Select((p, i) => (p, i)), q => Assert.True(Vector2.Distance(new Vector2(500 - q.p.X, -q.p.Y), agg.original[a.Length + q.i]) < 0.1f));
+
+            var wrong = new AggregateLidar { name = "t_agg2", lidars = $"{Host.Lidar},nothere" };
+            Assert.Contains("nothere", Assert.ThrowsAny<Exception>(wrong.InitReadLidar).Message);
+        }
+        finally
+        {
+            Configuration.conf.layout.components.Remove(second);
+        }
+    }
+
+    [Fact]
     public void PlannarCamera3DRendersThePointsFromAbove()
     {
         _ = Host.Client;
