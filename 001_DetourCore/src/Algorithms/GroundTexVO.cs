@@ -153,11 +153,7 @@ namespace DetourCore.Algorithms
                 var nrel = FromPixels(cam, r.X, r.Y, r.th);
                 motion = SolveTransform2D(rel, nrel);
                 rel = nrel;
-                var pose = Transform2D(reference.Get2dP, rel);
-                TightCoupler.CommitLocation(cam, new Location(new Frame())
-                {
-                    x = pose.Item1, y = pose.Item2, th = pose.Item3, st_time = frame.st_time, reference = reference,
-                });
+                var pose = TightCoupler.CommitRelative(cam, reference, rel, frame.st_time);
                 status = $"tracking on {reference.id}";
                 if (MathF.Sqrt(rel.Item1 * rel.Item1 + rel.Item2 * rel.Item2) > reference.translationThres() || Math.Abs(rel.Item3) > reference.rotationThres())
                 {

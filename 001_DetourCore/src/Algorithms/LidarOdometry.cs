@@ -89,11 +89,7 @@ namespace DetourCore.Algorithms
                 var nrel = Tuple.Create(r.x, r.y, r.th);
                 motion = SolveTransform2D(rel, nrel);
                 rel = nrel;
-                var pose = Transform2D(reference.Get2dP, rel);
-                TightCoupler.CommitLocation(lidar, new Location(new Frame())
-                {
-                    x = pose.Item1, y = pose.Item2, th = pose.Item3, st_time = frame.st_time, reference = reference,
-                });
+                var pose = TightCoupler.CommitRelative(lidar, reference, rel, frame.st_time);
                 status = $"tracking on {reference.id}";
                 if (Math.Sqrt(rel.Item1 * rel.Item1 + rel.Item2 * rel.Item2) > lset.switchingDist || Math.Abs(rel.Item3) > 45 || r.score < lset.GoodScore)
                 {

@@ -71,6 +71,17 @@ namespace DetourCore.Algorithms
             }
         }
 
+        /// <summary>Commits the cart at rel in the reference keyframe's frame, as comp measured it at st_time; returns that pose.</summary>
+        public static Tuple<float, float, float> CommitRelative(Component comp, Keyframe reference, Tuple<float, float, float> rel, long st_time)
+        {
+            var pose = LessMath.Transform2D(reference.Get2dP, rel);
+            CommitLocation(comp, new Location(new Frame())
+            {
+                x = pose.Item1, y = pose.Item2, th = pose.Item3, st_time = st_time, reference = reference,
+            });
+            return pose;
+        }
+
         /// <summary>
         /// Commits a location measured by <paramref name="comp"/>; returns the coupled location, or
         /// null and the reason the commit was refused.

@@ -105,11 +105,7 @@ public class CeilingOdometry : Odometry
             var nrel = Tuple.Create(r.x, r.y, r.th);
             motion = SolveTransform2D(rel, nrel);
             rel = nrel;
-            var pose = Transform2D(reference.Get2dP, rel);
-            TightCoupler.CommitLocation(cam, new Location(new Frame())
-            {
-                x = pose.Item1, y = pose.Item2, th = pose.Item3, st_time = frame.st_time, reference = reference,
-            });
+            var pose = TightCoupler.CommitRelative(cam, reference, rel, frame.st_time);
             status = $"tracking on {reference.id}";
             var d = MathF.Sqrt(rel.Item1 * rel.Item1 + rel.Item2 * rel.Item2);
             // short of minSwitchingDist the cart counts as turning on the spot
