@@ -19,12 +19,12 @@ public class CeilingTests
         Configuration.conf.odometries.Add(odo);
         try
         {
-            DetourLib.StartAll();
-            var co = (CeilingOdometry)odo.GetInstance();
             var sim = new Simulation();
             var write = Program.Camera3D(sim, Host.Cam3D);
             var p0 = sim.Pose(0);
             DetourLib.SetLocation(Tuple.Create((float)p0.x, (float)p0.y, (float)p0.th));
+            DetourLib.StartAll();
+            var co = (CeilingOdometry)odo.GetInstance();
             double t = 0;
             // the last place twice: the odometry takes a frame once it is through with the one before
             for (int k = 0; k <= 100; k++)
