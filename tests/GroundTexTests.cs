@@ -46,6 +46,38 @@ public class GroundTexTests
         Assert.Contains("dth=0.000", (string)reg["ShadowStat"]);
     }
 
+    /// <summary>A shadow core whose registrations take 1.5 s; it notes a dispose that comes during one.</summary>
+    sealed class SlowCore : IShadowRegCore
+    {
+        public volatile bool registering, disposedDuringRegistration;
+        public void Init(int width, int height, float[] meshX, float[] meshY) { }
+        public void InitRegOnly() { }
+        public void Load(byte[] image, int regIdx) { }
+        public void Preprocess(int regIdx, int algoIdx) { }
+        public void Set(int algoIdx) { }
+        public byte[] Crop(byte[] raw, int regIdx) => null;
+        public (float X, float Y, float th, float score) Reg(int algoIdx, bool withPos, float x, float y, float th, float thRange, float xyRange)
+        {
+            registering = true;
+            Thread.Sleep(1500);
+            registering = false;
+            return default;
+        }
+        public void Dispose() => disposedDuringRegistration = registering;
+    }
+
+    [Fact]
+    public void ShadowDisposesItsCoreAfterTheRegistrationInProgress()
+    {
+        var core = new SlowCore();
+        var shadow = new RegCoreShadow(core, "slow");
+        shadow.MirrorInitRegOnly();
+        shadow.Post(new byte[1], new byte[1], false, 0, 0, 0, 0, 0, 0, 0, 0, 0);
+        Host.Until(() => core.registering);
+        shadow.Dispose();
+        Assert.False(core.disposedDuringRegistration);
+    }
+
     [Fact]
     public void OdometryFollowsTheCameraAndTheMapRoundTrips()
     {

@@ -75,6 +75,19 @@ public class SensorTests
         using var bmp = frame.getBitmap();
         Assert.Equal((320, 320), (bmp.Width, bmp.Height));
         Assert.False(Camera.TryBytesToBitmap(new byte[10], 320, 320, 1, out _, "test"));
+
+        // a signal whose frame counter is unchanged publishes nothing: the next frame is still
+        // copied into the buffer that is not published
+        Thread.Sleep(200);
+        var (published, counter) = (stat.buffer, stat.scanC);
+        var same = new byte[28 + 320 * 320];
+        foreach (var (at, v) in new[] { (0, 320), (4, 320), (8, 1), (12, (int)counter), (24, 320 * 320) })
+            BitConverter.TryWriteBytes(same.AsSpan(at), v);
+        new FundamentalLib.DObject(Host.Cam, 16 * 1024 * 1024).Post(same);
+        Thread.Sleep(200);
+        write(t += 0.05);
+        Host.Until(() => stat.scanC != counter);
+        Assert.NotEqual(published, stat.buffer);
     }
 
     static ExternPosition Extern(string name, string inputType = "web")

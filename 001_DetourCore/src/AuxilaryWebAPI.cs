@@ -52,7 +52,7 @@ namespace DetourCore {
 					return JsonConvert.SerializeObject(new { up, down, left, right, pt = ct });
 				});
 			PicoHttpServer.AddGetHandler("/getMapPng",
-				new { centerX = 0f, centerY = 0f, scale = 0f, width = 0, height = 0, showKeypoints = true },
+				new { centerX = 0f, centerY = 0f, scale = 0f, width = 600, height = 600, showKeypoints = true },
 				[Document(Name = "map png",
 				Description = "LidarMap occupancy render as PNG: centerX/centerY in world mm, scale in px/mm, width/height in px. scale=0 auto-fits the whole map. showKeypoints=false hides the keyframe points.")]
 				(arg) => {

@@ -130,14 +130,13 @@ namespace DetourCore
             foreach (var device in ilctx)
             {
                 DetourCore.Debug.D.Log($"  > ILGPU:{device.Name}, cores={device.NumMultiprocessors}");
-                // Strict comparison keeps the first device on ties.
-                if (bestDevice == null || device.NumMultiprocessors > bestDevice.NumMultiprocessors)
+                // CPU accelerators are skipped; strict comparison keeps the first device on ties.
+                if (device.AcceleratorType != AcceleratorType.CPU && (bestDevice == null || device.NumMultiprocessors > bestDevice.NumMultiprocessors))
                 {
                     bestDevice = device;
                 }
             }
-            // Only the device with the most multiprocessors is considered. If that is a CPU
-            // accelerator, none is created.
+            // The GPU with the most multiprocessors is used. Without one, none is created.
             if (bestDevice != null && bestDevice.AcceleratorType != AcceleratorType.CPU)
             {
                 ilacc = bestDevice.CreateAccelerator(ilctx);

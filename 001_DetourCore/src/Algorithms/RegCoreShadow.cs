@@ -191,7 +191,7 @@ namespace DetourCore.Algorithms
         readonly double[] _ms    = new double[Window], _cropDiff = new double[Window];
         int _n, _nCrop;
         long _bothAccept, _onlyPrimary, _onlyShadow, _neither, _afterDropRuns;
-        long _lastSeqRun = -1;
+        long _droppedAtLastRun;
 
         // Init deferred to the worker thread. _initAction is handed over under _sync;
         // _inited marks that the worker has run it.
@@ -207,9 +207,9 @@ namespace DetourCore.Algorithms
             lock (_sync)
             {
                 _ran++;
-                // A gap in the processed sequence means jobs were skipped before this one.
-                if (j.seq != _lastSeqRun + 1) _afterDropRuns++;
-                _lastSeqRun = j.seq;
+                // A drop since the previous run means jobs were skipped before this one.
+                if (_dropped != _droppedAtLastRun) _afterDropRuns++;
+                _droppedAtLastRun = _dropped;
 
                 // AcceptConf is read on every record, so changing it affects only later runs and
                 // does not reclassify past counts.
@@ -298,10 +298,10 @@ namespace DetourCore.Algorithms
         public void Dispose()
         {
             // Clearing _running before PulseAll lets a waiting Pop wake and return null. The join
-            // waits at most one second before the core is disposed.
+            // waits for a registration in progress to finish before the core is disposed.
             _running = false;
             lock (_sync) Monitor.PulseAll(_sync);
-            try { _thread.Join(1000); } catch { }
+            try { _thread.Join(); } catch { }
             try { _core.Dispose(); } catch { }
         }
     }

@@ -515,7 +515,7 @@ namespace DetourCore.Algorithms
                     LessMath.nth_element(dts, 0, l, cntp - 1);
                     LessMath.nth_element(dts, l + 1, r, cntp - 1);
 
-                    for (int i = l; i < r - 1; i++)
+                    for (int i = l; i < r; i++)
                         dmean += dts[i];
                     dmean /= (r - l);
                 }

@@ -490,11 +490,10 @@ public class Camera
                                 Diagnosis.Post("[" + name + "] camera frame interval=" + (cnt - stat.scanC), "DC-" + name);
                             }
                             long producerTicks = *(long*)(dobj.myPtr + 16);
-                            // Frames alternate between two buffers by the parity of jjj, so the
-                            // copy for the next iteration goes to the buffer that is not currently
-                            // published.
-                            buffer = jjj % 2 == 0 ? (void*)buffer1 : (void*)buffer2;
-                            bufferBW = jjj % 2 == 0 ? (void*)bufferBW1 : (void*)bufferBW2;
+                            // Frames alternate between two buffers: the copy goes to the buffer
+                            // that is not currently published.
+                            buffer = stat.buffer != (nint)buffer1 ? (void*)buffer1 : (void*)buffer2;
+                            bufferBW = buffer == buffer1 ? (void*)bufferBW1 : (void*)bufferBW2;
                             // pixel data always begins after the immutable 28-byte header.
                             Buffer.MemoryCopy((void*)(dobj.myPtr + CameraHeaderBytes), buffer, imageBytes, imageBytes);
                         }

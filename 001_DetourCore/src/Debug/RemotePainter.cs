@@ -28,7 +28,7 @@ public class RemotePainter : MapPainter {
 		// This step reads scale and center from the fields when it is drawn, not when it is
 		// recorded.
 		ga.Add(g => {
-			var p = new Pen(pen, width);
+			using var p = new Pen(pen, width);
 			g.DrawEllipse(
 				p,
 				paintW / 2 + dx1 * scale - centerX * scale - 1,
@@ -66,8 +66,8 @@ public class RemotePainter : MapPainter {
 	public override void drawDotG(Color pen, float w, float x1, float y1) {
 		// Record layout: opcode 1, RGB, then w, x1, y1 as floats (16 bytes).
 		actions.Add([.. new byte[] { 1, pen.R, pen.G, pen.B }, .. BitConverter.GetBytes(w), .. BitConverter.GetBytes(x1), .. BitConverter.GetBytes(y1),]);
-		ga.Add(g => g.DrawEllipse(new Pen(pen, w), paintW / 2 + x1 * scale - centerX * scale - 2,
-			paintH / 2 - y1 * scale + centerY * scale - 2, 5, 5));
+		ga.Add(g => { using var p = new Pen(pen, w); g.DrawEllipse(p, paintW / 2 + x1 * scale - centerX * scale - 2,
+			paintH / 2 - y1 * scale + centerY * scale - 2, 5, 5); });
 		gsa.Add((sb, v) => {
 			var dx = (int)Math.Round(v.paintW / 2 + x1 * v.scale - v.centerX * v.scale - 2);
 			var dy = (int)Math.Round(v.paintH / 2 - y1 * v.scale + v.centerY * v.scale - 2);
@@ -82,8 +82,8 @@ public class RemotePainter : MapPainter {
 		actions.Add([.. new byte[] { 2 }, .. BitConverter.GetBytes(data.Length), .. data, color.R, color.G, color.B, .. BitConverter.GetBytes(x1), .. BitConverter.GetBytes(y1),]);
 		var dx1 = x1;
 		var dy1 = y1;
-		ga.Add(g => g.DrawString(str, SystemFonts.DefaultFont!, new SolidBrush(color), paintW / 2 + dx1 * scale - centerX * scale - 1,
-			paintH / 2 - dy1 * scale + centerY * scale - 1));
+		ga.Add(g => { using var b = new SolidBrush(color); g.DrawString(str, SystemFonts.DefaultFont!, b, paintW / 2 + dx1 * scale - centerX * scale - 1,
+			paintH / 2 - dy1 * scale + centerY * scale - 1); });
 		gsa.Add((sb, v) => {
 			var x1 = (int)Math.Round(v.paintW / 2 + dx1 * v.scale - v.centerX * v.scale - 1);
 			var y1 = (int)Math.Round(v.paintH / 2 - dy1 * v.scale + v.centerY * v.scale - 1);

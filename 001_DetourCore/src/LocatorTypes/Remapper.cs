@@ -898,14 +898,15 @@ namespace DetourCore.LocatorTypes
         {
             try
             {
-                foreach (var p in this.sites)
-                    p.api.Remove();
-                // A file containing JSON null gives an empty list rather than an exception. Old
-                // handles are removed first because the old RemapKF objects are dropped here.
-                this.sites = (JsonConvert.DeserializeObject<List<Remap>>(File.ReadAllText(filename)) ?? new List<Remap>()).Select(p => new RemapKF
+                // A file containing JSON null gives an empty list rather than an exception. It is
+                // read before the old handles are removed, so a bad file leaves the old sites.
+                var sites = (JsonConvert.DeserializeObject<List<Remap>>(File.ReadAllText(filename)) ?? new List<Remap>()).Select(p => new RemapKF
                 {
                     remap = p
                 }).ToList();
+                foreach (var p in this.sites)
+                    p.api.Remove();
+                this.sites = sites;
                 for (var i = 0; i < this.sites.Count; i++)
                 {
                     var s = this.sites[i];
@@ -919,6 +920,7 @@ namespace DetourCore.LocatorTypes
             catch (Exception e)
             {
                 Misc.Diagnosis.Post("Bad remap file " + filename + ", ex=" + e.FormatEx());
+                return false;
             }
 
             this.settings.filename = filename;

@@ -92,9 +92,9 @@ namespace DetourCore.Types
             for (int i = 0; i < 10; i++)
             {
                 storage.TryGetValue(h + i, out t);
-                // An empty slot ends the search and returns null.
+                // An empty slot may be one a removed pair left, so the search goes on past it.
                 if (t == null)
-                    return null;
+                    continue;
                 if (equal(id1, id2, t))
                     return t;
             }
@@ -108,9 +108,9 @@ namespace DetourCore.Types
             RegPair t = null;
             for (int i = 0; i < 10; i++)
             {
-                // Same probing as Get; an empty slot ends the search.
+                // Same probing as Get; the search goes on past an empty slot.
                 if (!storage.TryGetValue(h + i, out t))
-                    return null;
+                    continue;
                 if (equal(id1, id2, t))
                 {
                     storage.TryRemove(h + i, out t);

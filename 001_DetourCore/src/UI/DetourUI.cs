@@ -42,10 +42,11 @@ namespace DetourCore.UI
                         if (handleTouchDt.AddMilliseconds(300) < DateTime.Now)
                         {
                             handleTouched = false;
-                            foreach (var selOp in selOps)
-                            {
-                                selOp.SetObjectSelectable("H_.*");
-                            }
+                            lock (selOps)
+                                foreach (var selOp in selOps)
+                                {
+                                    selOp.SetObjectSelectable("H_.*");
+                                }
                         }
                     }
                 }
@@ -564,6 +565,7 @@ namespace DetourCore.UI
                                 StopContourRedraw();
                                 _layoutViewport!.Exit();
                                 _layoutViewport = null;
+                                lock (_layoutSelSync) { _layoutSelectOp = null; _layoutSelectablesIssued = false; }
                                 layoutViewer--;
                                 pb.Panel.Exit();
                                 return;
@@ -661,6 +663,7 @@ namespace DetourCore.UI
                             if (pb.Button("\uF1F8", "", "", "", comp == null))
                             {
                                 Configuration.conf.layout.components.Remove(comp!);
+                                _layoutSelectedComponent = null;
                                 GUI.GetPanelInstancingObject(comp!)?.Exit();
                                 pb.Panel.Repaint(false);
                                 return;
@@ -909,7 +912,7 @@ namespace DetourCore.UI
             {
                 if (pb.ButtonGroup("Actions", [.. alist.Select(p => p.Name)], out var tsel))
                 {
-                    alist[tsel].Invoke(c, []);
+                    alist[tsel].Invoke(alist[tsel].DeclaringType!.IsInstanceOfType(c) ? c : status, []);
                 }
             }
         }
@@ -1016,9 +1019,12 @@ namespace DetourCore.UI
                 }
                 else
                 {
-                    var pc = Configuration.conf.layout.chassis.contour.Length;
-                    Configuration.conf.layout.chassis.contour[pc - 2] = pos.mouse_end_XYZ.X * 1000;
-                    Configuration.conf.layout.chassis.contour[pc - 1] = pos.mouse_end_XYZ.Y * 1000;
+                    lock (_contourRedrawLock)
+                    {
+                        var pc = Configuration.conf.layout.chassis.contour.Length;
+                        Configuration.conf.layout.chassis.contour[pc - 2] = _contourRedrawPoints[pc - 2] = pos.mouse_end_XYZ.X * 1000;
+                        Configuration.conf.layout.chassis.contour[pc - 1] = _contourRedrawPoints[pc - 1] = pos.mouse_end_XYZ.Y * 1000;
+                    }
                 }
                 vehicleLayout?.Repaint(false);
             };
