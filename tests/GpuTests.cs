@@ -153,6 +153,13 @@ public class GpuTests
             bool In(float p, float c) => p / 1000 >= c - 1 && p / 1000 < c + 1;
             Assert.Equal(pts.Count(p => In(p.X, k.X) && In(p.Y, k.Y) && In(p.Z, k.Z)), got[i]);
         }
+
+        // spread over 40 m the points fill thousands of cells, and a cell whose slots are taken probes on: each point finds itself
+        var wide = pts.Select(p => p * new Vector3(8, 8, 1)).ToArray();
+        using var wideB = acc.Allocate1D(wide);
+        index.GenDict<FloorSloter>(wideB, wide.Length);
+        index.NN<Dist2>(wideB, wide.Length);
+        Assert.Equal(Enumerable.Range(0, wide.Length), index.hitSlot.GetAsArray1D(index.Stream).Take(wide.Length));
     }
 
     [Fact]
@@ -171,5 +178,25 @@ public class GpuTests
         var cells = moved.grid.Values.OrderBy(c => c.qt.T.X).ToArray();
         Assert.Equal(new[] { -1000f, -400f }, cells.Select(c => c.qt.T.X));
         Assert.Equal(scan.corrected[5] + new Vector3(-400, -200, 0), cells[1].correctedTranslated[5]);
+    }
+
+    [Fact]
+    public void FourMatureCellsKeepWhatTwoSeeAroundAFarOrigin()
+    {
+        _ = acc;
+        var room = PluginTestsRoom.Room3D(0, 0, 0);
+        // the first cell holds a short scan of 200 readings; the last two see only the room behind the lidar
+        var half = new Lidar3DFrame { corrected = room.corrected, rawAZD = room.rawAZD, rawOK = room.corrected.Select(p => (byte)(p.X < 0 ? 1 : 0)).ToArray() };
+        Lidar3DFrame[] scans = [PluginTestsRoom.Room3D(0, 0, 0, 200), room, half, half];
+        // all four 30 m from the world origin, where the keyframe moves to
+        var at = new QT_Transform { Q = Quaternion.Identity, T = new Vector3(30000, 0, 0) };
+        var kf = new Lidar3DKeyframe();
+        for (int k = 0; k < 4; k++) kf.grid[k] = new Lidar3DKeyframe.GridContent { scan = scans[k], qt = at, optimizeIters = 10 };
+        kf.FinalizeSampling();
+        Assert.Contains(kf.rawpc, p => p.X > 31000);
+        var agg = kf.Propagate(at).grid[0].scan.corrected;
+        // capped at five times the first cell's readings
+        Assert.Equal(1000, agg.Length);
+        Assert.Contains(agg, p => p.X > 1000);
     }
 }

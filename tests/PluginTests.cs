@@ -57,6 +57,18 @@ public class PluginTests
     }
 
     [Fact]
+    public void FineSweepFindsTheExtremesPastAZeroFirstReading()
+    {
+        _ = Host.Client;
+        var mid = new PlanarMid360 { fineSweep = true, frameTime = 0, copy = new Lidar3D.Lidar3DStat() };
+        var f = new Lidar3DFrame { counter = 1, rawAZD = new[] { 0f, 500, 300, 800, 400 }.Select(d => new Lidar3D.LidarPoint3D { d = d }).ToArray(), rawXYZ = new Vector3[5] };
+        var read = Task.Run(mid.ReadLidar);
+        Host.Until(() => read.IsCompleted, () => { lock (mid.copy.notify) { mid.copy.lastCapture = f; Monitor.PulseAll(mid.copy.notify); } });
+        var st = (PlanarMid360.Mid360Stat)mid.status;
+        Assert.Equal((3, 2), (st.maxPnt, st.minPnt));
+    }
+
+    [Fact]
     public void ProjectedPlanarizedAndAggregatedLidarsReadFramesBehindTheirGates()
     {
         _ = Host.Client;
@@ -153,15 +165,20 @@ public class PluginTests
         // the box's lowest rows stand within the ground clearance and stay unlabelled
         Assert.True(r.Labels.Skip(reference.Length).Count(l => l is CloudPointLabel.Dynamic or CloudPointLabel.Movable) >= 250);
         Assert.True(r.Labels.Take(reference.Length).Count(l => l is CloudPointLabel.Dynamic or CloudPointLabel.Movable) < reference.Length / 50);
+
+        // a wall moved 122 mm, less than the 150 mm a still point may: its reference cells lie two 120 mm voxels away, within the 300 mm search
+        Vector3[] Wall(float x) => Enumerable.Range(0, 17 * 13).Select(i => new Vector3(x, -1020 + i % 17 * 120, 60 + i / 17 * 120)).ToArray();
+        r = Lidar3DTemporalResidualSemantic.Label(Wall(2399), Wall(2521), QT_Transform.Zero, new TemporalResidualSemantic3DOptions { ReferenceVoxelMm = 120, SearchRadiusMm = 300 });
+        Assert.Equal((false, 0), (r.Rejected, r.CandidateCount));
     }
 }
 
 public static class PluginTestsRoom
 {
-    /// <summary>A 3D lidar frame of the device stand-in's room from (x, y, th): 4000 readings of its sweep.</summary>
-    public static Lidar3DFrame Room3D(double x, double y, double th)
+    /// <summary>A 3D lidar frame of the device stand-in's room from (x, y, th): n readings of its sweep.</summary>
+    public static Lidar3DFrame Room3D(double x, double y, double th, int n = 4000)
     {
-        var sweep = new Simulation().Sweep3D(x, y, th, 4000);
+        var sweep = new Simulation().Sweep3D(x, y, th, n);
         var f = new Lidar3DFrame
         {
             rawAZD = sweep.Select(r => new Lidar3D.LidarPoint3D { azimuth = r.az, altitude = r.al, d = r.d }).ToArray(),

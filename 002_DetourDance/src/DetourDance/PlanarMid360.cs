@@ -306,6 +306,7 @@ public class PlanarMid360 : PlanarRotary3DLidar
                 for (int i = 0; i < reference.rawAZD.Length; i++)
                 {
                     if (reference.rawAZD[i].d <= ignoreDist) continue;
+                    if (reference.rawAZD[stat.minPnt].d <= ignoreDist) stat.maxPnt = stat.minPnt = i;
                     if (reference.rawAZD[i].d > reference.rawAZD[stat.maxPnt].d)
                         stat.maxPnt = i;
                     else if (reference.rawAZD[i].d < reference.rawAZD[stat.minPnt].d)

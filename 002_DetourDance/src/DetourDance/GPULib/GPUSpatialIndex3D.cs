@@ -40,7 +40,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
             GPU.ilacc,
             ScanKind.Inclusive);
         // Create temporary storage
-        tempBuffer = GPU.ilacc.Allocate1D<int>(GPU.ilacc.ComputeScanTempStorageSize<int>(default(TParams).dictSz));
+        tempBuffer = GPU.ilacc.Allocate1D<int>(GPU.ilacc.ComputeScanTempStorageSize<int>(default(TParams).querySz));
         
         tmpIdxBuffer = GPU.ilacc.Allocate1D<int>(default(TParams).dictSz); 
         
@@ -306,7 +306,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
             
             // The retry slot must be computed exactly as in PutSlot, or lookups miss slots that
             // insertion used.
-            i = (int)((uint)((h1 * nHash + h2))% default(TParams).dictSz);
+            i = (int)((uint)((h1 * (uint)i + h2))% default(TParams).dictSz);
         }
         failedIdx = 1;
     }
@@ -707,7 +707,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
                 break;
             }
             
-            slot = (int)((uint)((h1 * nHash + h2))% default(TParams).dictSz);
+            slot = (int)((uint)((h1 * (uint)slot + h2))% default(TParams).dictSz);
         }
         
     }

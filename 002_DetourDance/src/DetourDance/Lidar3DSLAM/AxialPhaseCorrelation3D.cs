@@ -375,7 +375,7 @@ public class AxialPhaseCorrelation3D {
         // strict, a tie keeps the lower bin.
         for (int parallelFactor = 1; parallelFactor < count; parallelFactor *= 2) {
             int otherIdx = j + parallelFactor;
-            if (otherIdx < count && mm[j] < mm[otherIdx]) {
+            if (j % (2 * parallelFactor) == 0 && otherIdx < count && mm[j] < mm[otherIdx]) {
                 mm[j] = mm[otherIdx];
                 mp[j] = mp[otherIdx];
             }
@@ -408,7 +408,7 @@ public class AxialPhaseCorrelation3D {
 
         for (int parallelFactor = 1; parallelFactor < count; parallelFactor *= 2) {
             int otherIdx = j + parallelFactor;
-            if (otherIdx < count && mm[j].Item1 < mm[otherIdx].Item1) {
+            if (j % (2 * parallelFactor) == 0 && otherIdx < count && mm[j].Item1 < mm[otherIdx].Item1) {
                 mm[j] = mm[otherIdx];
                 mp[j] = mp[otherIdx];
             }
@@ -417,6 +417,8 @@ public class AxialPhaseCorrelation3D {
 
         if (j == 0) {
             finresult[i] = (mm[0].Item1, mm[0].Item2, mp[0]);
+            // The fence makes this partial maximum visible to the other groups before it is counted.
+            MemoryFence.DeviceLevel();
             // Atomic.Add returns the previous count, so only the group that sees 63 (the last of
             // 64) merges all partial maxima into finresult[0].
             if (Atomic.Add(ref syncer[spos], 1) == featureAmount / groupSz - 1) {
@@ -447,6 +449,7 @@ public class AxialPhaseCorrelation3D {
         planFCmp.SetStream(stream);
         CuFFTException.ThrowIfFailed(planFCmp.ExecR2C(cur.resultFeat.View.BaseView, currentZ.View.BaseView));
         stream.Synchronize();
+        planRTempl.SetStream(stream);
 
         var initConfig = new KernelConfig(featureAmount * (featureLen / 2 + 1) / groupSz + 1, groupSz);
         var pcConfig = new KernelConfig(featureAmount, groupSz);
@@ -520,7 +523,7 @@ public class AxialPhaseCorrelation3D {
         var wf = fins.Select((p, i) => (X: cur.ridx[i], Y: p.I)).ToArray();
         var pps = new List<(float corr,Matrix4x4 mat)>();
         for (int i = 0; i < wf.Length-1; ++i) {
-            for (int j = 1; j < wf.Length; ++j) {
+            for (int j = i + 1; j < wf.Length; ++j) {
                 var cs = LessMath.SphericalFibbonaci(wf[i]. X, featureAmount);
                 var ts = LessMath.SphericalFibbonaci(wf[i].Y, featureAmount);
                 var cd = LessMath.SphericalFibbonaci(wf[j].X, featureAmount);
@@ -534,7 +537,7 @@ public class AxialPhaseCorrelation3D {
                 var bat = ts * cs.Y + td * cd.Y;
                 var baz = ts * cs.Z + td * cd.Z;
 
-                Mat Sx = new(), Ux = new(), Vt = new();
+                using Mat Sx = new(), Ux = new(), Vt = new();
                 Cv2.SVDecomp(Mat.FromPixelData(3, 3, MatType.CV_32FC1, new float[] {
                     bas.X, bas.Y, bas.Z,
                     bat.X, bat.Y, bat.Z,
@@ -544,7 +547,7 @@ public class AxialPhaseCorrelation3D {
                 // det(U)·det(Vt) is ±1. Putting it on the last diagonal entry makes the result a
                 // rotation rather than a reflection.
                 float r00 = (float)(Ux.Determinant()*Vt.Determinant());
-                Mat it1 = Ux*Mat.FromPixelData(3,3,MatType.CV_32FC1,new float[] {
+                using Mat it1 = Ux*Mat.FromPixelData(3,3,MatType.CV_32FC1,new float[] {
                     1,0,0,
                     0,1,0,
                     0,0,r00

@@ -293,7 +293,7 @@ public class Lidar3DKeyframe : Keyframe
                 owners.TryGetValue(v, out var s);
                 // s.idx holds the last cell that touched the voxel. Cells are visited in order, so
                 // each later cell raises n at most once per voxel.
-                if (s.idx != ci)
+                if (s.n == 0 || s.idx != ci)
                 {
                     s.idx = ci;
                     s.n++;
@@ -461,7 +461,7 @@ public class Lidar3DKeyframe : Keyframe
                         if (!(getMature.Length >= 4 && !pureEstimateVoxel.Contains(toId(v / 450))))
                         {
                             var xz = toId(v / collideSz);
-                            if (!(v.Length() > alwaysKeep && !collideVoxels.Contains(xz)))
+                            if (!(vt.Length() > alwaysKeep && !collideVoxels.Contains(xz)))
                             {
                                 var idv = toId(v / ancestPointDensity);
                                 if (!visitedVoxel.Contains(idv))
@@ -481,7 +481,7 @@ public class Lidar3DKeyframe : Keyframe
                 {
                     // Selects by an index hash instead of truncating, so the kept points are
                     // spread across the list rather than being its first entries.
-                    dd.corrected = corrected.Where((_, i) => ((i * 100001651) % corrected.Count) < maxLen).ToArray();
+                    dd.corrected = corrected.Where((_, i) => (((long)i * 100001651) % corrected.Count) < maxLen).ToArray();
                 }
                 else
                 {
@@ -604,7 +604,7 @@ public class Lidar3DKeyframe : Keyframe
                     continue;
                 int v = toId(pts[i] / voxel);
                 owners.TryGetValue(v, out var s);
-                if (s.idx != ci)
+                if (s.n == 0 || s.idx != ci)
                 {
                     s.idx = ci;
                     s.n++;

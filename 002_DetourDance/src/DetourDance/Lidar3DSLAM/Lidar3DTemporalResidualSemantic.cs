@@ -65,7 +65,7 @@ public static class Lidar3DTemporalResidualSemantic
         // Ceiling division, e.g. 100000 points with MaxCurrentPoints 30000 gives stride 4. The
         // ratio checks below still divide by the full current.Length.
         int stride = Math.Max(1, (current.Length + Math.Max(1, options.MaxCurrentPoints) - 1) / Math.Max(1, options.MaxCurrentPoints));
-        int searchCells = Math.Max(1, Math.Min(1, (int)Math.Ceiling(options.SearchRadiusMm / voxel)));
+        int searchCells = Math.Max(1, (int)Math.Ceiling(options.SearchRadiusMm / voxel));
         float maxDist2 = options.SearchRadiusMm * options.SearchRadiusMm;
         float movableResidual = options.MovableResidualMm * options.MovableResidualMm;
         float dynamicResidual = options.DynamicResidualMm * options.DynamicResidualMm;
