@@ -29,13 +29,11 @@ namespace DetourCore.Algorithms
             public float  tx, ty, tth, tconf;
             /// Optional raw capture; when present it is cropped and compared against the compared bytes.
             public byte[] raw;
-            public long   seq;
         }
 
         readonly Job[] _stack;
         int    _count;
         long   _posted, _dropped, _ran, _errors;
-        long   _seq;
         volatile bool _running = true;
         readonly Thread _thread;
 
@@ -83,15 +81,13 @@ namespace DetourCore.Algorithms
             lock (_sync)
             {
                 // Arrays are held by reference, not copied, so overwriting them before the worker
-                // runs changes what it registers. seq is assigned under _sync, so it rises
-                // strictly in post order.
+                // runs changes what it registers.
                 var j = new Job
                 {
                     template = template, compared = compared, withPos = withPos,
                     px = px, py = py, pth = pth, thRange = thRange, xyRange = xyRange,
                     tx = tx, ty = ty, tth = tth, tconf = tconf,
                     raw = raw,
-                    seq = ++_seq,
                 };
                 _posted++;
                 // Drop the OLDEST unfinished job rather than the new one.
