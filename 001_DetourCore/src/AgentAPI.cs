@@ -817,13 +817,13 @@ namespace DetourCore
                 int dot = cmd.IndexOf('.');
                 if (dot < 0) return Json(new { error = "cmd must be 'Subject.method(arg1,arg2)'" });
                 string subject = cmd[..dot], rest = cmd[(dot + 1)..];
-                int ps = rest.IndexOf('(');
+                int paren = rest.IndexOf('(');
                 string action = rest;
                 string[] args = null;
-                if (ps != -1)
+                if (paren != -1)
                 {
-                    action = rest[..ps].ToLower();
-                    args = rest[(ps + 1)..].TrimEnd(')').Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
+                    action = rest[..paren].ToLower();
+                    args = rest[(paren + 1)..].TrimEnd(')').Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
                 }
 
                 // find the object instance matching the name (or a class by name)
@@ -835,19 +835,19 @@ namespace DetourCore
                 MethodInfo mi = type.GetMethods(BindingFlags.Public | BindingFlags.Static).Concat(type.GetMethods()).FirstOrDefault(p => p.Name.ToLower() == action);
                 if (mi == null) return Json(new { error = $"subject {subject} has no method {action}" });
 
-                object[] ps2;
+                object[] callArgs;
                 if (args == null)
-                    ps2 = Array.Empty<object>();
+                    callArgs = Array.Empty<object>();
                 else
                 {
                     if (mi.GetParameters().Length != args.Length)
                         return Json(new { error = $"require {mi.GetParameters().Length} args, got {args.Length}" });
-                    ps2 = new object[args.Length];
+                    callArgs = new object[args.Length];
                     for (int i = 0; i < args.Length; i++)
-                        ps2[i] = TypeDescriptor.GetConverter(mi.GetParameters()[i].ParameterType).ConvertFromString(args[i]);
+                        callArgs[i] = TypeDescriptor.GetConverter(mi.GetParameters()[i].ParameterType).ConvertFromString(args[i]);
                 }
 
-                var result = mi.Invoke(obj, ps2);
+                var result = mi.Invoke(obj, callArgs);
                 return Json(new { result = result?.ToString() ?? "void" });
             }
             catch (Exception ex) { return Json(new { error = ex.Message }); }
@@ -1112,14 +1112,14 @@ PNG endpoints return `text/plain` with the failure message rather than a broken 
             var counts = api.GetType().GetProperty("counts").GetValue(api);
 
             var sb = new StringBuilder();
-            string Cnt(string h) => counts.GetType().GetProperty(h).GetValue(counts).ToString();
+            string Cnt(string key) => counts.GetType().GetProperty(key).GetValue(counts).ToString();
 
             void MethodTable(string subject, CallableInfo[] methods)
             {
                 sb.Append("<table><tr><th style='width:34%'>Method (click = /call)</th><th>Args</th><th>Returns</th><th>Doc</th><th>Declared</th></tr>");
                 foreach (var ca in methods)
                 {
-                    string args = string.Join(", ", ca.args.Select(dc => dc.type + " " + dc.name + (dc.optional ? " = " + dc.@default : "")));
+                    string args = string.Join(", ", ca.args.Select(arg => arg.type + " " + arg.name + (arg.optional ? " = " + arg.@default : "")));
                     var tags = (ca.member ? "<span class='tag mem'>member</span>" : "") + (ca.isStatic ? "<span class='tag st'>static</span>" : "") + (ca.shadowed ? "<span class='tag sh'>shadowed</span>" : "");
                     string meth = ca.args.Length == 0 && !ca.shadowed
                         ? $"<a href='/call?cmd={H(subject)}.{H(ca.method)}()' target='_blank'><code>{H(ca.method)}()</code></a>"
@@ -1183,7 +1183,7 @@ tr.hide, h3.hide, table.hide { display:none }
                 if (r.body != null) query = query + (query.Length > 0 ? " " : "") + "body:" + r.body;
                 string filterKey = r.method + " " + r.path + " " + query + " " + r.name + " " + r.desc + " " + r.source;
                 sb.Append($"<tr data-k='{H(filterKey)}'><td><span class='m {r.method}'>{H(r.method)}</span></td>");
-                sb.Append(r.method == "GET" && r.example != null ? $"<td><a href='{H(r.example)}'><code>{H(r.path)}</code></a></td>" : $"<td><code>" + H(r.path) + "</code></td>");
+                sb.Append(r.method == "GET" && r.example != null ? $"<td><a href='{H(r.example)}'><code>{H(r.path)}</code></a></td>" : "<td><code>" + H(r.path) + "</code></td>");
                 string purpose = (r.method != "STATIC" && !r.documented) ? "<span class='tag obs'>undocumented</span>" : "<span class='nm'>" + H(r.name) + "</span>";
                 sb.Append($"<td class='q'>{H(query)}</td><td>{purpose}</td><td>{H(r.desc)}</td><td class='src'>{H(r.source)}</td></tr>");
             }

@@ -23,22 +23,19 @@ namespace DetourCore {
 					float left = float.MaxValue, right = float.MinValue;
 					int ct = 0;
 					foreach (var p in Configuration.conf.positioning) {
-						if (p is LocatorTypes.LidarMapSettings) {
-							LocatorTypes.LidarMapSettings lms = p as LocatorTypes.LidarMapSettings;
+						if (p is LocatorTypes.LidarMapSettings lms) {
 							LocatorTypes.LidarMap lm = (LocatorTypes.LidarMap)lms.GetInstance();
-							foreach (var kf1 in lm.frames) {
-								float x = kf1.Value.x;
-								float y = kf1.Value.y;
-								if (kf1.Value.pc != null) {
-									double th1 = (kf1.Value.th) / 180.0 * Math.PI;
-									double co1 = Math.Cos(th1);
-									double si1 = Math.Sin(th1);
-									for (int i = 0; i < kf1.Value.pc.Length; i++) {
-										Vector2 v3;
-										v3.X = kf1.Value.pc[i].X;
-										v3.Y = kf1.Value.pc[i].Y;
-										float pkx = (float)(x + co1 * v3.X - si1 * v3.Y);
-										float pky = (float)(y + si1 * v3.X + co1 * v3.Y);
+							foreach (var kf in lm.frames) {
+								float x = kf.Value.x;
+								float y = kf.Value.y;
+								if (kf.Value.pc != null) {
+									double th = kf.Value.th / 180.0 * Math.PI;
+									double cos = Math.Cos(th);
+									double sin = Math.Sin(th);
+									for (int i = 0; i < kf.Value.pc.Length; i++) {
+										Vector2 pt = kf.Value.pc[i];
+										float pkx = (float)(x + cos * pt.X - sin * pt.Y);
+										float pky = (float)(y + sin * pt.X + cos * pt.Y);
 										up = Math.Max(up, pky);
 										down = Math.Min(down, pky);
 										left = Math.Min(left, pkx);
@@ -70,7 +67,7 @@ namespace DetourCore {
 				});
 		}
 
-		//// <summary>
+		/// <summary>
 		/// Sets centerX, centerY, scale to frame every LidarMap keyframe point. Returns false when there is no map.
 		/// </summary>
 		public static bool AutoFitMapView(ref float centerX, ref float centerY, ref float scale, int width, int height) {
@@ -80,17 +77,17 @@ namespace DetourCore {
 			foreach (var p in Configuration.conf.positioning) {
 				if (p is LocatorTypes.LidarMapSettings lms) {
 					LocatorTypes.LidarMap lm = (LocatorTypes.LidarMap)lms.GetInstance();
-					foreach (var kf1 in lm.frames) {
-						float x = kf1.Value.x;
-						float y = kf1.Value.y;
-						if (kf1.Value.pc != null) {
-							double th1 = kf1.Value.th / 180.0 * Math.PI;
-							double co1 = Math.Cos(th1);
-							double si1 = Math.Sin(th1);
-							for (int i = 0; i < kf1.Value.pc.Length; i++) {
-								Vector2 v3 = kf1.Value.pc[i];
-								float pkx = (float)(x + co1 * v3.X - si1 * v3.Y);
-								float pky = (float)(y + si1 * v3.X + co1 * v3.Y);
+					foreach (var kf in lm.frames) {
+						float x = kf.Value.x;
+						float y = kf.Value.y;
+						if (kf.Value.pc != null) {
+							double th = kf.Value.th / 180.0 * Math.PI;
+							double cos = Math.Cos(th);
+							double sin = Math.Sin(th);
+							for (int i = 0; i < kf.Value.pc.Length; i++) {
+								Vector2 pt = kf.Value.pc[i];
+								float pkx = (float)(x + cos * pt.X - sin * pt.Y);
+								float pky = (float)(y + sin * pt.X + cos * pt.Y);
 								up = Math.Max(up, pky);
 								down = Math.Min(down, pky);
 								left = Math.Min(left, pkx);
@@ -113,7 +110,7 @@ namespace DetourCore {
 			return false;
 		}
 
-		//// <summary>
+		/// <summary>
 		/// Renders the LidarMap occupancy grid to a PNG-ready interop bitmap:
 		/// red = soft-blocked, yellow = hard-blocked, orange = both, green = navigable (within the range profile
 		/// of a nearby keyframe), black = unmapped.
@@ -158,10 +155,10 @@ namespace DetourCore {
 				SI1Stage coarse2 = new(pts) { rect = 23559 };
 				coarse2.Init();
 
-				int pixW = width / 8;
-				int pixH = height / 8;
-				for (int ci = 0; ci < pixW; ci++) {
-					for (int cj = 0; cj < pixH; cj++) {
+				int cellsW = width / 8;
+				int cellsH = height / 8;
+				for (int ci = 0; ci < cellsW; ci++) {
+					for (int cj = 0; cj < cellsH; cj++) {
 						float cellX = ci * 8;
 						float cellY = cj * 8;
 						float pointX = (cellX - width / 2 + 4f) / scale + centerX;
@@ -190,12 +187,12 @@ namespace DetourCore {
 						var nnl = nns.Select(p => frames[p.id]).Select(kf => new { kf, d2 = (pointY - kf.y) * (pointY - kf.y) + (pointX - kf.x) * (pointX - kf.x) }).OrderBy(p => p.d2).Take(8).ToArray();
 						foreach (var it in nnl) {
 							LidarKeyframe kf = it.kf;
-							double tx = Math.Atan2(pointY - kf.y, pointX - kf.x) - kf.th / 180f * Math.PI;
-							int thIdx = (int)(tx / Math.PI * 64 + 64);
-							thIdx = (int)(thIdx - Math.Floor(thIdx / 128d) * 128);
+							double bearing = Math.Atan2(pointY - kf.y, pointX - kf.x) - kf.th / 180f * Math.PI;
+							int thIdx = (int)(bearing / Math.PI * 64 + 64);
+							thIdx = (int)(thIdx - Math.Floor(thIdx / (double)LidarKeyframe.ThBins) * LidarKeyframe.ThBins);
 							float thDist = kf.ths[thIdx];
-							double d2 = Math.Sqrt(it.d2);
-							if (d2 < thDist) {
+							double dist = Math.Sqrt(it.d2);
+							if (dist < thDist) {
 								fits++;
 							}
 							if (fits == 1) {
@@ -210,24 +207,23 @@ namespace DetourCore {
 			}
 			if (showKeypoints) {
 				foreach (var p in Configuration.conf.positioning) {
-					if (p is LocatorTypes.LidarMapSettings) {
-						LocatorTypes.LidarMapSettings lms = p as LocatorTypes.LidarMapSettings;
+					if (p is LocatorTypes.LidarMapSettings lms) {
 						LocatorTypes.LidarMap lm = (LocatorTypes.LidarMap)lms.GetInstance();
 						var frames = lm.frames.ToArray();
-						foreach (var kf1 in frames) {
-							float x = kf1.Value.x;
-							float y = kf1.Value.y;
+						foreach (var kf in frames) {
+							float x = kf.Value.x;
+							float y = kf.Value.y;
 							double cX = (x - centerX) * scale + width / 2;
 							double cY = -(y - centerY) * scale + height / 2;
 							//coarse cull: skip frames that land well off-screen.
-							if (cX > -300 && cX < width + 300 && cY > -300 && cY < height + 300 && kf1.Value.pc != null) {
-								double th1 = (kf1.Value.th) / 180.0 * Math.PI;
-								double co1 = Math.Cos(th1);
-								double si1 = Math.Sin(th1);
-								for (int i = 0; i < kf1.Value.pc.Length; i++) {
-									Vector2 v3 = kf1.Value.pc[i];
-									float pkx = (float)(x + co1 * v3.X - si1 * v3.Y);
-									float pky = (float)(y + si1 * v3.X + co1 * v3.Y);
+							if (cX > -300 && cX < width + 300 && cY > -300 && cY < height + 300 && kf.Value.pc != null) {
+								double th = kf.Value.th / 180.0 * Math.PI;
+								double cos = Math.Cos(th);
+								double sin = Math.Sin(th);
+								for (int i = 0; i < kf.Value.pc.Length; i++) {
+									Vector2 pt = kf.Value.pc[i];
+									float pkx = (float)(x + cos * pt.X - sin * pt.Y);
+									float pky = (float)(y + sin * pt.X + cos * pt.Y);
 									int pkX = (int)Math.Round((pkx - centerX) * scale + width / 2);
 									int pkY = (int)Math.Round(-(pky - centerY) * scale + height / 2);
 									totalBmp.SetPixel(pkX, pkY, navKeyFrames);

@@ -13,7 +13,7 @@ namespace DetourCore
 
         static GPU()
         {
-            DetourCore.Debug.D.Log($"> Starting ILGPU...");
+            DetourCore.Debug.D.Log("> Starting ILGPU...");
             // With GPU disabled or config unreadable, startup waits for an explicit TryStartILGPU
             // call.
             if (TryGetConfiguredUseGpu())
@@ -115,8 +115,7 @@ namespace DetourCore
             if (ilacc != null)
                 return;
 
-            var context = Context.Create();
-            ilctx = context
+            ilctx = Context.Create()
                 .AllAccelerators()
                 .Optimize(OptimizationLevel.O2)
                 .Math(MathMode.Fast32BitOnly)

@@ -4,11 +4,11 @@ namespace DetourCore
     {
         public bool ICPUseFastMode = false;
         public float ICPFastIterFac = 0.8f;
-        //// <summary>
+        /// <summary>
         /// Minimum number of ICP iterations before early termination is allowed in 2D ICP.
         /// </summary>
         public int ICP2DMinIter = 5;
-        //// <summary>
+        /// <summary>
         /// Maximum number of ICP iterations in 2D ICP.
         /// </summary>
         public int ICP2DMaxIter = 16;
@@ -18,7 +18,7 @@ namespace DetourCore
         public int phaseLockLvl = 3;
         public float rotMapProjectionLength = 500;
         public float gicp_p2pfac = 0.02f;
-        //// <summary>
+        /// <summary>
         /// Threshold for detecting surfaces from the 3D LiDar.
         /// </summary>
         public float extractPlaneThresE = 700;

@@ -10,10 +10,10 @@ namespace DetourCore.Debug;
 public class RemotePainter : MapPainter {
 	public RemotePainter(string name) {
 		this.name = name;
-		pp = Painter.GetPainter(name);
+		painter = Painter.GetPainter(name);
 	}
 	private string name;
-	Painter pp;
+	Painter painter;
 	public AddOnlyList<byte[]> actions = new();
 	public AddOnlyList<Action<Graphics>> ga = new();
 	public AddOnlyList<Action<SoftwareBitmap, PainterView>> gsa = new();
@@ -56,7 +56,7 @@ public class RemotePainter : MapPainter {
 			sb.DrawLine(x1, y1, x2, y2, col);
 		});
 		// World coordinates are divided by 1000 for the 3D viewer.
-		pp.DrawLine(pen, new Vector3(x1 / 1000, y1 / 1000, 0), new Vector3(x2 / 1000, y2 / 1000, 0), 1f, Painter.ArrowType.None);
+		painter.DrawLine(pen, new Vector3(x1 / 1000, y1 / 1000, 0), new Vector3(x2 / 1000, y2 / 1000, 0), 1f, Painter.ArrowType.None);
 	}
 	public float scale = 0.1f;
 	public float centerX;
@@ -73,7 +73,7 @@ public class RemotePainter : MapPainter {
 			var dy = (int)Math.Round(v.paintH / 2 - y1 * v.scale + v.centerY * v.scale - 2);
 			sb.DrawEllipse(dx, dy, 5, 5, Colors.Rgba(pen.R, pen.G, pen.B, 255), true);
 		});
-		pp.DrawDot(pen, new Vector3(x1 / 1000, y1 / 1000, 0), w * 2);
+		painter.DrawDot(pen, new Vector3(x1 / 1000, y1 / 1000, 0), w * 2);
 	}
 	public override void drawText(string str, Color color, float x1, float y1) {
 		var data = Encoding.UTF8.GetBytes(str);
@@ -89,7 +89,7 @@ public class RemotePainter : MapPainter {
 			var y1 = (int)Math.Round(v.paintH / 2 - dy1 * v.scale + v.centerY * v.scale - 1);
 			sb.DrawText(x1, y1, str, Colors.Rgba(color.R, color.G, color.B, 255));
 		});
-		pp.DrawText(color, new Vector3(x1 / 1000, y1 / 1000, 0), str);
+		painter.DrawText(color, new Vector3(x1 / 1000, y1 / 1000, 0), str);
 	}
 	public override void drawEllipse(Color color, float x1, float y1, float w, float h) {
 		gsa.Add((sb, v) => {
@@ -109,6 +109,6 @@ public class RemotePainter : MapPainter {
 		actions = new();
 		ga = new();
 		gsa = new();
-		pp.Clear();
+		painter.Clear();
 	}
 }

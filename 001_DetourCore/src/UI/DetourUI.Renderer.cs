@@ -7,7 +7,7 @@ namespace DetourCore.UI
     public partial class DetourUI
     {
         /// <summary>A value shown in a table row with its name and hint.</summary>
-        internal record cp<TVal, TName, THint>(TVal val, TName name, THint hint);
+        internal record TableRow<TVal, TName, THint>(TVal val, TName name, THint hint);
 
         /// <summary>Draws the cart and each component's view of the world, about 20 times a second.</summary>
         static void MainRendererLoop()

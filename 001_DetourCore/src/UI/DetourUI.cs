@@ -159,9 +159,9 @@ namespace DetourCore.UI
                             {
                                 // yaw about the cart's local Z (represents heading `th` about +Z).
                                 // Extract the yaw about Z from the quaternion.
-                                var yaw = 2f * (rot.W * rot.Z + rot.Y * rot.X);
-                                var xx = 1f - 2f * (rot.Z * rot.Z + rot.X * rot.X);
-                                comp.th = (float)(Math.Atan2(yaw, xx) / Math.PI * 180.0);
+                                var sinYaw = 2f * (rot.W * rot.Z + rot.Y * rot.X);
+                                var cosYaw = 1f - 2f * (rot.Z * rot.Z + rot.X * rot.X);
+                                comp.th = (float)(Math.Atan2(sinYaw, cosYaw) / Math.PI * 180.0);
                             }
                             break;
                         }
@@ -400,9 +400,9 @@ namespace DetourCore.UI
                                 frame.NotifyPropertyChanged();
                                 frame.lx = frame.x = pos.X * 1000;
                                 frame.ly = frame.y = pos.Y * 1000;
-                                var yaw = 2f * (rot.W * rot.Z + rot.Y * rot.X);
-                                var xx = 1f - 2f * (rot.Z * rot.Z + rot.X * rot.X);
-                                frame.th = frame.lth = (float)(Math.Atan2(yaw, xx) / Math.PI * 180);
+                                var sinYaw = 2f * (rot.W * rot.Z + rot.Y * rot.X);
+                                var cosYaw = 1f - 2f * (rot.Z * rot.Z + rot.X * rot.X);
+                                frame.th = frame.lth = (float)(Math.Atan2(sinYaw, cosYaw) / Math.PI * 180);
                             }
                         }
                     };
@@ -880,10 +880,10 @@ namespace DetourCore.UI
 
         private void ShowPSA(PanelBuilder pb, FieldInfo[] fields, FieldInfo[] sfields, object c, object? status, MethodInfo[] alist)
         {
-            var method = pb.TabButtons("cedit", ["Properties", "Status", "Actions"]);
-            if (method == 0)
+            var tab = pb.TabButtons("cedit", ["Properties", "Status", "Actions"]);
+            if (tab == 0)
             {
-                var pvals = fields.Select(f => new cp<string, string, string>(JsonConvert.SerializeObject(f.GetValue(c)), f.Name, f.GetDocument()?.Description ?? "N/A")).ToArray();
+                var pvals = fields.Select(f => new TableRow<string, string, string>(JsonConvert.SerializeObject(f.GetValue(c)), f.Name, f.GetDocument()?.Description ?? "N/A")).ToArray();
                 pb.Table("Properties", ["Name", "Value"], pvals.Length, (row, i) =>
                 {
                     row.Label("\uF02B " + pvals[i].name, pvals[i].hint);
@@ -898,9 +898,9 @@ namespace DetourCore.UI
                     }
                 }, 15);
             }
-            else if (method == 1 && status != null)
+            else if (tab == 1 && status != null)
             {
-                var svals = sfields.Select(f => new cp<string, string, string>(f.GetValue(status)?.ToString() ?? "N/A", f.Name, f.GetDocument()?.Name)).ToArray();
+                var svals = sfields.Select(f => new TableRow<string, string, string>(f.GetValue(status)?.ToString() ?? "N/A", f.Name, f.GetDocument()?.Name)).ToArray();
                 pb.Table("Properties", ["Name", "Value"], svals.Length, (row, i) =>
                 {
                     row.Label("\uF02B " + svals[i].name, svals[i].hint);
@@ -908,7 +908,7 @@ namespace DetourCore.UI
                 }, 15);
                 pb.Panel.Repaint(false);
             }
-            else if (method == 2)
+            else if (tab == 2)
             {
                 if (pb.ButtonGroup("Actions", [.. alist.Select(p => p.Name)], out var tsel))
                 {
@@ -1021,9 +1021,9 @@ namespace DetourCore.UI
                 {
                     lock (_contourRedrawLock)
                     {
-                        var pc = Configuration.conf.layout.chassis.contour.Length;
-                        Configuration.conf.layout.chassis.contour[pc - 2] = _contourRedrawPoints[pc - 2] = pos.mouse_end_XYZ.X * 1000;
-                        Configuration.conf.layout.chassis.contour[pc - 1] = _contourRedrawPoints[pc - 1] = pos.mouse_end_XYZ.Y * 1000;
+                        var len = Configuration.conf.layout.chassis.contour.Length;
+                        Configuration.conf.layout.chassis.contour[len - 2] = _contourRedrawPoints[len - 2] = pos.mouse_end_XYZ.X * 1000;
+                        Configuration.conf.layout.chassis.contour[len - 1] = _contourRedrawPoints[len - 1] = pos.mouse_end_XYZ.Y * 1000;
                     }
                 }
                 vehicleLayout?.Repaint(false);
