@@ -12,7 +12,7 @@ namespace DetourCore.Algorithms
     /// </summary>
     public class RegCoreShadow : IDisposable
     {
-        public const int ImageBytes = 102400;
+        public const int ImageBytes = RegCore.AlgoSize * RegCore.AlgoSize;
 
         readonly IShadowRegCore _core;
         public string BackendName { get; }
@@ -196,7 +196,7 @@ namespace DetourCore.Algorithms
         byte[] _lastTemplate;
 
         // The accept floor. Used ONLY for classification (both/neither/gpuOnly/cpuOnly).
-        public float AcceptConf = 17;
+        public float AcceptConf = RegCore.AcceptConf;
 
         void Record(Job j, (float tx, float ty, float tth, float conf) r, double ms, double cropDiff)
         {

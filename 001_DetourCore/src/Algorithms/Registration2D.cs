@@ -102,33 +102,33 @@ namespace DetourCore.Algorithms
             // Range bias grows linearly: 1 up to 10000, 1.2 at 20000, 1.5 at 30000, 2 at 40000,
             // and keeps rising beyond. For example, 25000 gives 1.35. It is only used by the
             // windowed rotation.
-            float calculateY(float co)
+            float RangeBias(float range)
             {
-                if (co <= 10000f) return 1.0f;
-                if (co <= 20000f)
+                if (range <= 10000f) return 1.0f;
+                if (range <= 20000f)
                 {
-                    float cx = (1.2f - 1.0f) / (20000f - 10000f);
-                    return 1.0f + (co - 10000f) * cx;
+                    float lowSlope = (1.2f - 1.0f) / (20000f - 10000f);
+                    return 1.0f + (range - 10000f) * lowSlope;
                 }
-                if (co <= 30000f)
+                if (range <= 30000f)
                 {
-                    float cy = (1.5f - 1.2f) / (30000f - 20000f);
-                    return 1.2f + (co - 20000f) * cy;
+                    float midSlope = (1.5f - 1.2f) / (30000f - 20000f);
+                    return 1.2f + (range - 20000f) * midSlope;
                 }
-                float dc = (2.0f - 1.5f) / (40000f - 30000f);
-                return 1.5f + (co - 30000f) * dc;
+                float highSlope = (2.0f - 1.5f) / (40000f - 30000f);
+                return 1.5f + (range - 30000f) * highSlope;
             }
             // Compute dsbias for each observed point
             var dsbias = new float[totalLen];
             for (int i = 0; i < observed.Length; i++)
             {
-                float co = observed[i].Length();
-                dsbias[i] = calculateY(co);
+                float range = observed[i].Length();
+                dsbias[i] = RangeBias(range);
             }
             for (int i = 0; i < reflexLen; i++)
             {
-                float co = pairs[1].observed[i].Length();
-                dsbias[observed.Length + i] = calculateY(co);
+                float range = pairs[1].observed[i].Length();
+                dsbias[observed.Length + i] = RangeBias(range);
             }
 
             {
@@ -186,7 +186,7 @@ namespace DetourCore.Algorithms
                 if ((Configuration.conf.guru.ICP2DYawSearchOnTurn && Math.Abs(pd.Item3) > 1) || rtn.result.score < 0.6f)
                 {
                     var ptr = PerfInspect.Tic();
-                    var bth = new List<(float, float)>();
+                    var yawCandidates = new List<(float, float)>();
                     // There are 25 candidates from −6 to +6 degrees in 0.5-degree steps, each
                     // scored on every second point.
                     for (int i = -12; i <= 12; i++)
@@ -206,7 +206,7 @@ namespace DetourCore.Algorithms
                             if (nn.id < 0) continue;
                             sScore += ComputeWeight((nn.XY - tp).Length());
                         }
-                        bth.Add((th_, sScore));
+                        yawCandidates.Add((th_, sScore));
                     }
                     // Counts 25 candidates times the ceiling of half the points.
                     PerfInspect.Toc("reg2d.yaw.rank", ptr, 25 * ((observed.Length + 1) / 2));
@@ -215,15 +215,15 @@ namespace DetourCore.Algorithms
                     // At most two seeds, at least 1 degree apart, are refined. Phase lock is
                     // skipped and the stage changes, so this block never recurses. A seed wins
                     // only by more than 0.01.
-                    foreach (var (seed, seedscore) in bth.OrderByDescending(s => s.Item2))
+                    foreach (var (seed, seedscore) in yawCandidates.OrderByDescending(s => s.Item2))
                     {
                         if (seeds.Any(y => Math.Abs(y - seed) < 1)) continue;
                         seeds.Add(seed);
-                        var actgrt = icp_register(pairs, Tuple.Create(pd.Item1, pd.Item2, seed),
+                        var refined = icp_register(pairs, Tuple.Create(pd.Item1, pd.Item2, seed),
                             maxiter, discard_thres, valid_step, true, source, false, reflexMatch, "seq-yaw");
-                        if (actgrt.result.score > rtn.result.score + 0.01f)
+                        if (refined.result.score > rtn.result.score + 0.01f)
                         {
-                            rtn = actgrt;
+                            rtn = refined;
                         }
                         if (seeds.Count == 2) break;
                     }
@@ -406,10 +406,10 @@ namespace DetourCore.Algorithms
                         if (occurrences[idx].id == -1) continue;
                         var av = m - nobserved[idx];
                         var bv = nobserved[idx] - occurrences[idx].XY;
-                        float dt = ws[idx] * dsbias[idx];
-                        snum[idx] = (bv.X * av.Y - bv.Y * av.X) * dt;
-                        sden[idx] = dt * (nobserved[idx] - m).LengthSquared();
-                        ssum[idx] = dt;
+                        float weight = ws[idx] * dsbias[idx];
+                        snum[idx] = (bv.X * av.Y - bv.Y * av.X) * weight;
+                        sden[idx] = weight * (nobserved[idx] - m).LengthSquared();
+                        ssum[idx] = weight;
                     }
 
                     float wnum = 0, wden = 0, wsum = 0;
@@ -497,10 +497,10 @@ namespace DetourCore.Algorithms
                     var initdth = pdts.Average();
                     for (int _ = 0; _ < 3; _++)
                     {
-                        var pld = pdts.Select(p => Math.Abs(p - initdth)).ToArray();
-                        var zk = pld.Average();
-                        var rws = pdts.Select((p, i) => LessMath.gaussmf(p - initdth, zk, 0)).ToArray();
-                        initdth = (float)(pdts.Select((p, i) => p * rws[i]).Sum() / rws.Sum());
+                        var deviations = pdts.Select(p => Math.Abs(p - initdth)).ToArray();
+                        var spread = deviations.Average();
+                        var gaussWeights = pdts.Select((p, i) => LessMath.gaussmf(p - initdth, spread, 0)).ToArray();
+                        initdth = (float)(pdts.Select((p, i) => p * gaussWeights[i]).Sum() / gaussWeights.Sum());
                     }
 
                     dmean = initdth * 0.7f;
@@ -529,11 +529,11 @@ namespace DetourCore.Algorithms
 
                 // Angle addition composes the step with the current sin/cos. Atan2 keeps th in
                 // degrees within ±180, while the step itself is in radians.
-                var nnsin = cos * nsin + sin * ncos;
-                var ncos_ = cos * ncos - sin * nsin;
-                sin = nnsin; cos = ncos_;
+                var newSin = cos * nsin + sin * ncos;
+                var newCos = cos * ncos - sin * nsin;
+                sin = newSin; cos = newCos;
                 lastTh = th;
-                th = (float)(Math.Atan2(sin, cos) / 3.141592653589793 * 180);
+                th = (float)(Math.Atan2(sin, cos) / Math.PI * 180);
             }
 
 
@@ -606,17 +606,17 @@ namespace DetourCore.Algorithms
                 var angs = new HashSet<int>();
                 foreach (var pt in observed)
                 {
-                    var tp = new Vector2((float)(pt.X * cos - pt.Y * sin + dx),
-                        (float)(pt.X * sin + pt.Y * cos + dy));
+                    var tp = new Vector2(pt.X * cos - pt.Y * sin + dx,
+                        pt.X * sin + pt.Y * cos + dy);
                     // Bearings are binned in hundredths of π (1.8 degrees). Only reference points
                     // in bins the current scan covers are used.
-                    int ang = (int)(Math.Atan2(tp.Y, tp.X) / 3.141592653589793 * 100);
+                    int ang = (int)(Math.Atan2(tp.Y, tp.X) / Math.PI * 100);
                     angs.Add(ang);
 
                 }
-                var tmp = prevobserved.oxys.Where(pt =>
+                var coveredReference = prevobserved.oxys.Where(pt =>
                 {
-                    int ang = (int)(Math.Atan2(pt.Y, pt.X) / 3.141592653589793 * 100);
+                    int ang = (int)(Math.Atan2(pt.Y, pt.X) / Math.PI * 100);
                     return angs.Contains(ang);
                 }).ToArray();
                 var phs = new (Tuple<double, double, double>, double)[3];
@@ -624,14 +624,14 @@ namespace DetourCore.Algorithms
                 {
                     // Three scales run in parallel, each writing only its own slot: 147, 137 and
                     // about 124.8, with second arguments 1.1, 1.21 and 1.331 plus 0.1.
-                    double as_ = 147 - Math.Pow(i, 1.15) * 10;
-                    phs[i] = (rippleRegister((float)as_, 0.5, cos, sin,
+                    double scale = 147 - Math.Pow(i, 1.15) * 10;
+                    phs[i] = (rippleRegister((float)scale, 0.5, cos, sin,
                         Math.Pow(1.1, i) + 0.1,
-                        tmp.Concat(pairs.Length <= 1 ? [] : pairs[1].si.oxys.Where(pt =>
+                        coveredReference.Concat(pairs.Length <= 1 ? [] : pairs[1].si.oxys.Where(pt =>
                         {
-                            int ang = (int)(Math.Atan2(pt.Y, pt.X) / 3.141592653589793 * 100);
+                            int ang = (int)(Math.Atan2(pt.Y, pt.X) / Math.PI * 100);
                             return angs.Contains(ang);
-                        })).ToArray(), tmp.Length), as_);
+                        })).ToArray(), coveredReference.Length), scale);
                 });
 
                 var phres = phs.OrderByDescending(ps => ps.Item1.Item3).ToArray();
@@ -643,32 +643,32 @@ namespace DetourCore.Algorithms
                 // source 1.
                 if (phres[0].Item1.Item3 > rs && phres[1].Item1.Item3 > rs)
                 {
-                    var cnst = ResolvePhaseShift(phres[0].Item1, phres[1].Item1, phres[0].Item2, phres[1].Item2);
-                    // cnst counts as two shifts, so the sum starts at count 2. Half of it is the
+                    var pairSum = ResolvePhaseShift(phres[0].Item1, phres[1].Item1, phres[0].Item2, phres[1].Item2);
+                    // pairSum counts as two shifts, so the sum starts at count 2. Half of it is the
                     // reference used to pick each shift's alias from a period of 32 times its
                     // scale.
                     int pscnt = 2;
-                    var bx = cnst.Item1 / 2;
-                    var by = cnst.Item2 / 2;
-                    var tx = cnst.Item1; var ty = cnst.Item2;
+                    var bx = pairSum.Item1 / 2;
+                    var by = pairSum.Item2 / 2;
+                    var tx = pairSum.Item1; var ty = pairSum.Item2;
                     for (int i = 0; i < phres.Length; ++i)
                     {
                         if (phres[i].Item1.Item3 > 10)
                         {
                             var nsz = phres[i].Item2 * 32;
                             pscnt++;
-                            var a1 = phres[i].Item1.Item1;
-                            var a2 = phres[i].Item1.Item1 - nsz;
-                            var b1 = phres[i].Item1.Item2;
-                            var b2 = phres[i].Item1.Item2 - nsz;
-                            if (Math.Abs(a1 - bx) < Math.Abs(a2 - bx))
-                                tx += a1;
+                            var sx = phres[i].Item1.Item1;
+                            var sxWrapped = phres[i].Item1.Item1 - nsz;
+                            var sy = phres[i].Item1.Item2;
+                            var syWrapped = phres[i].Item1.Item2 - nsz;
+                            if (Math.Abs(sx - bx) < Math.Abs(sxWrapped - bx))
+                                tx += sx;
                             else
-                                tx += a2;
-                            if (Math.Abs(b1 - by) < Math.Abs(b2 - by))
-                                ty += b1;
+                                tx += sxWrapped;
+                            if (Math.Abs(sy - by) < Math.Abs(syWrapped - by))
+                                ty += sy;
                             else
-                                ty += b2;
+                                ty += syWrapped;
                         }
                     }
                     var mx = tx / pscnt;
@@ -754,7 +754,7 @@ namespace DetourCore.Algorithms
             // strictly closest, is summed.
             var r = pxsz * 32;
             var p2 = pxsz2 * 32;
-            var xth = ph1.Item1;
+            var sumX = ph1.Item1;
             var d1 = Math.Abs(ph1.Item1 - ph2.Item1);
             var d2 = Math.Abs(ph1.Item1 - (ph2.Item1 - p2));
             var d3 = Math.Abs((ph1.Item1 - r) - ph2.Item1);
@@ -763,47 +763,47 @@ namespace DetourCore.Algorithms
             if (ph2.Item1 > r)
             {
                 if (Math.Abs(ph1.Item1 - (ph2.Item1 - p2)) > Math.Abs((ph1.Item1 - r) - (ph2.Item1 - p2)))
-                    xth = ph1.Item1 - r;
+                    sumX = ph1.Item1 - r;
             }
             else if (ph2.Item1 - p2 < -r)
             {
                 if (Math.Abs(ph1.Item1 - ph2.Item1) > Math.Abs((ph1.Item1 - r) - ph2.Item1))
-                    xth = ph1.Item1 - r;
+                    sumX = ph1.Item1 - r;
             }
             else if (d1 < d2 && d1 < d3 && d1 < d4)
-                xth = ph1.Item1 + ph2.Item1;
+                sumX = ph1.Item1 + ph2.Item1;
             else if (d2 < d1 && d2 < d3 && d2 < d4)
-                xth = ph1.Item1 + (ph2.Item1 - p2);
+                sumX = ph1.Item1 + (ph2.Item1 - p2);
             else if (d3 < d1 && d3 < d2 && d3 < d4)
-                xth = (ph1.Item1 - r) + ph2.Item1;
+                sumX = (ph1.Item1 - r) + ph2.Item1;
             else if (d4 < d1 && d4 < d2 && d4 < d3)
-                xth = (ph1.Item1 - r) + (ph2.Item1 - p2);
+                sumX = (ph1.Item1 - r) + (ph2.Item1 - p2);
 
-            var r2 = ph1.Item2;
-            var xd1 = Math.Abs(ph1.Item2 - ph2.Item2);
-            var xd2 = Math.Abs(ph1.Item2 - (ph2.Item2 - p2));
-            var xd3 = Math.Abs((ph1.Item2 - r) - ph2.Item2);
-            var xd4 = Math.Abs((ph1.Item2 - r) - (ph2.Item2 - p2));
+            var sumY = ph1.Item2;
+            var yd1 = Math.Abs(ph1.Item2 - ph2.Item2);
+            var yd2 = Math.Abs(ph1.Item2 - (ph2.Item2 - p2));
+            var yd3 = Math.Abs((ph1.Item2 - r) - ph2.Item2);
+            var yd4 = Math.Abs((ph1.Item2 - r) - (ph2.Item2 - p2));
             if (ph2.Item2 > r)
             {
                 if (Math.Abs(ph1.Item2 - (ph2.Item2 - p2)) > Math.Abs((ph1.Item2 - r) - (ph2.Item2 - p2)))
-                    r2 = ph1.Item2 - r;
+                    sumY = ph1.Item2 - r;
             }
             else if (ph2.Item2 - p2 < -r)
             {
                 if (Math.Abs(ph1.Item2 - ph2.Item2) > Math.Abs((ph1.Item2 - r) - ph2.Item2))
-                    r2 = ph1.Item2 - r;
+                    sumY = ph1.Item2 - r;
             }
-            else if (xd1 < xd2 && xd1 < xd3 && xd1 < xd4)
-                r2 = ph1.Item2 + ph2.Item2;
-            else if (xd2 < xd1 && xd2 < xd3 && xd2 < xd4)
-                r2 = ph1.Item2 + (ph2.Item2 - p2);
-            else if (xd3 < xd1 && xd3 < xd2 && xd3 < xd4)
-                r2 = (ph1.Item2 - r) + ph2.Item2;
-            else if (xd4 < xd1 && xd4 < xd2 && xd4 < xd3)
-                r2 = (ph1.Item2 - r) + (ph2.Item2 - p2);
+            else if (yd1 < yd2 && yd1 < yd3 && yd1 < yd4)
+                sumY = ph1.Item2 + ph2.Item2;
+            else if (yd2 < yd1 && yd2 < yd3 && yd2 < yd4)
+                sumY = ph1.Item2 + (ph2.Item2 - p2);
+            else if (yd3 < yd1 && yd3 < yd2 && yd3 < yd4)
+                sumY = (ph1.Item2 - r) + ph2.Item2;
+            else if (yd4 < yd1 && yd4 < yd2 && yd4 < yd3)
+                sumY = (ph1.Item2 - r) + (ph2.Item2 - p2);
 
-            return Tuple.Create(xth, r2);
+            return Tuple.Create(sumX, sumY);
         }
 
 
