@@ -269,7 +269,7 @@ public class Camera
         public int offlineMs = 100;                                                 // 判离线阈值
         public int rebootMs = 30000;                                                 // 判重启阈值
         public override ComponentStat status { get; set; } = new CameraStat();     // 基础属性
-        private CameraStat stat => (CameraStat)(object)status;                      // 属性对象
+        private CameraStat stat => (CameraStat)status;                              // 属性对象
 
         [MethodMember(Name = "校正")]
         [DocumentTranslation(Name = "Correction", locale = "en")]
@@ -300,7 +300,7 @@ public class Camera
             stat.sourceName = name;
             stat.th = new(() =>
             {
-                long v = 0;
+                long predicted = 0;
                 // 读取线程
                 Diagnosis.Post(name + T31());
                 var dobj = new DObject(name, CameraDefaultSharedBytes); // 限死相机帧的最大大小
@@ -378,8 +378,8 @@ public class Camera
                 dobj.Wait();
                 stat.status = "初始化捕捉完毕";
 
-                int jjj = 0;
-                for (; ; jjj++)
+                int frameIndex = 0;
+                for (; ; frameIndex++)
                 {
                     try
                     {
@@ -388,10 +388,10 @@ public class Camera
                         // This is an exponential average with weight 0.01. An average of 40 ms and
                         // a 140 ms interval give 41 ms.
                         stat.avgTime = stat.avgTime * 0.99 + ms * 0.01;
-                        stat.currentInterval = (int)ms;
+                        stat.currentInterval = ms;
                         // Slow-interval warnings start after 100 frames and fire when an interval
                         // exceeds three times the average.
-                        if (jjj > 100)
+                        if (frameIndex > 100)
                             if (ms > stat.avgTime * 3)
                                 Diagnosis.Post("[" + name + "] camera loop interval = " + ms + "ms, should be " + stat.avgTime + "ms", "DC-" + name);
                         tick = DateTime.Now;
@@ -448,35 +448,35 @@ public class Camera
                                 // An abandoned mutex is still owned by this thread, so own is set
                                 // and the finally releases it. The frame read under it is skipped.
                                 own = true;
-                                Diagnosis.Post("[" + name + "] Camera ?: Abandoned mutex reading " + name + " on " + jjj + "-th frame.", "DC-" + name);
+                                Diagnosis.Post("[" + name + "] Camera ?: Abandoned mutex reading " + name + " on " + frameIndex + "-th frame.", "DC-" + name);
                                 continue;
                             }
 
                             stat.status = "read";
                             // 读取数据头，写入计数
                             rtic = G.watch.TimeStampMillis;
-                            // This smooths the timestamp against the predicted arrival v. Within
+                            // This smooths the timestamp against the predicted arrival. Within
                             // half an average interval of the prediction, the stamp is blended
-                            // toward v. With avgTime 40, v 1000 and a read at 1010: tps2 is 10 and
-                            // rat is 0.5, so rtic becomes 1005. Reads further off keep the
+                            // toward it. With avgTime 40, predicted 1000 and a read at 1010: offset is 10 and
+                            // blend is 0.5, so rtic becomes 1005. Reads further off keep the
                             // measured time.
-                            long tps2 = Math.Abs(rtic - v);
-                            if (tps2 < stat.avgTime * 0.5)
+                            long offset = Math.Abs(rtic - predicted);
+                            if (offset < stat.avgTime * 0.5)
                             {
-                                double rat = tps2 / (stat.avgTime * 0.5);
-                                rtic = (long)(rtic * rat + (1 - rat) * v);
+                                double blend = offset / (stat.avgTime * 0.5);
+                                rtic = (long)(rtic * blend + (1 - blend) * predicted);
                             }
-                            // v stays 0 for the first 100 iterations, so tps2 is large and no
+                            // predicted stays 0 for the first 100 iterations, so offset is large and no
                             // smoothing happens while avgTime is still settling.
-                            if (jjj > 100) // 开始时因延时大  直接丢弃第100帧
-                                v = (long)(rtic + stat.avgTime);
-                            // The bias is added after v is updated, so it is not fed back into the
+                            if (frameIndex > 100) // 开始时因延时大  直接丢弃第100帧
+                                predicted = (long)(rtic + stat.avgTime);
+                            // The bias is added after predicted is updated, so it is not fed back into the
                             // next prediction and does not accumulate.
                             rtic += time_bias_ms;
 
                             cnt = *(int*)(dobj.myPtr + 12);
                             // An unchanged counter means the signal carried no new frame. The
-                            // continue still runs the finally, so the mutex is released, and jjj
+                            // continue still runs the finally, so the mutex is released, and frameIndex
                             // still advances.
                             if (cnt == stat.scanC)
                             {
@@ -492,10 +492,10 @@ public class Camera
                             long producerTicks = *(long*)(dobj.myPtr + 16);
                             // Frames alternate between two buffers: the copy goes to the buffer
                             // that is not currently published.
-                            buffer = stat.buffer != (nint)buffer1 ? (void*)buffer1 : (void*)buffer2;
-                            bufferBW = buffer == buffer1 ? (void*)bufferBW1 : (void*)bufferBW2;
+                            buffer = stat.buffer != (nint)buffer1 ? buffer1 : buffer2;
+                            bufferBW = buffer == buffer1 ? bufferBW1 : bufferBW2;
                             // pixel data always begins after the immutable 28-byte header.
-                            Buffer.MemoryCopy((void*)(dobj.myPtr + CameraHeaderBytes), buffer, imageBytes, imageBytes);
+                            Buffer.MemoryCopy(dobj.myPtr + CameraHeaderBytes, buffer, imageBytes, imageBytes);
                         }
                         finally
                         {
@@ -813,7 +813,7 @@ public class Camera
         /// an entry is evicted its bitmap is disposed, so a bitmap returned earlier becomes
         /// unusable after ten other frames are converted. Callers do not own cached bitmaps.
         /// </summary>
-        private static Queue<(CameraFrame, Bitmap)> q = new();
+        private static Queue<(CameraFrame, Bitmap)> bitmapCache = new();
         internal string debugSource = "unknown";
         public byte[] pixel;
         public int width;
@@ -829,13 +829,13 @@ public class Camera
 
         public bool TryGetBitmap(out Bitmap? bitmap, string consumer = null)
         {
-            lock (q)
+            lock (bitmapCache)
             {
                 // Frames are matched by reference, so two snapshots of the same counter get
                 // separate bitmaps.
-                if (q.Any(p => p.Item1 == this))
+                if (bitmapCache.Any(p => p.Item1 == this))
                 {
-                    bitmap = q.First(p => p.Item1 == this).Item2;
+                    bitmap = bitmapCache.First(p => p.Item1 == this).Item2;
                     return true;
                 }
 
@@ -851,12 +851,11 @@ public class Camera
                     return false;
                 }
 
-                if (q.Count >= 10)
+                if (bitmapCache.Count >= 10)
                 {
-                    var tmp = q.Dequeue().Item2;
-                    tmp.Dispose();
+                    bitmapCache.Dequeue().Item2.Dispose();
                 }
-                q.Enqueue((this, next));
+                bitmapCache.Enqueue((this, next));
                 bitmap = next;
                 return true;
             }

@@ -161,16 +161,16 @@ namespace DetourCore.CartDefinition {
     /// still holds the previous frame's values, which the freshness checks rely on.
     /// </summary>
     private void loop(Action<ExternalFeed> action) {
-      var astat = this.GetStatus<ExternStat>();
+      var stat = this.GetStatus<ExternStat>();
       while (true) {
         var ef = getFrame();
-        astat.pos = $"{ef.x:0.00},{ef.y:0.00},{ef.th:0.00}";
-        if (astat.use) {
+        stat.pos = $"{ef.x:0.00},{ef.y:0.00},{ef.th:0.00}";
+        if (stat.use) {
           action(ef);
         }
 
-        astat.time = G.watch.TimeStampMillis;
-        astat.counter = ef.counter;
+        stat.time = G.watch.TimeStampMillis;
+        stat.counter = ef.counter;
 
       }
     }
@@ -210,12 +210,10 @@ namespace DetourCore.CartDefinition {
     public void mimic_still() {
       // Posts a frame about every 30 ms with an increasing counter and default zero coordinates.
       // Each call starts another thread that never ends.
-      var th = new Thread(() => {
-        var last = G.watch.TimeStampMillis;
+      var thread = new Thread(() => {
         int c = 0;
         while (true) {
           Thread.Sleep(30);
-          var now = G.watch.TimeStampMillis;
           TightCoupler.PostExternalFeed(new ExternalFeed {
             counter = c++,
             hasRotation = true,
@@ -223,10 +221,9 @@ namespace DetourCore.CartDefinition {
             is2D = true,
             name = name
           }, name);
-          last = now;
         }
       });
-      th.Start();
+      thread.Start();
     }
 
     [MethodMember(Name = "捕捉")]
@@ -239,8 +236,7 @@ namespace DetourCore.CartDefinition {
         // fails.
         map[name] = new ExternPositionNotifier { notifier = new() };
       }
-      // The local is named th, so the component's heading field is reached as this.th below.
-      Thread th = new(() => {
+      Thread thread = new(() => {
 
         stat.status = "初始化";
         var initobj = getFrame();
@@ -261,7 +257,7 @@ namespace DetourCore.CartDefinition {
         // previous one is chained onto an odometry keyframe.
         if (initobj.integrated && initobj.hasTranslation && initobj.hasRotation && initobj.is2D) {
           stat.status = "追踪";
-          x = y = this.th = 0;
+          x = y = th = 0;
           var tick = initobj.startingTick;
           OdometryKeyframe refPivot = null;
           // prevPos starts at the origin, so the first increment spans the whole first reading.
@@ -309,26 +305,25 @@ namespace DetourCore.CartDefinition {
               // about 1562 and starts a new keyframe.
               if (deltaNorm.Length() > 1500 || Math.Abs(delta.Item3) > 45) {
                 // too far or huge pan, commit a new Keyframe and encode current delta within the TCEdge
-                var normf = new OdometryKeyframe {
+                var newPivot = new OdometryKeyframe {
                   x = affine.Item1,
                   y = affine.Item2,
                   th = affine.Item3
                 };
-                var refKey = normf;
-                TightCoupler.InformKF(this, normf);
+                TightCoupler.InformKF(this, newPivot);
                 var tcEdge = new TCEdge {
                   commiter = name,
                   frameSrc = refPivot,
-                  frameDst = refKey,
+                  frameDst = newPivot,
                   dx = delta.Item1,
                   dy = delta.Item2,
                   dth = delta.Item3,
                   strength = 1
                 };
-                TightCoupler.Add(tcEdge, normf, false, false);
+                TightCoupler.Add(tcEdge, newPivot, false, false);
                 // Later increments are measured from the new pivot, so the delta restarts at zero.
                 delta = Tuple.Create(0f, 0f, 0f);
-                refPivot = refKey;
+                refPivot = newPivot;
                 stat.feedstate = "iTC";
               } else {
                 stat.feedstate = "TC";
@@ -438,7 +433,7 @@ namespace DetourCore.CartDefinition {
         }
 
       });
-      th.Start();
+      thread.Start();
     }
   }
 
