@@ -130,7 +130,7 @@ namespace DetourCore.LocatorTypes
                     p.api.Remove();
             this.sites.RemoveAll(p => p.deletionType == 10);
             // Removal renumbers sites, which invalidates every stored triangle index.
-            Delauney();
+            Delaunay();
         }
 
         public override void DrawUI(PanelBuilder pb, DetourUI detourUi)
@@ -235,7 +235,7 @@ namespace DetourCore.LocatorTypes
                 this.sites.Add(s);
                 s.InitAPI();
                 // Adding and removing shifts indices, so the triangles must be rebuilt.
-                Delauney();
+                Delaunay();
                 
                 if (foundExisting)
                 {
@@ -336,7 +336,7 @@ namespace DetourCore.LocatorTypes
         /// in the mesh. Rebuilds the triangle list from scratch, so it must run after every change
         /// to sites, because triangles refer to sites by list index.
         /// </summary>
-        private void Delauney()
+        private void Delaunay()
         {
             // Clear existing triangles
             triangles.Clear();
@@ -882,9 +882,7 @@ namespace DetourCore.LocatorTypes
             // Fallback: handle outside convex hull based on site count
             if (sites.Count >= 2)
             {
-                var res = FindClosestEdgePoints(x_i, y_i);
-                var s1 = res.Item1;
-                var s2 = res.Item2;
+                var (s1, s2) = FindClosestEdgePoints(x_i, y_i);
                 var (mx, my) = InterpolateOutside(x_i, y_i, s1, s2);
                 info = $"edge({s1.id}-{s2.id}):{mx:0.0},{my:0.0}";
                 return (mx, my, true);
@@ -915,7 +913,7 @@ namespace DetourCore.LocatorTypes
 
                 // Triangulates after every handle exists. With fewer than three sites no triangles
                 // are built.
-                Delauney();
+                Delaunay();
             }
             catch (Exception e)
             {
@@ -968,7 +966,7 @@ namespace DetourCore.LocatorTypes
                 var s1 = p.remap;
                 // Cyan segments link each site's extern position, scaled by 5000, to its map
                 // position, scaled by 1/1000.
-                var hg = new PutStraightLine
+                var line = new PutStraightLine
                 {
                     name = $"tri_edge_{settings.name}_ext_{p.id}",
                     start = new Vector3(s1.extern_x * scale, s1.extern_y * scale, 0.15f),
@@ -977,7 +975,7 @@ namespace DetourCore.LocatorTypes
                     dashDensity = 2,
                     color = Color.Cyan
                 };
-                Workspace.Prop(hg);
+                Workspace.Prop(line);
             }
 
             string coordSystem = useExternCoords ? "extern" : "map";
@@ -994,7 +992,7 @@ namespace DetourCore.LocatorTypes
                 startPos = new Vector3(a.extern_x * scale, a.extern_y * scale, 0.15f);
                 endPos = new Vector3(b.extern_x * scale, b.extern_y * scale, 0.15f);
                 edgeColor = Color.Red;
-                var hg = new PutStraightLine
+                var line = new PutStraightLine
                 {
                     name = $"tri_edge_{settings.name}_ext_{id}",
                     start = new Vector3(a.extern_x * scale, a.extern_y * scale, 0.15f),
@@ -1003,7 +1001,7 @@ namespace DetourCore.LocatorTypes
                     dashDensity = 2,
                     color = Color.Red
                 };
-                Workspace.Prop(hg);
+                Workspace.Prop(line);
             }
             else
             {

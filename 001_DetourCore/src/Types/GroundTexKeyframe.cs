@@ -24,7 +24,7 @@ namespace DetourCore.Types
         /// unused for 30 s.
         /// </summary>
         [NonSerialized]
-        Bitmap _cp = null;
+        Bitmap _bmp = null;
 
         /// <summary>bitmap最終参照時刻</summary>
         [NonSerialized]
@@ -64,7 +64,7 @@ namespace DetourCore.Types
 
             void GarbageCollectionThread()
             {
-                DateTime lasReport = DateTime.Now;
+                DateTime lastCollect = DateTime.Now;
                 long lastUsedMemory = Process.GetCurrentProcess().WorkingSet64;
                 while (true)
                 {
@@ -81,8 +81,8 @@ namespace DetourCore.Types
                             // もう使われてないbitmapをガベージ
                             if (key.accTime >= G.watch.TimeStampMillis - 30000)
                                 continue;
-                            key._cp.Dispose();
-                            key._cp = null;
+                            key._bmp.Dispose();
+                            key._bmp = null;
                             bmpped.TryRemove(key, out var _);
                         }
                     }
@@ -91,7 +91,7 @@ namespace DetourCore.Types
                     // A forced collection needs at least a minute since the last one and a working
                     // set more than double the baseline, e.g. a 300 MB baseline triggers above 600
                     // MB.
-                    if (lasReport.AddMinutes(1) < DateTime.Now)
+                    if (lastCollect.AddMinutes(1) < DateTime.Now)
                     {
                         if (nextUsedMemory > lastUsedMemory * 2)
                         {
@@ -107,7 +107,7 @@ namespace DetourCore.Types
                                     // The post-collection size becomes the new baseline for the
                                     // doubling test.
                                     lastUsedMemory = workSetAfterGc;
-                                    lasReport = DateTime.Now;
+                                    lastCollect = DateTime.Now;
                                     Diagnosis.Post($"[GC]: duration={duration}ms, {nextUsedMemory / 1024 / 1024}MB->{workSetAfterGc / 1024 / 1024}MB");
                                 }
                             }
@@ -127,17 +127,17 @@ namespace DetourCore.Types
                 {
                     accTime = G.watch.TimeStampMillis;
                 }
-                if (_cp != null)
-                    return _cp;
+                if (_bmp != null)
+                    return _bmp;
 
                 // Built from CroppedImage as an AlgoSize by AlgoSize image, then mirrored
                 // horizontally.
-                _cp = Camera.BytesToBitmap(CroppedImage, RegCore.AlgoSize, RegCore.AlgoSize, 1);
-                _cp.RotateFlip(RotateFlipType.RotateNoneFlipX);
+                _bmp = Camera.BytesToBitmap(CroppedImage, RegCore.AlgoSize, RegCore.AlgoSize, 1);
+                _bmp.RotateFlip(RotateFlipType.RotateNoneFlipX);
 
                 // Registering here is what lets the keeper thread find and dispose it later.
                 bmpped.TryAdd(this, 0);
-                return _cp;
+                return _bmp;
             }
         }
 

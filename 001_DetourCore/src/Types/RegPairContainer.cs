@@ -11,11 +11,11 @@ namespace DetourCore.Types
     /// <summary>キーフレームペアの記録ストレージ、追加時にGUI用の接続線をPutする。</summary>
     public class RegPairContainer
     {
-        private static int ttl_id = 0;
+        private static int nextId = 0;
         /// <summary>
         /// A per-container id prefixes line names, so Clear removes only this container's lines.
         /// </summary>
-        private int id = ttl_id++;
+        private int id = nextId++;
         public ConcurrentDictionary<int, RegPair> storage = new();
 
         public void Clear()
