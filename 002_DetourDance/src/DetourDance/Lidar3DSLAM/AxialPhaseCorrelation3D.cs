@@ -60,7 +60,7 @@ public class AxialPhaseCorrelation3D {
             feat = DetourCore.GPU.ilacc.Allocate1D<float>(featureAmount * featureLen);
             resultFeat = DetourCore.GPU.ilacc.Allocate1D<float>(featureRegion * featureLen);
             sigs = DetourCore.GPU.ilacc.Allocate1D<float>(featureAmount);
-            // Holds 1024 entries, matching the 0..1023 clamp on region indices in Samplar and
+            // Holds 1024 entries, matching the 0..1023 clamp on region indices in Sampler and
             // Choose.
             regions = DetourCore.GPU.ilacc.Allocate1D<float>(1024);
             reduceVal = DetourCore.GPU.ilacc.Allocate1D<int>(featureAmount);
@@ -73,7 +73,7 @@ public class AxialPhaseCorrelation3D {
             return GetOnce<FibFeatures>.Get(name, () => new(name));
         }
 
-        private static void Samplar(ArrayView<Vector3> v3, int v3Total, ArrayView<float> feature, ArrayView<float> significance, ArrayView<float> figRegions) {
+        private static void Sampler(ArrayView<Vector3> v3, int v3Total, ArrayView<float> feature, ArrayView<float> significance, ArrayView<float> figRegions) {
             // one group per direction, one thread per histogram bin
             int i0 = Grid.GlobalIndex.X;
             // Launched with featureAmount groups of featureLen threads, so i is the direction and
@@ -154,7 +154,7 @@ public class AxialPhaseCorrelation3D {
             float sig = significance[i];
             var axis = SphericalFibbonaci(i, featureAmount);
 
-            // This must stay identical to the cell computation in Samplar, or a direction would be
+            // This must stay identical to the cell computation in Sampler, or a direction would be
             // checked against regions it never wrote to.
             double level = XMath.Max(2d, (double)XMath.Floor(XMath.Log2(7193.4106f * (1f - axis.Z * axis.Z)) / XMath.Log2(2.618034f)));
             float fib = (float)(XMath.Pow(1.6180340051651, level) / 2.2360680103302);
@@ -199,7 +199,7 @@ public class AxialPhaseCorrelation3D {
             reduceVal.MemSetToZero(stream);
 
             DetourCore.GPU.ilacc.Launch(
-                Samplar,
+                Sampler,
                 stream,
                 new KernelConfig(featureAmount, featureLen),
                 v3buf.View.BaseView,v3.Length,
@@ -207,7 +207,7 @@ public class AxialPhaseCorrelation3D {
             );
 
             // featureAmount / featureLen groups of featureLen threads give one thread per
-            // direction. The launch runs on the same stream after Samplar, so all region maxima
+            // direction. The launch runs on the same stream after Sampler, so all region maxima
             // are final before they are compared.
             DetourCore.GPU.ilacc.Launch(
                 Choose,
@@ -266,7 +266,7 @@ public class AxialPhaseCorrelation3D {
             }
 
             var featArr = feat.View.SubView(0, featureAmount*featureLen).GetAsArray1D();
-            Mat src = Mat.FromPixelData([featureAmount, featureLen], MatType.CV_32FC1, featArr.Select(p => (float)p).ToArray());
+            Mat src = Mat.FromPixelData([featureAmount, featureLen], MatType.CV_32FC1, featArr);
             Mat img = new();
             Cv2.Normalize(src, img, 0, 255, NormTypes.MinMax);
             img.ConvertTo(img, MatType.CV_8UC1, 1, 0);
@@ -294,7 +294,7 @@ public class AxialPhaseCorrelation3D {
 
     private readonly MemoryBuffer1D<(float,float), Stride1D.Dense> corresult;
     private readonly MemoryBuffer1D<(float,float,int), Stride1D.Dense> fresult;
-    private readonly MemoryBuffer1D<int, Stride1D.Dense> rcyncer;
+    private readonly MemoryBuffer1D<int, Stride1D.Dense> syncer;
 
     private const int groupSz = 128;
 
@@ -314,7 +314,7 @@ public class AxialPhaseCorrelation3D {
 
         corresult = DetourCore.GPU.ilacc.Allocate1D<(float,float)>(featureAmount);
         fresult = DetourCore.GPU.ilacc.Allocate1D<(float,float,int)>(featureAmount / groupSz);
-        rcyncer = DetourCore.GPU.ilacc.Allocate1D<int>(featureAmount);
+        syncer = DetourCore.GPU.ilacc.Allocate1D<int>(featureAmount);
 
         // Each plan transforms rows of 128 floats. An R2C row yields 65 complex values, which is
         // the FLEN used in PhasePrepare.
@@ -423,8 +423,8 @@ public class AxialPhaseCorrelation3D {
             // 64) merges all partial maxima into finresult[0].
             if (Atomic.Add(ref syncer[spos], 1) == featureAmount / groupSz - 1) {
                 var mxx = finresult[0];
-                for(int _=1;_<featureAmount/groupSz;++_) {
-                    if (finresult[_].Item1 > mxx.Item1) mxx = finresult[_];
+                for(int g=1;g<featureAmount/groupSz;++g) {
+                    if (finresult[g].Item1 > mxx.Item1) mxx = finresult[g];
                 }
                 finresult[0] = mxx;
             }
@@ -456,30 +456,30 @@ public class AxialPhaseCorrelation3D {
         var sw = G.watch.ElapsedTicks;
         
 
-        // Cleared once for the whole loop. Iteration _ counts in its own slot _, so
+        // Cleared once for the whole loop. Iteration k counts in its own slot k, so
         // cur.ridx.Length must not exceed featureAmount.
-        rcyncer.MemSetToZero(stream);
+        syncer.MemSetToZero(stream);
 
         DetourCore.Debug.D.inst.getPainter("apr").clear();
 
 
-        List<(float val, float pos, int I)> fins = new();
+        List<(float val, float pos, int I)> bestMatches = new();
         // In each round, one selected current feature is correlated with all template rows, and
         // its best template direction ends up in fresult[0].
-        for (int _ = 0; _ < cur.ridx.Length; ++_) {
+        for (int k = 0; k < cur.ridx.Length; ++k) {
             DetourCore.GPU.ilacc.Launch(
                 PhasePrepare,
                 stream,
                 initConfig, // pc 복원 시에는 결과 크기가 다르다.
                 templZ.View.BaseView,
                 currentZ.View.BaseView,
-                _,
+                k,
                 pcTmp.View.BaseView
             );
             stream.Synchronize();
             CuFFTException.ThrowIfFailed(planRTempl.ExecC2R(pcTmp.View.BaseView, heat.View.BaseView));
 
-            if (_ == 0) {
+            if (k == 0) {
                 stream.Synchronize();
                 var heatkp = heat.GetAsArray1D();
                 {
@@ -507,74 +507,73 @@ public class AxialPhaseCorrelation3D {
                 new KernelConfig(featureAmount/groupSz, groupSz),
                 corresult.View.BaseView,
                 fresult.View.BaseView,
-                rcyncer.View.BaseView,
-                _
+                syncer.View.BaseView,
+                k
             );
             stream.Synchronize();
-            var fa = fresult.View.GetAsArray1D();
             // Holds the peak value, the sub-bin shift and the template direction index of the best
             // match.
-            fins.Add(fa[0]);
+            bestMatches.Add(fresult.View.GetAsArray1D()[0]);
 
             
         }
-        // Entry i pairs current direction ridx[i] with its matched template direction, since fins
+        // Entry i pairs current direction ridx[i] with its matched template direction, since bestMatches
         // was filled in ridx order.
-        var wf = fins.Select((p, i) => (X: cur.ridx[i], Y: p.I)).ToArray();
-        var pps = new List<(float corr,Matrix4x4 mat)>();
-        for (int i = 0; i < wf.Length-1; ++i) {
-            for (int j = i + 1; j < wf.Length; ++j) {
-                var cs = LessMath.SphericalFibbonaci(wf[i]. X, featureAmount);
-                var ts = LessMath.SphericalFibbonaci(wf[i].Y, featureAmount);
-                var cd = LessMath.SphericalFibbonaci(wf[j].X, featureAmount);
-                var td = LessMath.SphericalFibbonaci(wf[j].Y, featureAmount);
+        var matches = bestMatches.Select((p, i) => (X: cur.ridx[i], Y: p.I)).ToArray();
+        var rotations = new List<(float corr,Matrix4x4 mat)>();
+        for (int i = 0; i < matches.Length-1; ++i) {
+            for (int j = i + 1; j < matches.Length; ++j) {
+                var cs = LessMath.SphericalFibbonaci(matches[i].X, featureAmount);
+                var ts = LessMath.SphericalFibbonaci(matches[i].Y, featureAmount);
+                var cd = LessMath.SphericalFibbonaci(matches[j].X, featureAmount);
+                var td = LessMath.SphericalFibbonaci(matches[j].Y, featureAmount);
                 // A rotation keeps distances, so two matches fit together only if their chord
                 // lengths, each in [0,2] for unit vectors, agree within 0.05.
                 if (Math.Abs((cd-cs).Length()-(ts-td).Length()) > 0.05) continue;
                 // These are the rows of the summed outer products cs·tsᵀ + cd·tdᵀ over the two
                 // matched pairs.
-                var bas = ts * cs.X + td * cd.X;
-                var bat = ts * cs.Y + td * cd.Y;
-                var baz = ts * cs.Z + td * cd.Z;
+                var rowX = ts * cs.X + td * cd.X;
+                var rowY = ts * cs.Y + td * cd.Y;
+                var rowZ = ts * cs.Z + td * cd.Z;
 
                 using Mat Sx = new(), Ux = new(), Vt = new();
                 Cv2.SVDecomp(Mat.FromPixelData(3, 3, MatType.CV_32FC1, new float[] {
-                    bas.X, bas.Y, bas.Z,
-                    bat.X, bat.Y, bat.Z,
-                    baz.X, baz.Y, baz.Z
+                    rowX.X, rowX.Y, rowX.Z,
+                    rowY.X, rowY.Y, rowY.Z,
+                    rowZ.X, rowZ.Y, rowZ.Z
                 }), Sx, Ux, Vt, SVD.Flags.FullUV);
 
                 // det(U)·det(Vt) is ±1. Putting it on the last diagonal entry makes the result a
                 // rotation rather than a reflection.
-                float r00 = (float)(Ux.Determinant()*Vt.Determinant());
-                using Mat it1 = Ux*Mat.FromPixelData(3,3,MatType.CV_32FC1,new float[] {
+                float detSign = (float)(Ux.Determinant()*Vt.Determinant());
+                using Mat rotation = Ux*Mat.FromPixelData(3,3,MatType.CV_32FC1,new float[] {
                     1,0,0,
                     0,1,0,
-                    0,0,r00
+                    0,0,detSign
                 })*Vt;
-                it1.GetArray<float>(out var pxa);
+                rotation.GetArray<float>(out var elements);
                 // The matrix is copied row-major. TransformNormal multiplies a row vector and
                 // ignores translation.
                 var mat = new Matrix4x4(
-                    (float)pxa[0], (float)pxa[1], (float)pxa[2], 0,
-                    (float)pxa[3], (float)pxa[4], (float)pxa[5], 0,
-                    (float)pxa[6], (float)pxa[7], (float)pxa[8], 0,
+                    elements[0], elements[1], elements[2], 0,
+                    elements[3], elements[4], elements[5], 0,
+                    elements[6], elements[7], elements[8], 0,
                     0,0,0,1
                 );
                 // Every correspondence is scored, not just the two that built the rotation.
                 // Residuals are distances between unit vectors and are weighed against a width of
                 // 0.05.
-                double corr = Enumerable.Range(0, wf.Length)
+                double corr = Enumerable.Range(0, matches.Length)
                     .Select(p_ => 
-                        (Vector3.TransformNormal(LessMath.SphericalFibbonaci(wf[p_].X, featureAmount), mat) -
-                            LessMath.SphericalFibbonaci(wf[p_].Y, featureAmount)).Length()
-                    ).ToArray().OrderBy(p => p).Select(p => (float)(p)).ToArray().Sum(p=>
+                        (Vector3.TransformNormal(LessMath.SphericalFibbonaci(matches[p_].X, featureAmount), mat) -
+                            LessMath.SphericalFibbonaci(matches[p_].Y, featureAmount)).Length()
+                    ).ToArray().OrderBy(p => p).ToArray().Sum(p=>
                         LessMath.gaussmf(p, 0.05, 0)
                     );
-                pps.Add(((float)corr,mat));
+                rotations.Add(((float)corr,mat));
             }
         }
-        pps.OrderByDescending(p => p.corr).ToArray();
+        rotations.OrderByDescending(p => p.corr).ToArray();
 
         stream.Synchronize();
         Console.WriteLine($"fcorr={G.watch.intervalMs(sw)}ms");

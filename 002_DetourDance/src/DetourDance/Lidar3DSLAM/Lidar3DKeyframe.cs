@@ -363,21 +363,21 @@ public class Lidar3DKeyframe : Keyframe
             var collideVoxels = new HashSet<int>();
             var collideSz = 700f;
             var ancestorDescriptorDensity = 35f;
-            var ancestPointDensity = 10f;
+            var ancestorPointDensity = 10f;
             var mostLine = 200;
 
-            void ul()
+            void CarryPlanesAndLines()
             {
 
-                HashSet<int> bk = new HashSet<int>();
+                HashSet<int> planeVoxels = new HashSet<int>();
                 // Voxels of non-ancestor planes mark where current data lies. Distant ancestor
                 // geometry survives only where it overlaps these.
                 for (var p = queryer.ancestorPlanesN; p < queryer.planes.Length; p++)
                 {
                     var plane = queryer.planes[p];
                     var vo = plane.xyz;
-                    var ida = LessMath.toId((int)Math.Round(vo.X / collideSz), (int)Math.Round(vo.Y / collideSz), (int)Math.Round(vo.Z / collideSz));
-                    collideVoxels.Add(ida);
+                    var voxelId = LessMath.toId((int)Math.Round(vo.X / collideSz), (int)Math.Round(vo.Y / collideSz), (int)Math.Round(vo.Z / collideSz));
+                    collideVoxels.Add(voxelId);
                 }
 
                 var planes = new List<PlaneDef>();
@@ -392,15 +392,15 @@ public class Lidar3DKeyframe : Keyframe
 
                     if (i < queryer.ancestorPlanesN)
                     {
-                        var ij = LessMath.toId(plane.xyz / collideSz);
-                        if (v.Length() > alwaysKeep && !collideVoxels.Contains(ij))
+                        var collideId = LessMath.toId(plane.xyz / collideSz);
+                        if (v.Length() > alwaysKeep && !collideVoxels.Contains(collideId))
                             continue;
                     }
 
                     int vid = LessMath.toId(v / ancestorDescriptorDensity);
-                    if (!bk.Contains(vid))
+                    if (!planeVoxels.Contains(vid))
                     {
-                        bk.Add(vid);
+                        planeVoxels.Add(vid);
                         planes.Add(new PlaneDef { lmn = plane.lmn, radius = plane.radius, w = plane.w, xyz = plane.xyz - T });
                     }
                 }
@@ -423,51 +423,51 @@ public class Lidar3DKeyframe : Keyframe
 
             List<GridContent> reduceMatureMap()
             {
-                var dd = new Lidar3DAggragatedAncestorFrame();
+                var aggregate = new Lidar3DAggragatedAncestorFrame();
                 List<Vector3> corrected = new List<Vector3>();
                 List<Lidar3D.LidarPoint3D> azd = new List<Lidar3D.LidarPoint3D>();
 
                 var visitedVoxel = new HashSet<int>();
                 // A cell counts as mature at 10 or more optimizeIters. Immature cells are returned
                 // to be carried over individually.
-                var getMature = grid.Values.Where(p => p.optimizeIters >= matureIters && p.correctedTranslated != null).ToArray();
-                var pureEstimateVoxel = tf(getMature, 450);
-                var lk = new List<GridContent>();
+                var mature = grid.Values.Where(p => p.optimizeIters >= matureIters && p.correctedTranslated != null).ToArray();
+                var pureEstimateVoxel = SharedVoxels(mature, 450);
+                var immature = new List<GridContent>();
                 // Shuffled order makes it random which cell's point claims each 10-unit voxel.
                 foreach (GridContent t in MoreEnumerable.Shuffle(grid.Values))
                 {
-                    var tw = G.rnd.Next();
+                    var startOffset = G.rnd.Next();
                     if (t.optimizeIters < matureIters)
                     {
-                        lk.Add(t);
+                        immature.Add(t);
                         continue;
                     }
 
                     for (uint p = 0; p < t.correctedTranslated.Length * 0.5f; ++p)
                     {
-                        // Visits half the points in a scattered order. The uint product wraps, tw
+                        // Visits half the points in a scattered order. The uint product wraps, startOffset
                         // shifts the start per cell, and the index stays non-negative.
-                        var asd = ((long)(p * 100001651u) + tw) % t.correctedTranslated.Length;
-                        if (t.scan.rawOK[asd] == 0)
+                        var idx = ((long)(p * 100001651u) + startOffset) % t.correctedTranslated.Length;
+                        if (t.scan.rawOK[idx] == 0)
                             continue;
 
-                        var v = t.correctedTranslated[asd];
+                        var v = t.correctedTranslated[idx];
                         var vt = v - T;
-                        if ((vt).Length() > maxDist)
+                        if (vt.Length() > maxDist)
                             continue;
 
                         // With four or more mature cells, a point is kept only where at least two
                         // mature cells reach its 450-unit voxel.
-                        if (!(getMature.Length >= 4 && !pureEstimateVoxel.Contains(toId(v / 450))))
+                        if (!(mature.Length >= 4 && !pureEstimateVoxel.Contains(toId(v / 450))))
                         {
-                            var xz = toId(v / collideSz);
-                            if (!(vt.Length() > alwaysKeep && !collideVoxels.Contains(xz)))
+                            var collideId = toId(v / collideSz);
+                            if (!(vt.Length() > alwaysKeep && !collideVoxels.Contains(collideId)))
                             {
-                                var idv = toId(v / ancestPointDensity);
+                                var idv = toId(v / ancestorPointDensity);
                                 if (!visitedVoxel.Contains(idv))
                                 {
                                     visitedVoxel.Add(idv);
-                                    azd.Add(new Lidar3D.LidarPoint3D { intensity = t.scan.rawAZD[asd].intensity });
+                                    azd.Add(new Lidar3D.LidarPoint3D { intensity = t.scan.rawAZD[idx].intensity });
                                     corrected.Add(vt);
                                 }
                             }
@@ -481,25 +481,25 @@ public class Lidar3DKeyframe : Keyframe
                 {
                     // Selects by an index hash instead of truncating, so the kept points are
                     // spread across the list rather than being its first entries.
-                    dd.corrected = corrected.Where((_, i) => (((long)i * 100001651) % corrected.Count) < maxLen).ToArray();
+                    aggregate.corrected = corrected.Where((_, i) => (((long)i * 100001651) % corrected.Count) < maxLen).ToArray();
                 }
                 else
                 {
-                    dd.corrected = corrected.ToArray();
+                    aggregate.corrected = corrected.ToArray();
                 }
 
-                dd.rawOK = AllOk;
-                dd.rawAZD = azd.ToArray();
+                aggregate.rawOK = AllOk;
+                aggregate.rawAZD = azd.ToArray();
 
                 // The aggregate takes key 0 with a zero transform and maximum iterations, so it
                 // counts as finished and is never reopened.
                 if (corrected.Count > 0)
-                    nkf.grid.Add(0, new GridContent { scan = dd, correctedTranslated = dd.corrected, optimizeIters = Lidar3DOdometry.PLAggregationQueryer.optimizeIterations, qt = QT_Transform.Zero, applied = nkf.queryer.applyid });
-                return lk;
+                    nkf.grid.Add(0, new GridContent { scan = aggregate, correctedTranslated = aggregate.corrected, optimizeIters = Lidar3DOdometry.PLAggregationQueryer.optimizeIterations, qt = QT_Transform.Zero, applied = nkf.queryer.applyid });
+                return immature;
             }
 
 
-            ul();
+            CarryPlanesAndLines();
             // Keeps the cells nearest the new origin: max(60% of the grid, 16). For example, 40
             // cells keep 24 and 20 cells keep 16. Cells 5000 or farther away are then skipped.
             foreach (var p in reduceMatureMap().Select(p => (p, d: (p.qt.T - T).Length())).OrderBy(p => p.d)
@@ -590,7 +590,7 @@ public class Lidar3DKeyframe : Keyframe
     /// Same cell counting as FinalizeSampling at a given voxel size, reading every second point. It
     /// returns voxels with n of at least 2.
     /// </summary>
-    internal static HashSet<int> tf(GridContent[] scans, float voxel)
+    internal static HashSet<int> SharedVoxels(GridContent[] scans, float voxel)
     {
         Dictionary<int, (int idx, int n)> owners = new();
         for (int ci = 0; ci < scans.Length; ci++)

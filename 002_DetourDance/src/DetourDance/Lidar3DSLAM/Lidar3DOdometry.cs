@@ -19,8 +19,8 @@ namespace DetourDance.Lidar3DSLAM;
 /// (<see cref="Lidar3DKeyframe"/>) keep their merged scans in a <see cref="PLAggregationQueryer"/>,
 /// the plane and line map that scans are registered against. Each frame of its lidar is registered
 /// on the reference keyframe's planes and lines, merged into that keyframe, and the cart's pose is
-/// committed; past switchingDist the reference is finalized and propagated to a new one. The first
-/// commit has no 3D map type, so correlatedMap names nothing the keyframes could be handed to, and
+/// committed; past switchingDist the reference is finalized and propagated to a new one. There is
+/// no 3D map type, so correlatedMap names nothing the keyframes could be handed to, and
 /// none is handed on.
 /// </summary>
 public class Lidar3DOdometry : Odometry

@@ -67,8 +67,8 @@ public static class Lidar3DTemporalResidualSemantic
         int stride = Math.Max(1, (current.Length + Math.Max(1, options.MaxCurrentPoints) - 1) / Math.Max(1, options.MaxCurrentPoints));
         int searchCells = Math.Max(1, (int)Math.Ceiling(options.SearchRadiusMm / voxel));
         float maxDist2 = options.SearchRadiusMm * options.SearchRadiusMm;
-        float movableResidual = options.MovableResidualMm * options.MovableResidualMm;
-        float dynamicResidual = options.DynamicResidualMm * options.DynamicResidualMm;
+        float movableResidual2 = options.MovableResidualMm * options.MovableResidualMm;
+        float dynamicResidual2 = options.DynamicResidualMm * options.DynamicResidualMm;
         float clusterVoxel = MathF.Max(120.0f, options.ClusterVoxelMm);
 
         for (int i = 0; i < current.Length; i += stride)
@@ -93,12 +93,12 @@ public static class Lidar3DTemporalResidualSemantic
                 label = CloudPointLabel.Movable;
                 residual = options.SearchRadiusMm;
             }
-            else if (dist2 >= dynamicResidual)
+            else if (dist2 >= dynamicResidual2)
             {
                 label = CloudPointLabel.Dynamic;
                 residual = MathF.Sqrt(dist2);
             }
-            else if (dist2 >= movableResidual)
+            else if (dist2 >= movableResidual2)
             {
                 label = CloudPointLabel.Movable;
                 residual = MathF.Sqrt(dist2);
@@ -318,9 +318,9 @@ public static class Lidar3DTemporalResidualSemantic
         if (!IsFinite(p))
             return false;
         // Range is measured from the sensor origin and compared squared.
-        float range = p.LengthSquared();
-        return range >= options.MinRangeMm * options.MinRangeMm &&
-               range <= options.MaxRangeMm * options.MaxRangeMm;
+        float range2 = p.LengthSquared();
+        return range2 >= options.MinRangeMm * options.MinRangeMm &&
+               range2 <= options.MaxRangeMm * options.MaxRangeMm;
     }
 
     private static bool IsFinite(Vector3 p)
