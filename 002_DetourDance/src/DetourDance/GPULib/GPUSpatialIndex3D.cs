@@ -59,10 +59,10 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
         hitSlot = GPU.ilacc.Allocate1D<int>(default(TParams).querySz);
         failIdx = GPU.ilacc.Allocate1D<int>(default(TParams).querySz);
         if (default(TParams).stages > 1) {
-            compressedIdx1Buffer = GPU.ilacc.Allocate1D<int>((long)default(TParams).querySz);
+            compressedIdx1Buffer = GPU.ilacc.Allocate1D<int>(default(TParams).querySz);
         }
         if (default(TParams).stages > 2) {
-            compressedIdx2Buffer = GPU.ilacc.Allocate1D<int>((long)default(TParams).querySz);
+            compressedIdx2Buffer = GPU.ilacc.Allocate1D<int>(default(TParams).querySz);
         }
         dict1 = GPU.ilacc.Allocate1D<DictStruct>(default(TParams).dictSz);
         // A hash of 0 marks a free slot for PutSlot's compare-exchange, so every dict starts
@@ -292,7 +292,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
         var nHash = (uint)hashCode;
         // Casting to uint keeps the modulo non-negative for negative cell ids.
         var i = (int)(nHash % default(TParams).dictSz);
-        for (int tick = 0; tick < default(TParams).maxRetries; tick++)
+        for (int probe = 0; probe < default(TParams).maxRetries; probe++)
         {
             // A hit stores the dict slot index, not a point index; the distance kernels turn it
             // into a point index later. A miss leaves hitSlot untouched, so it keeps the -1 set in
@@ -306,7 +306,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
             
             // The retry slot must be computed exactly as in PutSlot, or lookups miss slots that
             // insertion used.
-            i = (int)((uint)((h1 * (uint)i + h2))% default(TParams).dictSz);
+            i = (int)((h1 * (uint)i + h2) % default(TParams).dictSz);
         }
         failedIdx = 1;
     }
@@ -540,7 +540,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
         var accelerator = GPU.ilacc;
         // Eight threads are launched per point, one per neighbouring cell.
         accelerator.LaunchAutoGrouped(
-            NNHierachy<TIndexed, TSloter1>,
+            NNHierarchy<TIndexed, TSloter1>,
             stream,
             (Index1D)(length * 8),
             gpuVecs.View.BaseView,
@@ -568,7 +568,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
             // At this level the "points" are dict1 slots: tmpIdxBuffer indexes dict1, and idx2
             // stores dict1 slot indices.
             accelerator.LaunchAutoGrouped(
-                NNHierachyIdx<DictStruct, SloterDict2X>,
+                NNHierarchyIdx<DictStruct, SloterDict2X>,
                 stream,
                 (Index1D)(res[0] * 8),
                 tmpIdxBuffer.View.BaseView,
@@ -591,7 +591,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
                     ResultIdx.View.BaseView
                 );
                 accelerator.LaunchAutoGrouped(
-                    NNHierachyIdx<DictStruct, SloterDict2X>,
+                    NNHierarchyIdx<DictStruct, SloterDict2X>,
                     stream,
                     (Index1D)(res2[0] * 8),
                     tmpIdxBuffer.View.BaseView,
@@ -610,7 +610,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
     
     
     
-    public static void NNHierachy<TType, TSloter>(Index1D i, 
+    public static void NNHierarchy<TType, TSloter>(Index1D i, 
         ArrayView<TType> vecs, 
         ArrayView<int> idx,
         ArrayView<DictStruct> dict,
@@ -625,7 +625,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
         PutSlot<TSloter, TType>(ref pos, i, ref dict, ref reduceIdx, ref idx, id);
     }
     
-    public static void NNHierachyIdx<TType, TSloter>(Index1D i, 
+    public static void NNHierarchyIdx<TType, TSloter>(Index1D i, 
         ArrayView<int> idxVec, 
         ArrayView<TType> vecs, 
         ArrayView<int> idx,
@@ -655,7 +655,7 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
         var h1 = default(TParams).h1;
         var h2 = default(TParams).h2;
         
-        (int x, int y, int z) = default(TSloter).Hash(pos);;
+        (int x, int y, int z) = default(TSloter).Hash(pos);
         
         // A clear bit moves that axis one cell up, so each point is stored in its own cell and in
         // the seven cells above it. For example, i=43 is point 5 with bits 011, so only z is
@@ -672,12 +672,12 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
         var nHash = (uint)hashCode;
 
         var slot = (int)(nHash % default(TParams).dictSz);
-        for (int tick = 0; tick < default(TParams).maxRetries; tick++)
+        for (int probe = 0; probe < default(TParams).maxRetries; probe++)
         {
             // This claims the slot if it is free (hash 0) or joins it if it already holds this
             // cell. A slot owned by any other cell moves on to the next probe.
-            var ot = Atomic.CompareExchange(ref dict[slot].hash, 0, hashCode);
-            if (ot == hashCode || ot == 0)
+            var previousHash = Atomic.CompareExchange(ref dict[slot].hash, 0, hashCode);
+            if (previousHash == hashCode || previousHash == 0)
             {
                 reduceIdx[slot] = 1;
                 // Every thread that reaches here shares hashCode, so they write the same
@@ -686,28 +686,28 @@ public class GPUSpatialIndex3D<TParams, TIndexed>
                 dict[slot].y = y;
                 dict[slot].z = z;
 
-                // o1id is the count before this insertion. While it is below stride, it is the
+                // previousLen is the count before this insertion. While it is below stride, it is the
                 // member's position in the slot's run.
-                var o1id = Atomic.Add(ref dict[slot].len, 1);
+                var previousLen = Atomic.Add(ref dict[slot].len, 1);
 
-                if (o1id < default(TParams).stride)
+                if (previousLen < default(TParams).stride)
                 {
-                    idx[slot * default(TParams).stride + o1id] = (int)id;
+                    idx[slot * default(TParams).stride + previousLen] = (int)id;
                 }
                 else
                 {
                     // Once the slot's run is full, the point overwrites a member only when pxor %
-                    // o1id < stride. For example, with stride 8 and o1id 20 it replaces the entry
+                    // previousLen < stride. For example, with stride 8 and previousLen 20 it replaces the entry
                     // at pxor % 8 when pxor % 20 is 0..7.
                     var pxor = (uint)(h1 * nHash + h2) & 65535u;
-                    var px = pxor % o1id;
+                    var px = pxor % previousLen;
                     if(px<default(TParams).stride)
                         idx[slot * default(TParams).stride + pxor % default(TParams).stride] = (int)id;
                 }
                 break;
             }
             
-            slot = (int)((uint)((h1 * (uint)slot + h2))% default(TParams).dictSz);
+            slot = (int)((h1 * (uint)slot + h2) % default(TParams).dictSz);
         }
         
     }

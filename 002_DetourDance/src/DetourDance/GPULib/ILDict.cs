@@ -19,12 +19,12 @@ public class ILDict<T> where T : unmanaged
 		2243316077u, 1136873611u, 2418908003u, 1344875621u, 4019331119u, 2566796957u, 2588616493u, 3129009133u, 3091343249u, 1188055391u,
 		];
 	public static void Add(int k, T v, ArrayView<KVPair> s, int dictlen){
-		KVPair kVPair = new KVPair() { K = k, V=v };
+		KVPair pair = new KVPair() { K = k, V=v };
 		for(int i =0;i<10;i++){
 			// Long math keeps multiplier times key from wrapping before the modulo.
 			long residue = ((long)rnds[2 * i]*(long)k + rnds[2 * i + 1]) % dictlen;
 			if (s[residue].K == 0 || s[residue].K == k) {
-				s[residue] = kVPair;
+				s[residue] = pair;
 				return;
 			}
 		}
