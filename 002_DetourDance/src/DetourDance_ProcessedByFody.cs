@@ -1,5 +1,5 @@
 /// <summary>
-/// Constants naming each weaver and its version. Nothing in the shown code reads them.
+/// Constants naming each weaver and its version. Nothing reads them.
 /// </summary>
 internal class DetourDance_ProcessedByFody
 {

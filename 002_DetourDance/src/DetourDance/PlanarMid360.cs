@@ -114,10 +114,10 @@ public class PlanarMid360 : PlanarRotary3DLidar
 
     public class PlannarizedRandom3dLidarFrame : PlanarRotary3DLidar.PlannarizedLidar3dFrame
     {
-        public PlannarizedRandom3dLidarFrame(PlanarRotary3DLidar.PlannarizedLidar3dFrame warp)
+        public PlannarizedRandom3dLidarFrame(PlanarRotary3DLidar.PlannarizedLidar3dFrame wrapped)
         {
-            raw = warp.raw;
-            counter = warp.counter;
+            raw = wrapped.raw;
+            counter = wrapped.counter;
         }
 
         /// <summary>
@@ -298,7 +298,7 @@ public class PlanarMid360 : PlanarRotary3DLidar
                 }
 
                 // Since ?? binds more loosely than the minus sign, a missing reference gives 1.
-                var add = copy.lastCapture.counter - reference?.counter ?? 1;
+                var advance = copy.lastCapture.counter - reference?.counter ?? 1;
                 reference = copy.lastCapture;
                 
                 // Finds the extremes by distance, skipping points at or below ignoreDist.
@@ -315,10 +315,10 @@ public class PlanarMid360 : PlanarRotary3DLidar
 
                 // The counter did not advance by exactly one, so the partial tail is discarded and
                 // reading restarts between the extremes. A capture normally yields two frames, so
-                // tick moves by add*2 in total. For add 3, that is +5 here and +1 after the loop.
-                if (add != 1)
+                // tick moves by advance*2 in total. For advance 3, that is +5 here and +1 after the loop.
+                if (advance != 1)
                 {
-                    tick += add * 2 - 1;
+                    tick += advance * 2 - 1;
                     stat.phase = 1;
                     rawXYZ.Clear();
                     rawAZD.Clear();

@@ -142,8 +142,8 @@ public class PlannarCamera3D : DownCamera
         {
             // Each buffer holds one 320×320 single-channel frame (102400 bytes), the size
             // RenderFrame returns.
-            nint bufferA = Marshal.AllocHGlobal(102400);
-            nint bufferB = Marshal.AllocHGlobal(102400);
+            nint bufferA = Marshal.AllocHGlobal(ImageSize * ImageSize);
+            nint bufferB = Marshal.AllocHGlobal(ImageSize * ImageSize);
             var last = DateTime.Now;
             int frameIndex = 0;
             D.Log(name + " start capturing from camera3d " + camera3dName);
@@ -189,9 +189,7 @@ public class PlannarCamera3D : DownCamera
                 float effectiveSpan = Math.Max(1f, span);
                 viewfieldX = effectiveSpan;
                 viewfieldY = effectiveSpan;
-                int validPoints;
-                int inputPoints;
-                byte[] bytes = RenderFrame(frame, effectiveSpan, out inputPoints, out validPoints);
+                byte[] bytes = RenderFrame(frame, effectiveSpan, out int inputPoints, out int projectedPoints);
                 // Frames alternate between the two buffers, so the pointer published for the
                 // previous frame is not overwritten by the copy for this one.
                 var ptr = frameIndex % 2 == 0 ? bufferA : bufferB;
@@ -201,7 +199,7 @@ public class PlannarCamera3D : DownCamera
                 stat.currentInterval = interval;
                 // Exponential moving average with weight 0.01 per frame. The first interval seeds
                 // it when avgTime is not yet positive.
-                stat.avgTime = stat.avgTime <= 0.0 ? interval : stat.avgTime * 0.99 + ((double)interval) * 0.01;
+                stat.avgTime = stat.avgTime <= 0.0 ? interval : stat.avgTime * 0.99 + interval * 0.01;
                 last = now;
                 lock (stat.notify)
                 {
@@ -215,7 +213,7 @@ public class PlannarCamera3D : DownCamera
                     stat.buffer = ptr;
                     stat.bufferBW = ptr;
                     stat.inputPoints = inputPoints;
-                    stat.projectedPoints = validPoints;
+                    stat.projectedPoints = projectedPoints;
                     stat.processingTime = G.watch.TimeStampMillis - startTime;
                     stat.status = "捕捉中";
                     if (!stat.online)
@@ -251,7 +249,7 @@ public class PlannarCamera3D : DownCamera
             image[i] = background;
         }
         float half = effectiveSpan / 2f;
-        float scale = 320f / effectiveSpan;
+        float scale = ImageSize / effectiveSpan;
         // A period near zero would divide by zero in the sine, so 1 is used.
         float period = Math.Abs(Zperiod) < 0.001f ? 1f : Zperiod;
         Vector3[] points = frame.XYZs;
@@ -262,7 +260,7 @@ public class PlannarCamera3D : DownCamera
             Vector3 point = points[j];
             // The window is half-open [-half, half). With span 5000, scale is 0.064, so X = -2500
             // maps to px 0 and X just under 2500 maps to px 319.
-            if (!IsFinite(point) || point.X < 0f - half || point.X >= half || point.Y < 0f - half || point.Y >= half)
+            if (!IsFinite(point) || point.X < -half || point.X >= half || point.Y < -half || point.Y >= half)
             {
                 continue;
             }
@@ -270,7 +268,7 @@ public class PlannarCamera3D : DownCamera
             int py = (int)((point.Y + half) * scale);
             if (flip)
             {
-                py = 319 - py;
+                py = ImageSize - 1 - py;
             }
             // Float rounding at the upper edge can still yield 320, so the pixel range is checked
             // again.
@@ -280,7 +278,7 @@ public class PlannarCamera3D : DownCamera
                 float gray = GetGray(frame, j);
                 // Each point adds sin(Z/period)·Zfac + gray·grayfac. For example, Z = 0 and gray
                 // 200 give 150 with the defaults. The sums are averaged per pixel below.
-                graySum[id] += (float)(Math.Sin((double)(point.Z / period)) * (double)Zfac + (double)gray * (double)grayfac);
+                graySum[id] += (float)(Math.Sin(point.Z / period) * Zfac + (double)gray * grayfac);
                 zSum[id] += point.Z;
                 counts[id]++;
                 projectedPoints++;
@@ -291,10 +289,10 @@ public class PlannarCamera3D : DownCamera
             if (counts[k] != 0)
             {
                 hits[k] = true;
-                zmap[k] = zSum[k] / (float)counts[k];
+                zmap[k] = zSum[k] / counts[k];
                 // Pixels that no point reached keep the background value and are not marked as
                 // hits, so they never cast or receive edge shadows.
-                image[k] = ClampToByte(graySum[k] / (float)counts[k]);
+                image[k] = ClampToByte(graySum[k] / counts[k]);
             }
         }
         ApplyShadows(image, zmap, hits);
@@ -333,9 +331,9 @@ public class PlannarCamera3D : DownCamera
                     // The falloff is linear in distance. With radius 1, the centre gets the full
                     // amount and direct neighbours get half. Diagonals (distance about 1.41) fall
                     // outside the radius and are skipped.
-                    double twist = 1.0 - distance / (radius + 1.0);
+                    double falloff = 1.0 - distance / (radius + 1.0);
                     // Overlapping stamps keep the maximum, so shadows never add up past shadowMax.
-                    shadow[target] = Math.Max(shadow[target], (float)(amount * twist));
+                    shadow[target] = Math.Max(shadow[target], (float)(amount * falloff));
                 }
             }
         }

@@ -80,11 +80,11 @@ public class ProjectedStatic3DLidar : Lidar2D
     {
         var comp = Configuration.conf.layout.FindByName(lidar3dName);
         if (comp == null) throw new Exception($"projected 3d lidar {name} depends on {lidar3dName} but it does not exist");
-        if (comp is not Lidar3D radar) throw new Exception($"layout contains {lidar3dName} but it is not a 3d lidar");
+        if (comp is not Lidar3D lidar3d) throw new Exception($"layout contains {lidar3dName} but it is not a 3d lidar");
         
         useBilateralFilter = false;
         useNormalization = false;
-        source3d = radar.GetStatus<Lidar3D.Lidar3DStat>();
+        source3d = lidar3d.GetStatus<Lidar3D.Lidar3DStat>();
 
         adapter = new DetourDance.Lidar3DSLAM.Lidar3DProjection2DAdapter(BuildOptions());
     }
@@ -92,11 +92,11 @@ public class ProjectedStatic3DLidar : Lidar2D
     [LicenseOrBlock]
     public override LidarFrame ReadLidar()
     {
-        return li();
+        return ProjectNextFrame();
     }
     
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private LidarFrame li()
+    private LidarFrame ProjectNextFrame()
     {
         // Initializes lazily when ReadLidar runs before InitReadLidar has.
         if (source3d == null) InitReadLidar();
